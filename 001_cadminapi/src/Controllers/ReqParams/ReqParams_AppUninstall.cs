@@ -1,0 +1,9 @@
+using melvatra.Common.Models;
+
+namespace cadmin_api.Controllers.ReqParams
+{
+    public class ReqParams_AppUninstall
+    {
+        public NORSATEC_APPLICATION_ID APP_ID { get; set; }
+    }
+}

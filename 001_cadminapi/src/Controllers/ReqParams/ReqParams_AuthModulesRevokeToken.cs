@@ -1,0 +1,11 @@
+namespace cadmin_api.Controllers.ReqParams
+{
+    public class ReqParams_AuthModulesRevokeToken
+    {
+        #region Properties
+
+        public string UserId { get; set; }
+
+        #endregion
+    }
+}

@@ -1,0 +1,4 @@
+namespace cadmin_api.Helpers
+{
+    public delegate void DbCommandExecutionBlock();
+}

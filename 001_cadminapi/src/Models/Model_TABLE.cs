@@ -1,0 +1,25 @@
+using cadmin_api.Data.EditraceDbcn;
+using cadmin_api.Data.Tables;
+using Newtonsoft.Json;
+using static cadmin_api.Models.ASSISTANT_IMPORT;
+
+namespace cadmin_api.Models
+{
+    public enum TYPE_COLONNE
+    {
+        DIMENSION,
+        VALEUR,
+        VIRTUEL
+    }
+
+    public enum TYPE_DONNEE
+    {
+        NUMERIQUE,
+        STRING,
+        DATETIME,
+        NUMERIQUE_POIDS,
+        NUMERIQUE_TEMPS,
+        NUMERIQUE_MONTANT,
+        BOOLEAN
+    }
+}
