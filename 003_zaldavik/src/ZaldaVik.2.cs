@@ -12,7 +12,7 @@ namespace zaldavik {
         /// This id is the only value the class hands to the base; the hooks ignore their alias
         /// arguments.
         /// </summary>
-        public ZaldaVik() : base(NORSATEC_APPLICATION_ID.EDIT_TRACE) {
+        public ZaldaVik() : base(NORSATEC_APPLICATION_ID.EDITRACE) {
 
         }
         

@@ -149,7 +149,7 @@ namespace zaldavik
                     _doCheckOldTriggerExists(cnnNew);
                     switch (_connecteur)
                     {
-                        case Enum_Connecteur.GESCOM:
+                        case Enum_Connecteur.GESTION_COMMERCIALE:
                             {
                                 //
                                 ZaldaVik_ExecuteQuery.runQuery_CreateFunctions_ERP(cnnNew);
@@ -179,7 +179,7 @@ namespace zaldavik
                                 ZaldaVik_ExecuteQuery.disableNotUsedTriggers_CC_Track_ERP_ALL(cnnNew);
                             }
                             break;
-                        case Enum_Connecteur.CPTA:
+                        case Enum_Connecteur.COMPTABILITE:
                             {
                                 //
                                 ZaldaVik_ExecuteQuery.runQuery_CreateFunctions_ERP(cnnNew);
@@ -206,7 +206,7 @@ namespace zaldavik
                                 ZaldaVik_ExecuteQuery.disableNotUsedTriggers_CC_Track_ERP_ALL(cnnNew);
                             }
                             break;
-                        case Enum_Connecteur.IMMO:
+                        case Enum_Connecteur.IMMOBILISATION:
                             {
                                 //
                                 ZaldaVik_ExecuteQuery.runQuery_CreateFunctions_ERP(cnnNew);
@@ -232,7 +232,7 @@ namespace zaldavik
                                 ZaldaVik_ExecuteQuery.disableNotUsedTriggers_CC_Track_ERP_ALL(cnnNew);
                             }
                             break;
-                        case Enum_Connecteur.MDP:
+                        case Enum_Connecteur.MOYEN_DE_PAIEMENT:
                             {
                                 //
                                 ZaldaVik_ExecuteQuery.runQuery_CreateFunctions_ERP(cnnNew);
@@ -513,11 +513,11 @@ namespace zaldavik
                 // Every connector starts as INDETERMINE, so a module not enabled on the alias
                 // keeps that value. The result always holds all five keys.
                 Dictionary<Enum_Connecteur, Enum_ConnecteurStatus> result = new Dictionary<Enum_Connecteur, Enum_ConnecteurStatus>();
-                result.Add(Enum_Connecteur.GESCOM, Enum_ConnecteurStatus.INDETERMINE);
-                result.Add(Enum_Connecteur.CPTA, Enum_ConnecteurStatus.INDETERMINE);
+                result.Add(Enum_Connecteur.GESTION_COMMERCIALE, Enum_ConnecteurStatus.INDETERMINE);
+                result.Add(Enum_Connecteur.COMPTABILITE, Enum_ConnecteurStatus.INDETERMINE);
                 result.Add(Enum_Connecteur.PAIE, Enum_ConnecteurStatus.INDETERMINE);
-                result.Add(Enum_Connecteur.IMMO, Enum_ConnecteurStatus.INDETERMINE);
-                result.Add(Enum_Connecteur.MDP, Enum_ConnecteurStatus.INDETERMINE);
+                result.Add(Enum_Connecteur.IMMOBILISATION, Enum_ConnecteurStatus.INDETERMINE);
+                result.Add(Enum_Connecteur.MOYEN_DE_PAIEMENT, Enum_ConnecteurStatus.INDETERMINE);
                 //
                 Model_Alias mAlias = new cclNorsatecCoreLib(mDbnCoreConnectionString).doGetNorsatecModuleAlias(NORSATEC_APPLICATION_ID.EDITRACE, _baseId);
 
@@ -534,25 +534,25 @@ namespace zaldavik
                     if (mAlias.GESCOM == true)
                     {
                         var statusTrigger = ZaldaVik_ExecuteQuery.doGetTriggerStatus_GCOM(cnn);
-                        result[Enum_Connecteur.GESCOM] = _doGetStatusConnecteur(statusTrigger);
+                        result[Enum_Connecteur.GESTION_COMMERCIALE] = _doGetStatusConnecteur(statusTrigger);
                     }
                     //
                     if (mAlias.CPTA == true)
                     {
                         var statusTrigger = ZaldaVik_ExecuteQuery.doGetTriggerStatus_CPTA(cnn);
-                        result[Enum_Connecteur.CPTA] = _doGetStatusConnecteur(statusTrigger);
+                        result[Enum_Connecteur.COMPTABILITE] = _doGetStatusConnecteur(statusTrigger);
                     }
                     //
                     if (mAlias.IMMO == true)
                     {
                         var statusTrigger = ZaldaVik_ExecuteQuery.doGetTriggerStatus_IMMO(cnn);
-                        result[Enum_Connecteur.IMMO] = _doGetStatusConnecteur(statusTrigger);
+                        result[Enum_Connecteur.IMMOBILISATION] = _doGetStatusConnecteur(statusTrigger);
                     }
                     //
                     if (mAlias.MDP == true)
                     {
                         var statusTrigger = ZaldaVik_ExecuteQuery.doGetTriggerStatus_MDP(cnn);
-                        result[Enum_Connecteur.MDP] = _doGetStatusConnecteur(statusTrigger);
+                        result[Enum_Connecteur.MOYEN_DE_PAIEMENT] = _doGetStatusConnecteur(statusTrigger);
                     }
                 }
                 //

@@ -124,7 +124,7 @@ namespace cadmin_api.Controllers
 
                 // A valid non-admin account is rejected with the same 401 text as bad credentials,
                 // so only the Admin role can get tokens from this service.
-                if (appUser.Role != Enum_UserRole.Admin)
+                if (appUser.Role != Enum_UserRole.ADMIN)
                     throw new CustomInternalException(401, "Identifiants incorrects.", null);
                    
                 // The access token is issued for the back-office application id only, and

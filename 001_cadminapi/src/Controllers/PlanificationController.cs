@@ -38,7 +38,7 @@ namespace cadmin_api.Controllers
         {
             try
             {
-                _queryParams.APP_ID = NORSATEC_APPLICATION_ID.CAdmin;
+                _queryParams.APP_ID = NORSATEC_APPLICATION_ID.CADMIN;
 
                 return mPlanificationService.doGetPlanificationsAction_Planification(_queryParams);
             }
@@ -75,7 +75,7 @@ namespace cadmin_api.Controllers
         {
             try
             {
-                _planification.APP_ID = NORSATEC_APPLICATION_ID.CAdmin;
+                _planification.APP_ID = NORSATEC_APPLICATION_ID.CADMIN;
 
                 return mPlanificationService.doSavePlanificationAction_Planification(_planification);
             }

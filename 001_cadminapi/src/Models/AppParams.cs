@@ -43,10 +43,10 @@ namespace cadmin_api.Models
         /// </summary>
         public static Dictionary<NORSATEC_APPLICATION_ID, IISApplication> IIS_APP_CONFIGS = new Dictionary<NORSATEC_APPLICATION_ID, IISApplication>()
         {
-            { NORSATEC_APPLICATION_ID.APP_EDITRACE_REPORTS , new IISApplication(){ SiteName =IIS_SITE_NAME, AppName = "EdiReportCloudApi",AppPoolName ="NorsatecApps.Report", AppPhysicalPath =Path.Combine(IIS_SITE_PHYSICAL_PATH,"EdiReportCloudApi") }},
-            { NORSATEC_APPLICATION_ID.APP_SAUV , new IISApplication(){ SiteName =IIS_SITE_NAME,AppName = "EdiSauvCloudApi",AppPoolName ="NorsatecApps.Sauv", AppPhysicalPath =Path.Combine(IIS_SITE_PHYSICAL_PATH,"EdiSauvCloudApi") }},
-            { NORSATEC_APPLICATION_ID.EDI_VIREMENT , new IISApplication(){ SiteName =IIS_SITE_NAME,AppName = "EdiVirementCloudApi",AppPoolName ="NorsatecApps.Virement", AppPhysicalPath =Path.Combine(IIS_SITE_PHYSICAL_PATH, "EdiVirementCloudApi") }},
-            { NORSATEC_APPLICATION_ID.APP_TRACE , new IISApplication(){ SiteName =IIS_SITE_NAME,AppName = "EdiTraceCloudApi",AppPoolName ="NorsatecApps.Trace", AppPhysicalPath =Path.Combine(IIS_SITE_PHYSICAL_PATH, "EdiTraceCloudApi") }}
+            { NORSATEC_APPLICATION_ID.EDIREPORT , new IISApplication(){ SiteName =IIS_SITE_NAME, AppName = "EdiReportCloudApi",AppPoolName ="NorsatecApps.Report", AppPhysicalPath =Path.Combine(IIS_SITE_PHYSICAL_PATH,"EdiReportCloudApi") }},
+            { NORSATEC_APPLICATION_ID.EDISAUV , new IISApplication(){ SiteName =IIS_SITE_NAME,AppName = "EdiSauvCloudApi",AppPoolName ="NorsatecApps.Sauv", AppPhysicalPath =Path.Combine(IIS_SITE_PHYSICAL_PATH,"EdiSauvCloudApi") }},
+            { NORSATEC_APPLICATION_ID.EDIVIREMENT , new IISApplication(){ SiteName =IIS_SITE_NAME,AppName = "EdiVirementCloudApi",AppPoolName ="NorsatecApps.Virement", AppPhysicalPath =Path.Combine(IIS_SITE_PHYSICAL_PATH, "EdiVirementCloudApi") }},
+            { NORSATEC_APPLICATION_ID.EDITRACE , new IISApplication(){ SiteName =IIS_SITE_NAME,AppName = "EdiTraceCloudApi",AppPoolName ="NorsatecApps.Trace", AppPhysicalPath =Path.Combine(IIS_SITE_PHYSICAL_PATH, "EdiTraceCloudApi") }}
         };
     }
 

@@ -8,9 +8,9 @@ using System.Data;
 
 namespace melvatra.Utils
 {
-	public class DaoUtils
+	public static class DaoUtils
 	{
-		public static string getSafeString(IDataReader reader, string columnName)
+		public static string getSafeString(this IDataReader reader, string columnName)
 		{
 			// GetOrdinal throws when the column is not in the result set, so callers must select
 			// every column they read.
@@ -21,7 +21,7 @@ namespace melvatra.Utils
 			return string.Empty;
 		}
 
-		public static int getSafeInt(IDataReader reader, string columnName)
+		public static int getSafeInt(this IDataReader reader, string columnName)
 		{
 			int ordinal = reader.GetOrdinal(columnName);
 			// Going through ToString and Parse accepts text columns as well; the text is trimmed
@@ -31,14 +31,14 @@ namespace melvatra.Utils
 			return -1;
 		}
 
-		public static short getSafeShort(IDataReader reader, string columnName)
+		public static short getSafeShort(this IDataReader reader, string columnName)
 		{
 			int ordinal = reader.GetOrdinal(columnName);
 			if (!reader.IsDBNull(ordinal)) return short.Parse(reader[ordinal].ToString().Trim());
 			return -1;
 		}
 
-		public static bool? getSafeBool(IDataReader reader, string columnName)
+		public static bool? getSafeBool(this IDataReader reader, string columnName)
 		{
 			int ordinal = reader.GetOrdinal(columnName);
 			// bool.Parse accepts only true/false text; a bit column's ToString gives True or
@@ -48,21 +48,21 @@ namespace melvatra.Utils
 
 			return null;
 		}
-		public static float? getSafeFloat(IDataReader reader, string columnName)
+		public static float? getSafeFloat(this IDataReader reader, string columnName)
 		{
 			int ordinal = reader.GetOrdinal(columnName);
 			if (!reader.IsDBNull(ordinal)) return float.Parse(reader[ordinal].ToString().Trim());
 			return null;
 		}
 
-		public static double? getSafeDouble(IDataReader reader, string columnName)
+		public static double? getSafeDouble(this IDataReader reader, string columnName)
 		{
 			int ordinal = reader.GetOrdinal(columnName);
 			if (!reader.IsDBNull(ordinal)) return double.Parse(reader[ordinal].ToString().Trim());
 			return null;
 		}
 
-		public static DateTime? getSafeDateTime(IDataReader reader, string columnName)
+		public static DateTime? getSafeDateTime(this IDataReader reader, string columnName)
 		{
 			int ordinal = reader.GetOrdinal(columnName);
 			// The value is formatted and parsed again with the current culture, so the sub-second

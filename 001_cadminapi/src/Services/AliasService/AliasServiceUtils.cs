@@ -27,7 +27,7 @@ namespace cadmin_api.Services.AliasService
             builder.InitialCatalog = !string.IsNullOrEmpty(dbName) ? dbName : _sqlConfiguration.SQL_Database;
             // Any authentication type other than SQL_SERVER_SECURITY falls back to integrated
             // security and ignores the username and password.
-            if (_sqlConfiguration.SQL_TypeAuthentification == Enum_TypeAuthentificationSQL.SQL_SERVER_SECURITY)
+            if (_sqlConfiguration.SQL_TypeAuthentification == Enum_TypeAuthentificationSQL.SQL)
             {
                 builder.UserID = _sqlConfiguration.SQL_Username;
                 builder.Password = _sqlConfiguration.SQL_Password;

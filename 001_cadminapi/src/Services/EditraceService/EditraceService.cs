@@ -54,30 +54,30 @@ namespace cadmin_api.Services.EditraceService
                 mConnecteursStatutsLabels = new Dictionary<Enum_Connecteur, string>
                 {
                     {Enum_Connecteur.PAIE,"Activer les déclencheurs Paie"},
-                    {Enum_Connecteur.GESCOM,"Activer les déclencheurs Gescom"},
-                    {Enum_Connecteur.CPTA,"Activer les déclencheurs Comptabilité"},
-                    {Enum_Connecteur.IMMO,"Activer les déclencheurs Immobilisation"},
-                    {Enum_Connecteur.MDP,"Activer les déclencheurs Moyen de Paiement"}
+                    {Enum_Connecteur.GESTION_COMMERCIALE,"Activer les déclencheurs Gescom"},
+                    {Enum_Connecteur.COMPTABILITE,"Activer les déclencheurs Comptabilité"},
+                    {Enum_Connecteur.IMMOBILISATION,"Activer les déclencheurs Immobilisation"},
+                    {Enum_Connecteur.MOYEN_DE_PAIEMENT,"Activer les déclencheurs Moyen de Paiement"}
                 }
             };
 
             // Removing an absent key from a Dictionary just returns false, so these lines never
             // throw.
             if (!iAlias.PAIE) iStartupInfos.mConnecteursStatutsLabels.Remove(Enum_Connecteur.PAIE);
-            if (!iAlias.GESCOM) iStartupInfos.mConnecteursStatutsLabels.Remove(Enum_Connecteur.GESCOM);
-            if (!iAlias.CPTA) iStartupInfos.mConnecteursStatutsLabels.Remove(Enum_Connecteur.CPTA);
-            if (!iAlias.IMMO) iStartupInfos.mConnecteursStatutsLabels.Remove(Enum_Connecteur.IMMO);
-            if (!iAlias.MDP) iStartupInfos.mConnecteursStatutsLabels.Remove(Enum_Connecteur.MDP);
+            if (!iAlias.GESCOM) iStartupInfos.mConnecteursStatutsLabels.Remove(Enum_Connecteur.GESTION_COMMERCIALE);
+            if (!iAlias.CPTA) iStartupInfos.mConnecteursStatutsLabels.Remove(Enum_Connecteur.COMPTABILITE);
+            if (!iAlias.IMMO) iStartupInfos.mConnecteursStatutsLabels.Remove(Enum_Connecteur.IMMOBILISATION);
+            if (!iAlias.MDP) iStartupInfos.mConnecteursStatutsLabels.Remove(Enum_Connecteur.MOYEN_DE_PAIEMENT);
 
             // Statuses are fetched for every connector and filtered afterwards, so the library
             // call does not depend on the alias flags.
             iStartupInfos.mConnecteursStatuts = mZaldaVik.doGetConnecteurStatus(iAlias.CONNECTION_STRING, iAlias.ID);
 
             if (!iAlias.PAIE) iStartupInfos.mConnecteursStatuts.Remove(Enum_Connecteur.PAIE);
-            if (!iAlias.GESCOM) iStartupInfos.mConnecteursStatuts.Remove(Enum_Connecteur.GESCOM);
-            if (!iAlias.CPTA) iStartupInfos.mConnecteursStatuts.Remove(Enum_Connecteur.CPTA);
-            if (!iAlias.IMMO) iStartupInfos.mConnecteursStatuts.Remove(Enum_Connecteur.IMMO);
-            if (!iAlias.MDP) iStartupInfos.mConnecteursStatuts.Remove(Enum_Connecteur.MDP);
+            if (!iAlias.GESCOM) iStartupInfos.mConnecteursStatuts.Remove(Enum_Connecteur.GESTION_COMMERCIALE);
+            if (!iAlias.CPTA) iStartupInfos.mConnecteursStatuts.Remove(Enum_Connecteur.COMPTABILITE);
+            if (!iAlias.IMMO) iStartupInfos.mConnecteursStatuts.Remove(Enum_Connecteur.IMMOBILISATION);
+            if (!iAlias.MDP) iStartupInfos.mConnecteursStatuts.Remove(Enum_Connecteur.MOYEN_DE_PAIEMENT);
 
             return iStartupInfos;
         }

@@ -98,23 +98,23 @@ namespace cadmin_api.Services.PermissionService {
               if (!alias.GESCOM) {
                 // Each missing alias right removes the matching connector's permissions;
                 // permissions without a connector are always kept.
-                aliasPermissions = aliasPermissions.Where(permission => permission.APP_CONNECTEUR == null || permission.APP_CONNECTEUR != Enum_Connecteur.ActiveOutlook).ToList();
+                aliasPermissions = aliasPermissions.Where(permission => permission.APP_CONNECTEUR == null || permission.APP_CONNECTEUR != Enum_Connecteur.GESTION_COMMERCIALE).ToList();
               }
 
               if (!alias.CPTA) {
-                aliasPermissions = aliasPermissions.Where(permission => permission.APP_CONNECTEUR == null || permission.APP_CONNECTEUR != Enum_Connecteur.ActiveExpert).ToList();
+                aliasPermissions = aliasPermissions.Where(permission => permission.APP_CONNECTEUR == null || permission.APP_CONNECTEUR != Enum_Connecteur.COMPTABILITE).ToList();
               }
 
               if (!alias.PAIE) {
-                aliasPermissions = aliasPermissions.Where(permission => permission.APP_CONNECTEUR == null || permission.APP_CONNECTEUR != Enum_Connecteur.ActiveRH).ToList();
+                aliasPermissions = aliasPermissions.Where(permission => permission.APP_CONNECTEUR == null || permission.APP_CONNECTEUR != Enum_Connecteur.PAIE).ToList();
               }
 
               if (!alias.IMMO) {
-                aliasPermissions = aliasPermissions.Where(permission => permission.APP_CONNECTEUR == null || permission.APP_CONNECTEUR != Enum_Connecteur.ImmoScript).ToList();
+                aliasPermissions = aliasPermissions.Where(permission => permission.APP_CONNECTEUR == null || permission.APP_CONNECTEUR != Enum_Connecteur.IMMOBILISATION).ToList();
               }
 
               if (!alias.MDP) {
-                aliasPermissions = aliasPermissions.Where(permission => permission.APP_CONNECTEUR == null || permission.APP_CONNECTEUR != Enum_Connecteur.EcritPayePlus).ToList();
+                aliasPermissions = aliasPermissions.Where(permission => permission.APP_CONNECTEUR == null || permission.APP_CONNECTEUR != Enum_Connecteur.MOYEN_DE_PAIEMENT).ToList();
               }
 
               // Alias permissions are appended per alias, so the tree keeps one branch per

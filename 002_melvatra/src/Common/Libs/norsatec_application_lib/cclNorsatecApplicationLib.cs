@@ -1,4 +1,5 @@
 using melvatra.Common.Exceptions;
+using melvatra.Common.Libs.NorsatecPlanificationLib;
 using melvatra.Common.Models;
 using melvatra.Common.Utils.DbnConnectionUtils;
 using melvatra.Dao.UnitOfWork;
@@ -28,6 +29,14 @@ namespace melvatra.Common.Libs.norsatec_application_lib
         public abstract void doConfigureAlias(String _aliasConnectionString, String _aliasGuid, Model_Alias _alias = null);
         public abstract void doUnconfigureAlias(String _aliasGuid, String _aliasConnectionString = null, Boolean _confirmDeleteDatas = false);
         public abstract void doUninstallApplication();
+
+        /// <summary>
+        ///        A module without planification jobs has none to give.
+        /// </summary>
+        public virtual cclNorsatecPlanificationJob doGetPlanificationJob(Int32 _typeJobId)
+        {
+            return null;
+        }
 
 
         /// <summary>

@@ -9,6 +9,12 @@ namespace melvatra.Common.Utils.StringHelper
 {
     public class StringHelper : IStringHelper
     {
+        // .NET knows the "Cyrillic" code page used below only once the code-page provider is in.
+        static StringHelper()
+        {
+            Encoding.RegisterProvider(CodePagesEncodingProvider.Instance);
+        }
+
         string IStringHelper.GenerateSlug(string phrase)
         {
             // Example: 'Hello   World 42!' is reduced to 'hello world 42' by the filters and cut,

@@ -1,0 +1,7 @@
+namespace melvatra.Common.Utils.StringHelper
+{
+    public interface IStringHelper
+    {
+        string GenerateSlug(string phrase);
+    }
+}

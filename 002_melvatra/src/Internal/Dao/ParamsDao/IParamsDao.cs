@@ -1,0 +1,9 @@
+using melvatra.Common.Utils.EmailUtils;
+
+namespace melvatra.Internal.Dao.ParamsDao
+{
+    public interface IParamsDao
+    {
+        cclEmailConfig runQuery_doGetEmailConfigAction();
+    }
+}
