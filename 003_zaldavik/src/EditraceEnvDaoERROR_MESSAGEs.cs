@@ -32,6 +32,10 @@ namespace zaldavik
         public const string ERR_10019 = "Error while exectuting disconnection historisation";
         public const string ERR_10020 = "Error while exectuting journal";
         public const string ERR_10021 = "Une ancienne version d'Editrace a été détectée sur cette base de données. Veuillez contacter votre partenaire pour faire migrer vos données.";
+        public const string ERR_10022 = "Error while executing error logs ";
+        public const string ERR_10023 = "Error while sending error logs ";
+        public const string ERR_10024 = "Error while executing archive history ";
+        public const string ERR_10025 = "Error while executing archiving ";
 
         /// <summary>
         /// Codes 10010 to 10013 report that a module option is absent from the environment.

@@ -1,3 +1,4 @@
+using System;
 using System.Collections.Generic;
 using melvatra.Common.Models;
 using zaldavik.Utils;
@@ -22,6 +23,16 @@ namespace zaldavik
         void doHandleTrigger(string _aliasConnectionString, int _baseId , Enum_Connecteur _connecteur, bool _enabled);
 
         IDictionary<Enum_Connecteur, Enum_ConnecteurStatus> doGetConnecteurStatus(string _aliasConnectionString, int _baseId);
+
+        List<Enum_GlobalState> doGetGlobalStates(string _aliasConnectionString, int _baseId);
+
+        List<Model_ELog> doGetErrorLogs(string _aliasConnectionString);
+
+        void doSendErrorLogs(string _aliasConnectionString, int _baseId);
+
+        List<Model_Archive> doGetArchiveHistory(int _baseId);
+
+        void doArchiveData(string _aliasConnectionString, int _baseId, DateTime _dateFrom, DateTime _dateTo);
 
     }
 }

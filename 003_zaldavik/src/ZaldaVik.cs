@@ -13,7 +13,7 @@ using FluentEmail.Core;
 
 namespace zaldavik
 {
-    public class ZaldaVik : cclNorsatecApplicationLib, IZaldaVik
+    public partial class ZaldaVik : cclNorsatecApplicationLib, IZaldaVik
     {
         /// <summary>
         /// This is the core database connection string, read once in the constructor. It holds the
@@ -39,7 +39,7 @@ namespace zaldavik
             }
         }
 
-        public override void doConfigureAlias(string _aliasConnectionString, string _aliasGuid)
+        public override void doConfigureAlias(string _aliasConnectionString, string _aliasGuid, Model_Alias _alias = null)
         {
             //on peut concevoir que l'on a besoin de faire des ajustements par rapport à une base tierce
             using (SqlConnection cnn = new SqlConnection(_aliasConnectionString))
@@ -50,7 +50,7 @@ namespace zaldavik
                 // rejected database is therefore left untouched.
                 _doCheckOldTriggerExists(cnn);
                 //
-                Model_Alias mAlias = new cclNorsatecCoreLib(mDbnCoreConnectionString).doGetNorsatecModuleAlias(NORSATEC_APPLICATION_ID.EDITRACE, _aliasGuid);
+                Model_Alias mAlias = ((IcclNorsatecCoreLib)new cclNorsatecCoreLib(mDbnCoreConnectionString)).doGetNorsatecModuleAlias(NORSATEC_APPLICATION_ID.EDITRACE, _aliasGuid);
                 //
                 if (mAlias.GESCOM == true || mAlias.CPTA == true || mAlias.IMMO == true || mAlias.MDP == true)
                 {
@@ -106,9 +106,9 @@ namespace zaldavik
         /// The alias connection string passed in is ignored. The connection string stored in the
         /// alias record is used instead.
         /// </summary>
-        public override void doUnconfigureAlias(string _aliasConnectionString, string _aliasGuid, bool _confirmDeleteDatas = false)
+        public override void doUnconfigureAlias(string _aliasGuid, string _aliasConnectionString = null, bool _confirmDeleteDatas = false)
         {
-            Model_Alias mAlias = new cclNorsatecCoreLib(mDbnCoreConnectionString).doGetNorsatecModuleAlias(NORSATEC_APPLICATION_ID.EDITRACE, _aliasGuid);
+            Model_Alias mAlias = ((IcclNorsatecCoreLib)new cclNorsatecCoreLib(mDbnCoreConnectionString)).doGetNorsatecModuleAlias(NORSATEC_APPLICATION_ID.EDITRACE, _aliasGuid);
             doDisconnectAlias(mAlias.CONNECTION_STRING, mAlias.ID, _confirmDeleteDatas);
         }
 
@@ -141,7 +141,7 @@ namespace zaldavik
                 // The alias record is loaded but not used in this method. The module acted on
                 // comes only from the connector argument, and a connector value with no matching
                 // case does nothing once the legacy check has passed.
-                Model_Alias mAlias = new cclNorsatecCoreLib(mDbnCoreConnectionString).doGetNorsatecModuleAlias(NORSATEC_APPLICATION_ID.EDITRACE, _baseId);
+                Model_Alias mAlias = ((IcclNorsatecCoreLib)new cclNorsatecCoreLib(mDbnCoreConnectionString)).doGetNorsatecModuleAlias(NORSATEC_APPLICATION_ID.EDITRACE, _baseId);
                 //
                 using (SqlConnection cnnNew = new SqlConnection(_aliasConnectionString))
                 {
@@ -296,7 +296,7 @@ namespace zaldavik
         {
             try
             {
-                Model_Alias mAlias = new cclNorsatecCoreLib(mDbnCoreConnectionString).doGetNorsatecModuleAlias(NORSATEC_APPLICATION_ID.EDITRACE, _baseId);
+                Model_Alias mAlias = ((IcclNorsatecCoreLib)new cclNorsatecCoreLib(mDbnCoreConnectionString)).doGetNorsatecModuleAlias(NORSATEC_APPLICATION_ID.EDITRACE, _baseId);
 
                 using (SqlConnection cnn = new SqlConnection(_aliasConnectionString))
                 {
@@ -352,7 +352,7 @@ namespace zaldavik
             {
                 List<IDictionary<string, Enum_TriggerStatus>> result = new List<IDictionary<string, Enum_TriggerStatus>>();
                 //
-                Model_Alias mAlias = new cclNorsatecCoreLib(mDbnCoreConnectionString).doGetNorsatecModuleAlias(NORSATEC_APPLICATION_ID.EDITRACE, _baseId);
+                Model_Alias mAlias = ((IcclNorsatecCoreLib)new cclNorsatecCoreLib(mDbnCoreConnectionString)).doGetNorsatecModuleAlias(NORSATEC_APPLICATION_ID.EDITRACE, _baseId);
 
                 using (SqlConnection cnn = new SqlConnection(_aliasConnectionString))
                 {
@@ -404,7 +404,7 @@ namespace zaldavik
                 {
                     cnn.Open();
                     //on gere la désactivation et l'activation des triggers suivant _enabled
-                    Model_Alias mAlias = new cclNorsatecCoreLib(mDbnCoreConnectionString).doGetNorsatecModuleAlias(NORSATEC_APPLICATION_ID.EDITRACE, _baseId);
+                    Model_Alias mAlias = ((IcclNorsatecCoreLib)new cclNorsatecCoreLib(mDbnCoreConnectionString)).doGetNorsatecModuleAlias(NORSATEC_APPLICATION_ID.EDITRACE, _baseId);
                     //
                     if (mAlias.GESCOM == true || mAlias.CPTA == true || mAlias.MDP == true || mAlias.IMMO == true)
                     {
@@ -519,7 +519,7 @@ namespace zaldavik
                 result.Add(Enum_Connecteur.IMMOBILISATION, Enum_ConnecteurStatus.INDETERMINE);
                 result.Add(Enum_Connecteur.MOYEN_DE_PAIEMENT, Enum_ConnecteurStatus.INDETERMINE);
                 //
-                Model_Alias mAlias = new cclNorsatecCoreLib(mDbnCoreConnectionString).doGetNorsatecModuleAlias(NORSATEC_APPLICATION_ID.EDITRACE, _baseId);
+                Model_Alias mAlias = ((IcclNorsatecCoreLib)new cclNorsatecCoreLib(mDbnCoreConnectionString)).doGetNorsatecModuleAlias(NORSATEC_APPLICATION_ID.EDITRACE, _baseId);
 
                 using (SqlConnection cnn = new SqlConnection(_aliasConnectionString))
                 {

@@ -867,7 +867,7 @@ namespace zaldavik
                     }
 
                     // A single round trip fetches the state of every listed trigger. is_disabled
-                    // gives DISABLE when true and ENABLE when false.
+                    // gives DISABLED when true and ENABLED when false.
                     queryCommand.CommandText = @"SELECT name, is_disabled FROM sys.triggers WHERE object_id IN (" + String.Join(@",", objectsIDs) + @")";
                     using (IDataReader queryReader = queryCommand.ExecuteReader())
                     {
@@ -878,7 +878,7 @@ namespace zaldavik
                             // returned name counts only when it matches a listed name exactly,
                             // character for character.
                             if (mapTriggersName_Status.ContainsKey(name))
-                                mapTriggersName_Status[name] = ((bool)queryReader["is_disabled"] == true) ? Enum_TriggerStatus.DISABLE : Enum_TriggerStatus.ENABLE;
+                                mapTriggersName_Status[name] = ((bool)queryReader["is_disabled"] == true) ? Enum_TriggerStatus.DISABLED : Enum_TriggerStatus.ENABLED;
 
                         }
                     }
@@ -920,7 +920,7 @@ namespace zaldavik
                         {
                             string name = DaoUtils.getSafeString(queryReader, "name");
                             if (mapTriggersName_Status.ContainsKey(name))
-                                mapTriggersName_Status[name] = ((bool)queryReader["is_disabled"] == true) ? Enum_TriggerStatus.DISABLE : Enum_TriggerStatus.ENABLE;
+                                mapTriggersName_Status[name] = ((bool)queryReader["is_disabled"] == true) ? Enum_TriggerStatus.DISABLED : Enum_TriggerStatus.ENABLED;
 
                         }
                     }
@@ -961,7 +961,7 @@ namespace zaldavik
                         {
                             string name = DaoUtils.getSafeString(queryReader, "name");
                             if (mapTriggersName_Status.ContainsKey(name))
-                                mapTriggersName_Status[name] = ((bool)queryReader["is_disabled"] == true) ? Enum_TriggerStatus.DISABLE : Enum_TriggerStatus.ENABLE;
+                                mapTriggersName_Status[name] = ((bool)queryReader["is_disabled"] == true) ? Enum_TriggerStatus.DISABLED : Enum_TriggerStatus.ENABLED;
 
                         }
                     }
@@ -1002,7 +1002,7 @@ namespace zaldavik
                         {
                             string name = DaoUtils.getSafeString(queryReader, "name");
                             if (mapTriggersName_Status.ContainsKey(name))
-                                mapTriggersName_Status[name] = ((bool)queryReader["is_disabled"] == true) ? Enum_TriggerStatus.DISABLE : Enum_TriggerStatus.ENABLE;
+                                mapTriggersName_Status[name] = ((bool)queryReader["is_disabled"] == true) ? Enum_TriggerStatus.DISABLED : Enum_TriggerStatus.ENABLED;
 
                         }
                     }
@@ -1042,7 +1042,7 @@ namespace zaldavik
                     {
                         string name = DaoUtils.getSafeString(queryReader, "name");
                         if (mapTriggersName_Status.ContainsKey(name))
-                            mapTriggersName_Status[name] = ((bool)queryReader["is_disabled"] == true) ? Enum_TriggerStatus.DISABLE : Enum_TriggerStatus.ENABLE;
+                            mapTriggersName_Status[name] = ((bool)queryReader["is_disabled"] == true) ? Enum_TriggerStatus.DISABLED : Enum_TriggerStatus.ENABLED;
 
                     }
                 }
@@ -1105,7 +1105,7 @@ namespace zaldavik
                         {
                             string name = DaoUtils.getSafeString(queryReader, "name");
                             if (mapTriggersName_Status.ContainsKey(name))
-                                mapTriggersName_Status[name] = ((bool)queryReader["is_disabled"] == true) ? Enum_TriggerStatus.DISABLE : Enum_TriggerStatus.ENABLE;
+                                mapTriggersName_Status[name] = ((bool)queryReader["is_disabled"] == true) ? Enum_TriggerStatus.DISABLED : Enum_TriggerStatus.ENABLED;
 
                         }
                     }
@@ -1258,7 +1258,7 @@ namespace zaldavik
         /// on exit. The statement therefore never shares a transaction or session with an
         /// IDbConnection used elsewhere.
         /// </summary>
-        private static void doExecuteNonQueryScriptsAction(string _sqlQuery, string _connectionString, params SqlParameter[] _parameters)
+        public static void doExecuteNonQueryScriptsAction(string _sqlQuery, string _connectionString, params SqlParameter[] _parameters)
         {
             try
             {

@@ -4,6 +4,7 @@ using System.Security.Claims;
 using System.Text.Encodings.Web;
 using System.Threading.Tasks;
 using AutoMapper;
+using cadmin_api.Controllers.ReqParams;
 using cadmin_api.Exceptions;
 using cadmin_api.Filters;
 using cadmin_api.Helpers;
@@ -106,7 +107,7 @@ namespace cadmin_api.Controllers
         } //}}}
 
         [HttpPost("Login")]
-        public async Task<IActionResult> Login([FromBody] ReqParams_AuthLogin _reqParams)
+        public async Task<IActionResult> Login([FromBody] ReqParams_AuthModulesLogin _reqParams)
         {
             try
             {
@@ -160,7 +161,7 @@ namespace cadmin_api.Controllers
 
         [CAdminAuthorize("Admin")]
         [HttpPost("RefreshToken")]
-        public async Task<IActionResult> RefreshToken(ReqParams_RefreshToken _reqParams)
+        public async Task<IActionResult> RefreshToken(ReqParams_AuthModulesRefreshToken _reqParams)
         {
             try
             {

@@ -98,7 +98,7 @@ namespace cadmin_api.Controllers
         {
             try
             {
-                NORSATEC_APPLICATION_ID APP_ID = (NORSATEC_APPLICATION_ID)int.Parse(HttpContext.Items["NORSATEC_APP_ID"].ToString());
+                NORSATEC_APPLICATION_ID APP_ID = NORSATEC_APPLICATION_ID.CADMIN;
 
                 Model_Planification mPlanification = mPlanificationService.doGetPlanificationAction_Planification(APP_ID, ID);
 

@@ -1,7 +1,4 @@
-using cadmin_api.Data.EditraceDbcn;
-using cadmin_api.Data.Tables;
 using Newtonsoft.Json;
-using static cadmin_api.Models.ASSISTANT_IMPORT;
 
 namespace cadmin_api.Models
 {

@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Threading.Tasks;
 using cadmin_api.Exceptions;
 using cadmin_api.Services.AliasService;
 using melvatra.Common.Exceptions;
@@ -33,13 +34,13 @@ namespace cadmin_api.Controllers.NorsatecApps
         [TypeFilter(typeof(NorsatecAppTokenFilter))]
         [TypeFilter(typeof(NorsatecAppsAuthorizeAttribute))]
         [HttpGet("doGetAliasesAction_Alias")]
-        public List<Model_Alias> doGetAliasesAction_Alias()
+        public async Task<List<Model_Alias>> doGetAliasesAction_Alias()
         {
             try
             {
                 String userName = HttpContext.User.Identity.Name;
 
-                var user = mUserService.doGetUserByUsernameAction(userName);
+                var user = await mUserService.doGetUserByUsernameAction(userName);
                 if (user == null)
                     throw new CustomInternalException(-1, "Invalid client request", null);
 

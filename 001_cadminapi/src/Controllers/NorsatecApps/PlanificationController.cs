@@ -4,7 +4,6 @@ using System.Net;
 using System.Threading.Tasks;
 using cadmin_api.Exceptions;
 using cadmin_api.Middlewares;
-using cadmin_api.Models.AbsModel;
 using cadmin_api.QueryParams;
 using cadmin_api.Services.PlanificationService;
 using melvatra.Common.Exceptions;

@@ -10,7 +10,7 @@ using cadmin_api.Controllers.ReqParams;
 using cadmin_api.QueryParams;
 using melvatra.Common.Exceptions;
 using melvatra.Common.Models;
-using melvatra.Common.Utils.EmailUtils.Helpers;
+using cadmin_api.Helpers;
 using melvatra.Common.Utils.string_cipher;
 
 namespace cadmin_api.Data.Dao {
@@ -280,7 +280,7 @@ namespace cadmin_api.Data.Dao {
             // underscore and separators become dots, so "Data\SqlScripts\2.4.0\X.sql" becomes
             // "Data.SqlScripts._2._4._0.X.sql".
             fileName = Regex.Replace(fileName, @"([\d]+)", @"_$0").Replace("\\", ".").Replace("/", ".");
-            return cclEmbeddedResourceUtils.GetString(this.GetType().Assembly, fileName);
+            return EmbeddedResourceUtils.GetString(this.GetType().Assembly, fileName);
         }
 
         /// <summary>
@@ -290,7 +290,7 @@ namespace cadmin_api.Data.Dao {
         private String _GetCreateTablesSql(Version _consoleVersion) {
             var fileName = Path.Combine($@"SqlScripts\{_consoleVersion.ToString()}", "MIGRATION_CREATE_TABLES_SCRIPT.sql");
             fileName = Regex.Replace(fileName, @"([\d]+)", @"_$0").Replace("\\", ".").Replace("/", ".");
-            return cclEmbeddedResourceUtils.GetString(this.GetType().Assembly, fileName);
+            return EmbeddedResourceUtils.GetString(this.GetType().Assembly, fileName);
         }
 
         /// <summary>
@@ -300,7 +300,7 @@ namespace cadmin_api.Data.Dao {
         private String _GetInsertDatasSql(Version _consoleVersion) {
             var fileName = Path.Combine($@"SqlScripts\{_consoleVersion.ToString()}", "MIGRATION_INSERT_DATAS_SCRIPT.sql");
             fileName = Regex.Replace(fileName, @"([\d]+)", @"_$0").Replace("\\", ".").Replace("/", ".");
-            return cclEmbeddedResourceUtils.GetString(this.GetType().Assembly, fileName);
+            return EmbeddedResourceUtils.GetString(this.GetType().Assembly, fileName);
         }
 
         /// <summary>

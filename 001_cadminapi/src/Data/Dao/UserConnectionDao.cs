@@ -4,7 +4,6 @@ using System.Collections.Generic;
 using System.Data.SqlClient;
 using cadmin_api.Models;
 using melvatra.Common.Models;
-using melvatra.Common.Datas;
 using melvatra.Utils;
 using Dapper;
 

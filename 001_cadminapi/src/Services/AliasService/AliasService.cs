@@ -12,8 +12,6 @@ using cadmin_api.Helpers;
 using cadmin_api.Helpers.NorsatecApplicationLibResolver;
 using cadmin_api.StartupInfos;
 using melvatra.Common.Exceptions;
-using melvatra.Common.Helpers.DatabaseHelpers;
-using melvatra.Common.Helpers.DatabaseHelpers.SqlConnectionPool;
 using melvatra.Common.Libs.norsatec_application_lib;
 using melvatra.Common.Models;
 using melvatra.Common.Utils.NorsatecLicenceUtils;
@@ -130,7 +128,7 @@ public class AliasService : IAliasService
 		return true;
 	}
 
-	public List<Model_Alias> doGetAliasesOfUserAction(NORSATEC_APPLICATION_ID _appId, int _userId)
+	public List<Model_Alias> doGetAliasesOfUserAction(NORSATEC_APPLICATION_ID _appId, string _userId)
 	{
 		List<Model_Alias> t_Aliases = mUnitOfWork.AliasDao.runQuery_doGetAliasesOfApplication(_appId);
 

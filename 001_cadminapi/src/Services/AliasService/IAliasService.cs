@@ -12,7 +12,7 @@ namespace cadmin_api.Services.AliasService
         bool doCheckIfAliasIsAlwaysConnected(string _aliasGuid);
 
         Model_Alias doValidateConnectionStringAction(ReqParams_AliasConfiguration _reqParams);
-        List<Model_Alias> doGetAliasesOfUserAction(NORSATEC_APPLICATION_ID _appId, int _userId);
+        List<Model_Alias> doGetAliasesOfUserAction(NORSATEC_APPLICATION_ID _appId, string _userId);
         List<Model_AliasSqlDatabase> doGetDatabasesAction(ReqParams_AliasConfiguration _reqParams);
 
         Task<Model_Alias> doConnectAliasAction(ReqParams_AliasConfiguration _reqParams);

@@ -150,10 +150,10 @@ namespace cadmin_api.Services.EditraceService
                     iRow = new Dictionary<string, object>();
                     iRow.Add("name", item.Key);
                     iRow.Add("is_disabled", item.Value);
-                    // The labels map DESACTIVE to "Activé" and INACTIF to "Désactivé"; every other
+                    // The labels map ENABLED to "Activé" and DISABLED to "Désactivé"; every other
                     // status reads "Absent". Changing the labels changes what the status column
                     // shows.
-                    iRow.Add("is_disabled_LIBELLE", item.Value == Enum_TriggerStatus.DESACTIVE ? "Activé" : item.Value == Enum_TriggerStatus.INACTIF ? "Désactivé"  : "Absent");
+                    iRow.Add("is_disabled_LIBELLE", item.Value == Enum_TriggerStatus.ENABLED ? "Activé" : item.Value == Enum_TriggerStatus.DISABLED ? "Désactivé"  : "Absent");
                     iData.Add(iRow);
                 }
             }
@@ -200,9 +200,9 @@ namespace cadmin_api.Services.EditraceService
                 _row.Add("USERNAME", user != null ? user.UserName : _dbmItem.USER_ID == "0" ? "Utilisateur Système" :  String.Empty) ;
                 _row.Add("JOURNAL_MESSAGE", _dbmItem.JOURNAL_MESSAGE);
                 _row.Add("JOURNAL_STATUS", _dbmItem.JOURNAL_STATUS);
-                // Only OPERATION_DELINSERT reads as "Activation"; every other status is labelled
+                // Only ACTIVATION reads as "Activation"; every other status is labelled
                 // "Désactivation".
-                _row.Add("JOURNAL_STATUS_LIBELLE", _dbmItem.JOURNAL_STATUS == Enum_EJournalStatus.OPERATION_DELINSERT ? "Activation" : "Désactivation");
+                _row.Add("JOURNAL_STATUS_LIBELLE", _dbmItem.JOURNAL_STATUS == Enum_EJournalStatus.ACTIVATION ? "Activation" : "Désactivation");
                
                 _data.Add(_row);
             }

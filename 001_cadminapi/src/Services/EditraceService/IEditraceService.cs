@@ -1,7 +1,6 @@
 using cadmin_api.Models;
 using cadmin_api.StartupInfos;
 using melvatra.Common.Models;
-using zaldavik.Models;
 using zaldavik.Utils;
 using System;
 using System.Collections.Generic;

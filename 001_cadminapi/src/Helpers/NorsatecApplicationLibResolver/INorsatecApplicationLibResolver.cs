@@ -1,0 +1,6 @@
+namespace cadmin_api.Helpers.NorsatecApplicationLibResolver
+{
+    public interface INorsatecApplicationLibResolver
+    {
+    }
+}

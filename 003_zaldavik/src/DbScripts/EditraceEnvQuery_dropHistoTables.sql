@@ -1,0 +1,6 @@
+-- Drops the Editrace tables of a client database with their data.
+DROP TABLE IF EXISTS [dbo].[CC_EVENTHIST];
+DROP TABLE IF EXISTS [dbo].[CC_INFOSHIST];
+DROP TABLE IF EXISTS [dbo].[CC_EVENTHIST_ARCHIVE];
+DROP TABLE IF EXISTS [dbo].[CC_INFOSHIST_ARCHIVE];
+DROP TABLE IF EXISTS [dbo].[CC_ELOG];

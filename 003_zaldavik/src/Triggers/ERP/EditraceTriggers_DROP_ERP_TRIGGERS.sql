@@ -1,0 +1,1 @@
+DROP TRIGGER IF EXISTS [dbo].[CC_Track_cbUserSession];

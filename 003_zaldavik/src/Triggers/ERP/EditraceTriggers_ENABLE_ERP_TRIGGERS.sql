@@ -1,0 +1,1 @@
+IF OBJECT_ID(N'[dbo].[CC_Track_cbUserSession]', N'TR') IS NOT NULL ALTER TABLE [dbo].[cbUserSession] ENABLE TRIGGER [CC_Track_cbUserSession];
