@@ -117,7 +117,7 @@ CREATE TEMP TABLE sys_databases(name NVARCHAR COLLATE NOCASE, database_id INT, s
 
     void BeginTran() {
         if (tranCount++ > 0) return;
-        Exec(c, "BEGIN IMMEDIATE");
+        Exec(c, "BEGIN"); // deferred: like SQL Server, an open transaction that wrote nothing blocks no one
         w.Env(8, BitConverter.GetBytes(++tranId), Array.Empty<byte>());
     }
 

@@ -105,6 +105,8 @@ namespace cadmin.Tests
         [Fact]
         public async Task J12_lists_the_permissions_of_installed_apps()
         {
+            await mFixture.InstallAsync();
+            await ExecuteAsync("DELETE FROM [ABS_APPS]");
             await AddAppRowAsync();
             string token = await mFixture.LoginAsync();
 

@@ -57,11 +57,7 @@ namespace cadmin.Tests
             string master = new SqlConnectionStringBuilder(CoreConnectionString) { InitialCatalog = "master" }.ConnectionString;
             Execute(master, $"CREATE DATABASE [{database}]");
             string connectionString = ClientConnectionString(database);
-            foreach (string table in _tables)
-            {
-                string[] parts = table.Split(' ', 2);
-                Execute(connectionString, $"CREATE TABLE [dbo].[{parts[0]}] ({(parts.Length > 1 ? parts[1] : "[ID] int NULL")})");
-            }
+            Execute(connectionString, string.Concat(_tables.Select(table => table.Split(' ', 2)).Select(parts => $"CREATE TABLE [dbo].[{parts[0]}] ({(parts.Length > 1 ? parts[1] : "[ID] int NULL")});")));
             string guid = Guid.NewGuid().ToString();
             Execute(CoreConnectionString, @"INSERT INTO [ABS_ALIAS] ([GUID], [NOM_BASE], [RAISON_SOCIALE], [CONNECTION_STRING], [DATE_CREATION], [SOMMEIL], [GESCOM], [CPTA], [PAIE], [IMMO], [MDP], [APP_ID], [IS_CONNECTED])
                 VALUES (@GUID, @NOM_BASE, 'Client Test', @CONNECTION_STRING, GETDATE(), 0, @GESCOM, @CPTA, 0, 0, 0, @APP_ID, 1)",

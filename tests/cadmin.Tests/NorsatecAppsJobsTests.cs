@@ -8,6 +8,7 @@ using cadmin_api.Controllers.ReqParams;
 using cadmin_api.Data.UnitOfWork;
 using cadmin_api.Exceptions;
 using cadmin_api.Helpers.NorsatecApplicationLibResolver;
+using cadmin_api.Middlewares;
 using cadmin_api.QueryParams;
 using cadmin_api.Services.AliasService;
 using cadmin_api.Services.AppTokenService;
@@ -27,6 +28,9 @@ using melvatra.Common.Utils.string_cipher;
 using Microsoft.AspNetCore.Http;
 using Microsoft.AspNetCore.Identity;
 using Microsoft.AspNetCore.Mvc;
+using Microsoft.AspNetCore.Mvc.Abstractions;
+using Microsoft.AspNetCore.Mvc.Filters;
+using Microsoft.AspNetCore.Routing;
 using Microsoft.Extensions.Configuration;
 using Microsoft.Extensions.DependencyInjection;
 using Newtonsoft.Json;
@@ -84,10 +88,10 @@ namespace cadmin.Tests
         }
 
         [Fact]
-        public async Task J48_login_refuses_an_app_whose_licence_is_expired_or_unreadable_and_issues_user_tokens_counted_against_seats()
+        public async Task J48_login_refuses_an_expired_or_unreadable_licence_and_user_tokens_take_the_seats()
         {
-            await AssertRefusedByGateTAsync(HttpMethod.Post, "Auth/Login", new ReqParams_AuthModulesLogin { UserName = "norsatecAdmin", Password = ApiFixture.AdminPassword });
             var login = new ReqParams_AuthModulesLogin { UserName = "norsatecAdmin", Password = ApiFixture.AdminPassword };
+            await AssertRefusedByGateTAsync(HttpMethod.Post, "Auth/Login", login);
 
             // No ABS_APPS row for EDIREPORT: its licence counts as expired.
             CustomApiException expired = await Assert.ThrowsAsync<CustomApiException>(() => Controller<AuthController>(NORSATEC_APPLICATION_ID.EDIREPORT).Login(login));
@@ -246,11 +250,16 @@ namespace cadmin.Tests
             Assert.Contains(AppTokenServiceErrorMessages.APP_TOKEN_0001, noToken.ErrorDescription);
         }
 
-        /// Gate T over HTTP: with the APP_TOKEN, the app's key is decoded and refused (an internal
-        /// error); without a header, the token step refuses with APP_TOKEN_0001.
+        /// Gate T over HTTP: with the APP_TOKEN, the app's key is decoded and refused (the keygen
+        /// stand-in's refusal, which the API answers as an internal error, as the same filter shows
+        /// in-process); without a header, the token step refuses with APP_TOKEN_0001.
         private async Task AssertRefusedByGateTAsync(HttpMethod _method, string _action, object _body = null)
         {
             string appToken = await AppTokenAsync();
+            DefaultHttpContext httpContext = new DefaultHttpContext();
+            httpContext.Request.Headers["NORSATEC-TOKEN"] = appToken;
+            AuthorizationFilterContext filterContext = new AuthorizationFilterContext(new ActionContext(httpContext, new RouteData(), new ActionDescriptor()), new List<IFilterMetadata>());
+            Assert.Contains("Clé de licence refusée", Assert.Throws<InvalidOperationException>(() => ActivatorUtilities.CreateInstance<NorsatecAppTokenFilter>(Services()).OnAuthorization(filterContext)).Message);
             foreach (string token in new[] { appToken, null })
             {
                 HttpRequestMessage request = new HttpRequestMessage(_method, Route + _action);
@@ -329,8 +338,9 @@ namespace cadmin.Tests
             return controller;
         }
 
-        /// The services as Program.cs joins them, in one scope, on this fixture's core database (the
-        /// connection string the API reads from its connection file).
+        /// The services as Program.cs joins them, in one scope, on this fixture's core database. The
+        /// unit of work reads its connection string from the connection file in the working
+        /// directory (the API process's, not this one's), so the same string is set on it here.
         private IServiceProvider Services()
         {
             string src = AppContext.BaseDirectory;
@@ -351,6 +361,7 @@ namespace cadmin.Tests
             services.AddSingleton<IcclRSAHelper>(new cclRSAHelper(File.ReadAllText(Path.Combine(src, configuration["Rsa:PrivateKeyFile"]))));
             services.AddScoped<INorsatecApplicationLibResolver, NorsatecApplicationLibResolver>();
             services.AddScoped<IAliasService, AliasService>();
+            services.AddScoped<IAppTokenService, AppTokenService>();
             services.AddScoped<ILicenceService, LicenceService>();
             services.AddScoped<IPermissionService, PermissionService>();
             services.AddScoped<ITokenServices, TokenServices>();

@@ -86,7 +86,7 @@ namespace cadmin_api.Services.ParamsService
 
         public Model_Params doSaveLogoSocieteAction_Params(IFormFile _logoFile)
         {
-            Model_Params appParams = mUnitOfWork.ParamsDao.runQuery_doGetParams();
+            Model_Params appParams = _doGetParamsAction_Params();
             if (appParams==null)
                 throw new CustomInternalException(CommonErrorCodes.ERR_PARAMS_UPDATE_ACTION_NOT_PERMITTED, 
                     ParamsServiceErrorMessages.ERR_PARAMS_UPDATE_ACTION_NOT_PERMITTED_CODE, new StackTrace().ToString());
@@ -102,6 +102,9 @@ namespace cadmin_api.Services.ParamsService
         private Model_Params _doGetParamsAction_Params()
         {
             Model_Params appParams = mUnitOfWork.ParamsDao.runQuery_doGetParams();
+            // The row is written back whole, so the stored SMTP password is carried along.
+            if (appParams != null)
+                appParams.SMTP_PASSWORD = mUnitOfWork.ParamsDao.runQuery_doGetSMTPPassword();
             return appParams;
         }
 

@@ -122,12 +122,10 @@ namespace melvatra.Internal.Dao.UsersDao
                             _user.UserName = DaoUtils.getSafeString(reader, "UserName");
                             _user.Email = DaoUtils.getSafeString(reader, "Email");
                             _user.PhoneNumber = DaoUtils.getSafeString(reader, "PhoneNumber");
-                            // Unlike the id lookup, this column is parsed as plain JSON without
-                            // decryption; stored encrypted text fails to parse and so gives an
-                            // empty list.
+                            // As in the id lookup, the stored encrypted JSON is decrypted first.
                             try
                             {
-                                _user.CODES_PERMISSIONS = JsonConvert.DeserializeObject<List<String>>(DaoUtils.getSafeString(reader, "CODES_PERMISSIONS"));
+                                _user.CODES_PERMISSIONS = JsonConvert.DeserializeObject<List<String>>(this.mStringCipher.Decrypt(DaoUtils.getSafeString(reader, "CODES_PERMISSIONS")));
                             }
                             catch (Exception)
                             {
