@@ -28,7 +28,8 @@ namespace norsatec_keygen_lib.NorsatecKeygen
     {
         public static Models.Licence_Model Retrieve(string _licenceKey)
         {
-            throw new InvalidOperationException("Clé de licence refusée : aucune clé ne peut être décodée ici.");
+            // Raised as melvatra's own error so that every caller answers it as a refused licence.
+            throw new melvatra.Common.Exceptions.CustomInternalException(-1, "Clé de licence refusée : aucune clé ne peut être décodée ici.");
         }
     }
 }

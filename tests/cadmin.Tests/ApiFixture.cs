@@ -134,6 +134,21 @@ namespace cadmin.Tests
             mSql.Dispose();
         }
 
+        private static readonly object ConnectionFileLock = new object();
+
+        /// The program's own objects (UnitOfWork, ZaldaVik) read the core connection from the
+        /// connection file of the current directory when they are created; this creates one there.
+        public static T WithConnectionFile<T>(string _connectionString, Func<T> _create)
+        {
+            lock (ConnectionFileLock)
+            {
+                string path = melvatra.Utils.AppParams.DBN_APP_CONNECTION_PATH;
+                File.WriteAllText(path, _connectionString);
+                try { return _create(); }
+                finally { File.Delete(path); }
+            }
+        }
+
         public static string TempDir()
         {
             string dir = Path.Combine(Path.GetTempPath(), "cadmin-" + Guid.NewGuid().ToString("N"));

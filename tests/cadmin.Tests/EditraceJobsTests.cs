@@ -22,8 +22,6 @@ namespace cadmin.Tests
     /// the ABS_APPS row, ZaldaVik.doInstallApplication on the core database, and the notification settings.
     public class EditraceFixture : ApiFixture, IAsyncLifetime
     {
-        private static readonly object ConnectionFileLock = new object();
-
         public string SmtpMailDir { get; } = Environment.GetEnvironmentVariable("CADMIN_MAILDIR") ?? "/tmp/cadmin-mail";
         public string NotificationEmail { get; } = $"editrace-{Guid.NewGuid():N}@cadmin.test";
         public string Token { get; private set; }
@@ -35,15 +33,7 @@ namespace cadmin.Tests
                 ("@APP_ID", (int)NORSATEC_APPLICATION_ID.EDITRACE));
             Execute(CoreConnectionString, "UPDATE [ABS_PARAMS] SET [SMTP_HOST] = '127.0.0.1', [SMTP_PORT] = @PORT, [SMTP_USERNAME] = NULL, [EMAIL_NOTIFICATION] = @EMAIL",
                 ("@PORT", int.Parse(Environment.GetEnvironmentVariable("CADMIN_SMTP_PORT") ?? "2525")), ("@EMAIL", NotificationEmail));
-            // ZaldaVik reads the core connection from the connection file of the current directory.
-            lock (ConnectionFileLock)
-            {
-                string path = melvatra.Utils.AppParams.DBN_APP_CONNECTION_PATH;
-                string previous = File.Exists(path) ? File.ReadAllText(path) : null;
-                File.WriteAllText(path, CoreConnectionString);
-                try { new ZaldaVik().doInstallApplication(); }
-                finally { if (previous == null) File.Delete(path); else File.WriteAllText(path, previous); }
-            }
+            WithConnectionFile(CoreConnectionString, () => new ZaldaVik()).doInstallApplication();
             Token = await LoginAsync();
         }
 

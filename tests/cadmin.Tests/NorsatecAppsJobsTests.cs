@@ -1,6 +1,5 @@
 using System.Data.SqlClient;
 using System.Net;
-using System.Reflection;
 using System.Security.Claims;
 using System.Text;
 using cadmin_api.Controllers.NorsatecApps;
@@ -244,22 +243,21 @@ namespace cadmin.Tests
             {
                 CustomInternalException refused = await Assert.ThrowsAsync<CustomInternalException>(call);
                 Assert.Equal(CustomInternalException.ERR_HTTP_REQUEST_POST, refused.ErrorCode);
-                Assert.Equal(500, new cclErrorDetails(refused.ErrorDescription).StatusCode);
+                Assert.Contains("Clé de licence refusée", new cclErrorDetails(refused.ErrorDescription).Message);
             }
             CustomInternalException noToken = await Assert.ThrowsAsync<CustomInternalException>(() => api.doGetPlanificationsAction_Planification(null));
             Assert.Contains(AppTokenServiceErrorMessages.APP_TOKEN_0001, noToken.ErrorDescription);
         }
 
         /// Gate T over HTTP: with the APP_TOKEN, the app's key is decoded and refused (the keygen
-        /// stand-in's refusal, which the API answers as an internal error, as the same filter shows
-        /// in-process); without a header, the token step refuses with APP_TOKEN_0001.
+        /// stand-in's refusal, as the same filter shows in-process); without a header, the token step refuses with APP_TOKEN_0001.
         private async Task AssertRefusedByGateTAsync(HttpMethod _method, string _action, object _body = null)
         {
             string appToken = await AppTokenAsync();
             DefaultHttpContext httpContext = new DefaultHttpContext();
             httpContext.Request.Headers["NORSATEC-TOKEN"] = appToken;
             AuthorizationFilterContext filterContext = new AuthorizationFilterContext(new ActionContext(httpContext, new RouteData(), new ActionDescriptor()), new List<IFilterMetadata>());
-            Assert.Contains("Clé de licence refusée", Assert.Throws<InvalidOperationException>(() => ActivatorUtilities.CreateInstance<NorsatecAppTokenFilter>(Services()).OnAuthorization(filterContext)).Message);
+            Assert.Contains("Clé de licence refusée", Assert.Throws<CustomInternalException>(() => ActivatorUtilities.CreateInstance<NorsatecAppTokenFilter>(Services()).OnAuthorization(filterContext)).Message);
             foreach (string token in new[] { appToken, null })
             {
                 HttpRequestMessage request = new HttpRequestMessage(_method, Route + _action);
@@ -269,8 +267,8 @@ namespace cadmin.Tests
                 cclErrorDetails error = JsonConvert.DeserializeObject<cclErrorDetails>(await response.Content.ReadAsStringAsync());
                 if (token != null)
                 {
-                    Assert.Equal(HttpStatusCode.InternalServerError, response.StatusCode);
-                    Assert.Equal("Une erreur interne est survenue", error.Message);
+                    Assert.Equal(HttpStatusCode.BadRequest, response.StatusCode);
+                    Assert.Contains("Clé de licence refusée", error.Message);
                 }
                 else
                 {
@@ -352,12 +350,7 @@ namespace cadmin.Tests
             services.AddMemoryCache();
             services.AddSingleton(configuration);
             services.AddAutoMapper(cfg => cfg.CreateMap<Model_User, Model_User>());
-            services.AddScoped<IUnitOfWork>(_ =>
-            {
-                UnitOfWork unitOfWork = new UnitOfWork();
-                typeof(UnitOfWork).GetField("mConnectionString", BindingFlags.NonPublic | BindingFlags.Instance).SetValue(unitOfWork, mFixture.CoreConnectionString);
-                return unitOfWork;
-            });
+            services.AddScoped<IUnitOfWork>(_ => ApiFixture.WithConnectionFile(mFixture.CoreConnectionString, () => new UnitOfWork()));
             services.AddSingleton<IcclRSAHelper>(new cclRSAHelper(File.ReadAllText(Path.Combine(src, configuration["Rsa:PrivateKeyFile"]))));
             services.AddScoped<INorsatecApplicationLibResolver, NorsatecApplicationLibResolver>();
             services.AddScoped<IAliasService, AliasService>();

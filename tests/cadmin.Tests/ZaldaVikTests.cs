@@ -22,20 +22,11 @@ namespace cadmin.Tests
             EditraceFixture.Execute(mFixture.ClientConnectionString("master"), $"CREATE DATABASE [{database}]");
             string core = mFixture.ClientConnectionString(database);
 
-            WithConnectionFile(core, () => new ZaldaVik().doInstallApplication());
+            ApiFixture.WithConnectionFile(core, () => new ZaldaVik()).doInstallApplication();
             Assert.Equal(new[] { "H_ARCHIVE", "H_JOURNAL" }, CoreTables(core));
 
-            WithConnectionFile(core, () => new ZaldaVik().doUninstallApplication());
+            ApiFixture.WithConnectionFile(core, () => new ZaldaVik()).doUninstallApplication();
             Assert.Empty(CoreTables(core));
-        }
-
-        /// ZaldaVik reads the core connection from the connection file of the current directory.
-        private static void WithConnectionFile(string _connectionString, Action _action)
-        {
-            string path = melvatra.Utils.AppParams.DBN_APP_CONNECTION_PATH;
-            File.WriteAllText(path, _connectionString);
-            try { _action(); }
-            finally { File.Delete(path); }
         }
 
         private static List<string> CoreTables(string _connectionString)
