@@ -78,7 +78,7 @@ namespace cadmin.Tests
     {
         private const string Route = "/api/Editrace/";
         /// F_COMPTEA has CA_DateCreate (CC_Track_COMPTEA_1234) and F_DOCENTETE has no DO_NetAPayer (the non-V5 triggers).
-        private static readonly string[] Tables =
+        internal static readonly string[] Tables =
         {
             "cbUserSession", "P_DOSSIER", "F_COMPTEA [ID] int NULL, [CA_DateCreate] datetime NULL",
             "F_ABOENTETE", "F_ABOLIGNE", "F_ABONNEMENT", "F_ARTCLIENT", "F_ARTCOMPTA", "F_ARTFOURNISS", "F_ARTICLE", "F_ARTICLERESSOURCE", "F_ARTSTOCK",

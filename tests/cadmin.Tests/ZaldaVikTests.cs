@@ -1,6 +1,9 @@
 using System.Data.SqlClient;
+using melvatra.Common.Libs.NorsatecCoreLib;
+using melvatra.Common.Models;
 using Xunit;
 using zaldavik;
+using zaldavik.Utils;
 
 namespace cadmin.Tests
 {
@@ -27,6 +30,25 @@ namespace cadmin.Tests
 
             ApiFixture.WithConnectionFile(core, () => new ZaldaVik()).doUninstallApplication();
             Assert.Empty(CoreTables(core));
+        }
+
+        /// doHandleTrigger chooses the F_COMPTEA tracking script from the columns it finds (doesColumnExist):
+        /// the V5 script for cbCreation, none when neither probe column is there.
+        [Fact]
+        public void Triggers_follow_the_columns_the_module_probes()
+        {
+            Assert.Equal(Enum_TriggerStatus.ENABLED, ComptaTriggerAfterInstall("F_COMPTEA [ID] int NULL, [cbCreation] datetime NULL"));
+            Assert.Equal(Enum_TriggerStatus.ABSENT, ComptaTriggerAfterInstall("F_COMPTEA [ID] int NULL"));
+        }
+
+        private Enum_TriggerStatus ComptaTriggerAfterInstall(string _comptea)
+        {
+            string[] tables = EditraceJobsTests.Tables.Select(t => t.StartsWith("F_COMPTEA ") ? _comptea : t == "F_DOCENTETE" ? "F_DOCENTETE [ID] int NULL, [DO_NetAPayer] float NULL" : t).ToArray();
+            string guid = mFixture.NewAlias(true, false, tables);
+            Model_Alias alias = ((IcclNorsatecCoreLib)new cclNorsatecCoreLib(mFixture.CoreConnectionString)).doGetNorsatecModuleAlias(NORSATEC_APPLICATION_ID.EDITRACE, guid);
+            ZaldaVik zaldaVik = ApiFixture.WithConnectionFile(mFixture.CoreConnectionString, () => new ZaldaVik());
+            zaldaVik.doHandleTrigger(alias.CONNECTION_STRING, alias.ID, Enum_Connecteur.GESTION_COMMERCIALE, true);
+            return zaldaVik.doGetTriggersStatus(alias.CONNECTION_STRING, alias.ID).Single()["CC_Track_COMPTEA_1234"];
         }
 
         private static List<string> CoreTables(string _connectionString)
