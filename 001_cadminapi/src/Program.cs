@@ -62,8 +62,6 @@ builder.Services.AddScoped<IEditraceService, EditraceService>();
 builder.Services.AddScoped<ILicenceService, LicenceService>();
 builder.Services.AddScoped<IParamsService, ParamsService>();
 builder.Services.AddScoped<IPermissionService, PermissionService>();
-// ---- Services of issue 7 (TokenServices, UserTokenService, UserService, UserConnectionService)
-// ---- and issue 9 (PlanificationService, Quartz) are registered here by their authors. ----
 builder.Services.AddScoped<ITokenServices, TokenServices>();
 builder.Services.AddScoped<IUserTokenService, UserTokenService>();
 builder.Services.AddScoped<IUserService, UserService>();
