@@ -1,13 +1,15 @@
 /*
  * The start of cadmin_api: creates the real classes and joins them (MVC with Newtonsoft.Json,
- * antiforgery, memory cache, the unit of work per request, the services, Identity's UserManager
- * over UserDao and RoleDao, JWT bearer authentication, AutoMapper, Sentry), then runs the pipeline
+ * antiforgery, memory cache, Dapper's JSON handler for the planification data, the unit of work
+ * per request, the services, Identity's UserManager over UserDao and RoleDao, JWT bearer
+ * authentication, AutoMapper, Sentry), then runs the pipeline
  * in the order the middlewares expect. Settings come from appsettings.json (Jwt, Rsa, Sentry, Urls).
  * CValidateAntiForgeryFilter stays unregistered: registered globally it would refuse
  * /api/Auth/GenerateXsrfToken and the calls from the other applications.
  */
 using System.IO;
 using System.Text;
+using cadmin_api.Data.Dao;
 using cadmin_api.Data.UnitOfWork;
 using cadmin_api.Helpers;
 using cadmin_api.Helpers.NorsatecApplicationLibResolver;
@@ -41,11 +43,14 @@ using Microsoft.IdentityModel.Tokens;
 using Microsoft.Extensions.Logging;
 using Quartz;
 using System;
+using Dapper;
 
 WebApplicationBuilder builder = WebApplication.CreateBuilder(args);
 IConfiguration configuration = builder.Configuration;
 
 builder.WebHost.UseSentry();
+
+SqlMapper.AddTypeHandler(new DictionaryTypeHandler());
 
 builder.Services.AddControllers().AddNewtonsoftJson();
 builder.Services.AddAntiforgery(options => XsrfHelper.ConfigureXsrfOptions(options));

@@ -51,12 +51,14 @@ namespace cadmin.Tests
         public async Task J33_saves_a_planification_that_runs_seconds_later_and_refuses_a_wrong_cron()
         {
             await GetPlanificationsAsync(); // installed and signed in before the clock starts
-            Model_Planification saved = await SaveAsync(new Model_Planification { NOM_PLANIFICATION = "J33", PERIODICITE_PLANIFICATION = PERIODICITE_PLANIFICATION.UNIQUE, DATE_EXECUTION = DateTime.Now.AddSeconds(2) });
+            Model_Planification saved = await SaveAsync(new Model_Planification { NOM_PLANIFICATION = "J33", PERIODICITE_PLANIFICATION = PERIODICITE_PLANIFICATION.UNIQUE, DATE_EXECUTION = DateTime.Now.AddSeconds(2), PLANIFICATION_DATAS = new Dictionary<string, object> { ["DOSSIER"] = "KERVALEC", ["JOURS"] = 30 } });
             Assert.True(saved.ID > 0);
             Assert.Equal(STATUS_PLANIFICATION.EN_ATTENTE, saved.LAST_STATUS_PLANIFICATION_JOB);
 
             Model_Planification listed = await WaitForRunAsync(saved.ID);
             Assert.Equal(STATUS_PLANIFICATION.EN_ERREUR, listed.LAST_STATUS_PLANIFICATION_JOB);
+            Assert.Equal("KERVALEC", listed.PLANIFICATION_DATAS["DOSSIER"]);
+            Assert.Equal(30L, listed.PLANIFICATION_DATAS["JOURS"]);
 
             HttpResponseMessage refused = await PostAsync("doSavePlanificationJobAction_Planification", new Model_Planification { NOM_PLANIFICATION = "J33 cron", PERIODICITE_PLANIFICATION = PERIODICITE_PLANIFICATION.PERIODIQUE, CRON_EXPRESSION = "every minute" });
             Assert.Equal(HttpStatusCode.BadRequest, refused.StatusCode);
@@ -83,12 +85,12 @@ namespace cadmin.Tests
         [Fact]
         public async Task J35_a_run_is_recorded_in_ABS_PLANIFICATION_JOB()
         {
-            Model_Planification saved = await SaveAsync(new Model_Planification { NOM_PLANIFICATION = "J35", PERIODICITE_PLANIFICATION = PERIODICITE_PLANIFICATION.UNIQUE, EXEC_NOW = true });
+            Model_Planification saved = await SaveAsync(new Model_Planification { NOM_PLANIFICATION = "J35", PERIODICITE_PLANIFICATION = PERIODICITE_PLANIFICATION.UNIQUE, EXEC_NOW = true, PLANIFICATION_DATAS = new Dictionary<string, object> { ["ALIAS"] = "ORV_COMPTA" } });
             Model_Planification listed = await WaitForRunAsync(saved.ID);
 
             using SqlConnection connection = new SqlConnection(mFixture.CoreConnectionString);
             connection.Open();
-            using SqlCommand command = new SqlCommand("SELECT [NOM_JOB], [STATUS_JOB], [RESULT_JOB], [PLANIFICATION_ID], [APP_ID], [DATE_FIN_JOB] FROM [ABS_PLANIFICATION_JOB] WHERE [ID] = @ID", connection);
+            using SqlCommand command = new SqlCommand("SELECT [NOM_JOB], [STATUS_JOB], [RESULT_JOB], [PLANIFICATION_ID], [APP_ID], [DATE_FIN_JOB], [JOB_PARAMS_DATAS] FROM [ABS_PLANIFICATION_JOB] WHERE [ID] = @ID", connection);
             command.Parameters.AddWithValue("@ID", listed.LAST_PLANIFICATION_JOB_ID);
             using SqlDataReader reader = command.ExecuteReader();
             Assert.True(reader.Read());
@@ -99,6 +101,7 @@ namespace cadmin.Tests
             Assert.Equal(saved.ID, reader["PLANIFICATION_ID"]);
             Assert.Equal((int)NORSATEC_APPLICATION_ID.CADMIN, reader["APP_ID"]);
             Assert.NotEqual(DBNull.Value, reader["DATE_FIN_JOB"]);
+            Assert.Equal("{\"ALIAS\":\"ORV_COMPTA\"}", reader["JOB_PARAMS_DATAS"]);
         }
 
         private async Task<Model_Planification> SaveAsync(Model_Planification _planification)
