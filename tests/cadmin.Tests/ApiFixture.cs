@@ -80,6 +80,16 @@ namespace cadmin.Tests
             mInstalled = true;
         }
 
+        /// An installed-application row without a licence key, enough for gate G2.
+        public async Task AddAppRowAsync()
+        {
+            await InstallAsync();
+            using SqlConnection connection = new SqlConnection(CoreConnectionString);
+            await connection.OpenAsync();
+            if ((int)await new SqlCommand("SELECT COUNT(*) FROM [ABS_APPS]", connection).ExecuteScalarAsync() == 0)
+                await new SqlCommand("INSERT INTO [ABS_APPS] ([ID], [APP_ID], [APP_NAME], [DATE_INSTALLATION]) VALUES (LOWER(NEWID()), 3, 'EdiTrace', GETDATE())", connection).ExecuteNonQueryAsync();
+        }
+
         /// J7 once: norsatecAdmin signed in with RSA-encrypted credentials; the access token is kept.
         public async Task<string> LoginAsync()
         {

@@ -107,7 +107,7 @@ namespace cadmin.Tests
         {
             await mFixture.InstallAsync();
             await ExecuteAsync("DELETE FROM [ABS_APPS]");
-            await AddAppRowAsync();
+            await mFixture.AddAppRowAsync();
             string token = await mFixture.LoginAsync();
 
             // The test's app row has no licence key: refused, as every licence that cannot be read.
@@ -127,7 +127,7 @@ namespace cadmin.Tests
             }
             finally
             {
-                await AddAppRowAsync();
+                await mFixture.AddAppRowAsync();
             }
         }
 
@@ -168,7 +168,7 @@ namespace cadmin.Tests
         [Fact]
         public async Task J15_lists_the_sessions_after_a_sign_in()
         {
-            await AddAppRowAsync();
+            await mFixture.AddAppRowAsync();
             Model_AuthenticatedAccess access = await SignInAsync();
 
             HttpResponseMessage response = await SendAsync(HttpMethod.Get, "/api/UsersConnections/doGetUsersSessionsAction_UserConnection", null, access.AccessToken);
@@ -204,20 +204,10 @@ namespace cadmin.Tests
 
         private async Task<Model_User> SaveUserAsync(object _user)
         {
-            await AddAppRowAsync();
+            await mFixture.AddAppRowAsync();
             HttpResponseMessage response = await SendAsync(HttpMethod.Post, "/api/Users/doSaveUserAction_Users", _user, await mFixture.LoginAsync());
             Assert.Equal(HttpStatusCode.OK, response.StatusCode);
             return await ReadAsync<Model_User>(response);
-        }
-
-        /// An installed-application row without a licence key, enough for gate G2.
-        private async Task AddAppRowAsync()
-        {
-            await mFixture.InstallAsync();
-            using SqlConnection connection = new SqlConnection(mFixture.CoreConnectionString);
-            await connection.OpenAsync();
-            if ((int)await new SqlCommand("SELECT COUNT(*) FROM [ABS_APPS]", connection).ExecuteScalarAsync() == 0)
-                await new SqlCommand("INSERT INTO [ABS_APPS] ([ID], [APP_ID], [APP_NAME], [DATE_INSTALLATION]) VALUES (LOWER(NEWID()), 3, 'EdiTrace', GETDATE())", connection).ExecuteNonQueryAsync();
         }
 
         private async Task ExecuteAsync(string _sql)

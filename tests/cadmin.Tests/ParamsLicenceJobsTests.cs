@@ -284,16 +284,8 @@ namespace cadmin.Tests
             {
                 mWithoutAppRows = false;
                 await ExecuteAsync("DELETE FROM [ABS_APPS]");
-                await AddAppRowAsync();
+                await mFixture.AddAppRowAsync();
             }
-        }
-
-        /// An installed-application row without a licence key, enough for gate G2.
-        private async Task AddAppRowAsync()
-        {
-            await mFixture.InstallAsync();
-            if (await ScalarAsync<int>("SELECT COUNT(*) FROM [ABS_APPS]") == 0)
-                await ExecuteAsync("INSERT INTO [ABS_APPS] ([ID], [APP_ID], [APP_NAME], [DATE_INSTALLATION]) VALUES (LOWER(NEWID()), 3, 'EdiTrace', GETDATE())");
         }
 
         private async Task ExecuteAsync(string _sql, string _key = null)
@@ -322,7 +314,7 @@ namespace cadmin.Tests
         private async Task<HttpResponseMessage> SendAsync(HttpMethod _method, string _path, object _body)
         {
             if (!mWithoutAppRows)
-                await AddAppRowAsync();
+                await mFixture.AddAppRowAsync();
             HttpRequestMessage request = new HttpRequestMessage(_method, _path);
             request.Content = _body as HttpContent ?? (_body != null ? Json(_body) : null);
             request.Headers.Authorization = new AuthenticationHeaderValue("Bearer", await mFixture.LoginAsync());

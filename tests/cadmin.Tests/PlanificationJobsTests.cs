@@ -132,19 +132,9 @@ namespace cadmin.Tests
             throw new TimeoutException($"Planification {_ID} did not run");
         }
 
-        /// An installed-application row without a licence key, enough for gate G2.
-        private async Task AddAppRowAsync()
-        {
-            await mFixture.InstallAsync();
-            using SqlConnection connection = new SqlConnection(mFixture.CoreConnectionString);
-            await connection.OpenAsync();
-            if ((int)await new SqlCommand("SELECT COUNT(*) FROM [ABS_APPS]", connection).ExecuteScalarAsync() == 0)
-                await new SqlCommand("INSERT INTO [ABS_APPS] ([ID], [APP_ID], [APP_NAME], [DATE_INSTALLATION]) VALUES (LOWER(NEWID()), 3, 'EdiTrace', GETDATE())", connection).ExecuteNonQueryAsync();
-        }
-
         private async Task<HttpResponseMessage> PostAsync(string _action, object _body)
         {
-            await AddAppRowAsync();
+            await mFixture.AddAppRowAsync();
             HttpRequestMessage request = new HttpRequestMessage(HttpMethod.Post, Route + _action)
             {
                 Content = new StringContent(JsonConvert.SerializeObject(_body ?? new { }), Encoding.UTF8, "application/json")
