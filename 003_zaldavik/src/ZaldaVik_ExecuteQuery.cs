@@ -1063,10 +1063,10 @@ namespace zaldavik
             // The value of enabled is also written as-is into JOURNAL_STATUS. With 0 the row
             // records a manual stop with status 0; with 1 it records a restart with status 1.
             string sqlQuery = string.Format(@"INSERT INTO [H_JOURNAL]([USER_ID], [BASE_ID], [JOURNAL_DATE], [JOURNAL_MESSAGE], [JOURNAL_STATUS]) 
-                                VALUES(@UserId, {0}, CONVERT(datetime,'{1}'), '{2}', {3})", baseId, DateTime.Now, message, enabled);
+                                VALUES(@UserId, {0}, @JournalDate, '{1}', {2})", baseId, message, enabled);
             // A null user id is stored as an empty string, so USER_ID never receives NULL from
-            // this method.
-            doExecuteNonQueryScriptsAction(sqlQuery, _aliasConnection, new SqlParameter("@UserId", (object)userId ?? string.Empty));
+            // this method. The date goes as a parameter, whatever the culture formats it as.
+            doExecuteNonQueryScriptsAction(sqlQuery, _aliasConnection, new SqlParameter("@UserId", (object)userId ?? string.Empty), new SqlParameter("@JournalDate", DateTime.Now));
         }
 
         public static void runQuery_DeleteJournal(string _aliasConnection, Int64 _baseId)

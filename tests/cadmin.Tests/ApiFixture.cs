@@ -4,10 +4,13 @@ using System.IO.Compression;
 using System.Net;
 using System.Net.Sockets;
 using System.Net.Http.Json;
+using System.Security.Claims;
 using System.Security.Cryptography;
 using System.Text;
 using cadmin_api.Controllers.ReqParams;
+using cadmin_api.Services.TokenServices;
 using melvatra.Common.Models;
+using Microsoft.Extensions.Configuration;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
 using SqlServerStandIn;
@@ -102,13 +105,19 @@ namespace cadmin.Tests
             return mAccessToken;
         }
 
+        /// An access token of the user that expired an hour ago, signed with the API's Jwt settings
+        /// (appsettings.json), as a client holds it once its session has run out.
+        public static string ExpiredAccessToken(string _userName)
+        {
+            IConfiguration configuration = new ConfigurationBuilder().AddJsonFile(Path.Combine(SourceDir(), "appsettings.json")).Build();
+            return new TokenServices(configuration).GenerateToken(new[] { new Claim(ClaimTypes.Name, _userName), new Claim(ClaimTypes.NameIdentifier, _userName) }, DateTime.Now.AddHours(-1));
+        }
+
         /// As a client encrypts for the API: RSA (PKCS#1 v1.5) with the public key named in
         /// appsettings.json (Rsa:PublicKeyFile), in Base64.
         public static string Encrypt(string _text)
         {
-            string src = AppContext.BaseDirectory;
-            while (!File.Exists(Path.Combine(src, "cadmin.sln"))) src = Path.GetDirectoryName(src.TrimEnd(Path.DirectorySeparatorChar));
-            src = Path.Combine(src, "001_cadminapi", "src");
+            string src = SourceDir();
             using RSA rsa = RSA.Create();
             rsa.ImportFromPem(File.ReadAllText(Path.Combine(src, (string)JObject.Parse(File.ReadAllText(Path.Combine(src, "appsettings.json")))["Rsa"]["PublicKeyFile"])));
             return Convert.ToBase64String(rsa.Encrypt(Encoding.UTF8.GetBytes(_text), RSAEncryptionPadding.Pkcs1));
@@ -159,6 +168,14 @@ namespace cadmin.Tests
             }
         }
 
+        /// 001_cadminapi/src of this checkout.
+        public static string SourceDir()
+        {
+            string root = AppContext.BaseDirectory;
+            while (!File.Exists(Path.Combine(root, "cadmin.sln"))) root = Path.GetDirectoryName(root.TrimEnd(Path.DirectorySeparatorChar));
+            return Path.Combine(root, "001_cadminapi", "src");
+        }
+
         public static string TempDir()
         {
             string dir = Path.Combine(Path.GetTempPath(), "cadmin-" + Guid.NewGuid().ToString("N"));
@@ -189,10 +206,8 @@ namespace cadmin.Tests
         private ApiProcess(string workDir, int port)
         {
             WorkDir = workDir;
-            string root = AppContext.BaseDirectory;
-            while (!File.Exists(Path.Combine(root, "cadmin.sln"))) root = Path.GetDirectoryName(root.TrimEnd(Path.DirectorySeparatorChar));
             string configuration = new DirectoryInfo(AppContext.BaseDirectory).Parent.Name;
-            string src = Path.Combine(root, "001_cadminapi", "src");
+            string src = ApiFixture.SourceDir();
             var start = new ProcessStartInfo("dotnet")
             {
                 WorkingDirectory = workDir,

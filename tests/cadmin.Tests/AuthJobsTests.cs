@@ -58,14 +58,16 @@ namespace cadmin.Tests
         public async Task J9_renews_the_refresh_token()
         {
             Model_AuthenticatedAccess access = await SignInAsync();
+            string expired = ApiFixture.ExpiredAccessToken("norsatecAdmin");
 
-            HttpResponseMessage response = await RefreshAsync(access);
+            HttpResponseMessage response = await SendAsync(HttpMethod.Post, "/api/Auth/RefreshToken", new { AccessToken = expired, access.RefreshToken }, access.AccessToken);
 
             Assert.Equal(HttpStatusCode.OK, response.StatusCode);
             Model_AuthenticatedAccess renewed = await ReadAsync<Model_AuthenticatedAccess>(response);
             Assert.False(string.IsNullOrEmpty(renewed.RefreshToken));
             Assert.NotEqual(access.RefreshToken, renewed.RefreshToken);
-            Assert.Equal(access.AccessToken, renewed.AccessToken);
+            Assert.NotEqual(expired, renewed.AccessToken);
+            Assert.Equal(HttpStatusCode.OK, (await SendAsync(HttpMethod.Get, "/api/Auth/GetUserByToken", null, renewed.AccessToken)).StatusCode);
         }
 
         [Fact]
@@ -170,6 +172,14 @@ namespace cadmin.Tests
         {
             await mFixture.AddAppRowAsync();
             Model_AuthenticatedAccess access = await SignInAsync();
+            // An older, expired token of the same user and application, stored after the sign-in's.
+            using (SqlConnection connection = new SqlConnection(mFixture.CoreConnectionString))
+            {
+                connection.Open();
+                using SqlCommand command = new SqlCommand("INSERT INTO [ABS_USERS_TOKEN] ([ID], [USER_ID], [USER_TOKEN], [APP_ID], [DATE_CREATION], [DATE_EXPIRATION]) SELECT LOWER(NEWID()), [Id], 'old', @APP_ID, '2020-01-01', '2020-01-08' FROM [ABS_USERS] WHERE [UserName] = 'norsatecAdmin'", connection);
+                command.Parameters.AddWithValue("@APP_ID", (int)NORSATEC_APPLICATION_ID.NORSATEC_BACK_ID);
+                command.ExecuteNonQuery();
+            }
 
             HttpResponseMessage response = await SendAsync(HttpMethod.Get, "/api/UsersConnections/doGetUsersSessionsAction_UserConnection", null, access.AccessToken);
 

@@ -1,4 +1,5 @@
 using System.Data.SqlClient;
+using System.IdentityModel.Tokens.Jwt;
 using System.Net;
 using System.Security.Claims;
 using System.Text;
@@ -78,11 +79,15 @@ namespace cadmin.Tests
         public async Task J47_lists_the_aliases_of_the_calling_app()
         {
             await AssertRefusedByGateTAsync(HttpMethod.Get, "Alias/doGetAliasesAction_Alias");
-            await ExecuteAsync("INSERT INTO [ABS_ALIAS] ([GUID], [NOM_BASE], [APP_ID], [IS_CONNECTED], [DATE_CREATION]) VALUES (LOWER(NEWID()), 'J47', 3, 1, GETDATE()), (LOWER(NEWID()), 'J47 report', 2, 1, GETDATE())");
+            await ExecuteAsync("INSERT INTO [ABS_ALIAS] ([GUID], [NOM_BASE], [APP_ID], [IS_CONNECTED], [DATE_CREATION]) VALUES (LOWER(NEWID()), 'J47', 3, 1, GETDATE()), (LOWER(NEWID()), 'J47 report', 2, 1, GETDATE()), (LOWER(NEWID()), 'J47 not granted', 3, 1, GETDATE())");
+            // The user holds the permissions of the alias J47 only (its alias node, editrace-{ID}).
+            using (SqlConnection connection = await OpenAsync())
+                await GrantAdminAsync("editrace-" + await new SqlCommand("SELECT [ID] FROM [ABS_ALIAS] WHERE [NOM_BASE] = 'J47'", connection).ExecuteScalarAsync());
 
             List<Model_Alias> aliases = await Controller<AliasController>().doGetAliasesAction_Alias();
 
             Assert.Contains(aliases, alias => alias.NOM_BASE == "J47");
+            Assert.DoesNotContain(aliases, alias => alias.NOM_BASE == "J47 not granted");
             Assert.All(aliases, alias => Assert.Equal(AppId, alias.APP_ID));
         }
 
@@ -124,13 +129,15 @@ namespace cadmin.Tests
             Model_User user = await Controller<AuthController>().GetUserByToken(new ReqParams_AuthAccessToken { AccessToken = accessToken });
 
             Assert.Equal("norsatecAdmin", user.UserName);
+            await Assert.ThrowsAsync<CustomApiException>(() => Controller<AuthController>().GetUserByToken(new ReqParams_AuthAccessToken { AccessToken = ApiFixture.ExpiredAccessToken("norsatecAdmin") }));
         }
 
         [Fact]
         public async Task J50_renews_the_refresh_token()
         {
             await AssertRefusedByGateTAsync(HttpMethod.Post, "Auth/RefreshToken", new ReqParams_AuthModulesRefreshToken());
-            string accessToken = await UserTokenAsync();
+            await InstallAsync();
+            string accessToken = ApiFixture.ExpiredAccessToken("norsatecAdmin");
             IServiceProvider services = Services();
             Model_User admin = await services.GetRequiredService<UserManager<Model_User>>().FindByNameAsync("norsatecAdmin");
             admin.RefreshToken = services.GetRequiredService<ITokenServices>().GenerateRefreshToken();
@@ -140,7 +147,10 @@ namespace cadmin.Tests
 
             var renewed = (Model_AuthenticatedAccess)Assert.IsType<OkObjectResult>(await Controller<AuthController>().RefreshToken(request)).Value;
 
-            Assert.Equal(accessToken, renewed.AccessToken);
+            ClaimsPrincipal principal = services.GetRequiredService<ITokenServices>().GetPrincipalFromExpiredToken(renewed.AccessToken);
+            Assert.Equal("norsatecAdmin", principal.Identity.Name);
+            Assert.Equal(AppId.ToString("D"), principal.FindFirst("APP_ID").Value);
+            Assert.True(new JwtSecurityToken(renewed.AccessToken).ValidTo > DateTime.UtcNow);
             Assert.NotEqual(admin.RefreshToken, renewed.RefreshToken);
             Assert.Equal(renewed.RefreshToken, (await Services().GetRequiredService<UserManager<Model_User>>().FindByNameAsync("norsatecAdmin")).RefreshToken);
             await Assert.ThrowsAsync<CustomApiException>(() => Controller<AuthController>().RefreshToken(request));
@@ -152,6 +162,16 @@ namespace cadmin.Tests
             await AssertRefusedByGateTAsync(HttpMethod.Post, "Auth/RevokeUserToken", new ReqParams_AuthModulesRevokeToken());
             await UserTokenAsync();
             Model_User admin = await Services().GetRequiredService<UserManager<Model_User>>().FindByNameAsync("norsatecAdmin");
+            HttpRequestMessage saveUser = new HttpRequestMessage(HttpMethod.Post, "/api/Users/doSaveUserAction_Users")
+            {
+                Content = new StringContent(JsonConvert.SerializeObject(new { UserName = "j51user", Password = ApiFixture.Encrypt("User#2024a"), AccountEnabled = true }), Encoding.UTF8, "application/json")
+            };
+            saveUser.Headers.Authorization = new System.Net.Http.Headers.AuthenticationHeaderValue("Bearer", await mFixture.LoginAsync());
+            Assert.Equal(HttpStatusCode.OK, (await mFixture.Client.SendAsync(saveUser)).StatusCode);
+
+            // Another, non-admin user may not revoke them.
+            await Assert.ThrowsAsync<CustomApiException>(() => Controller<AuthController>(AppId, "j51user").RevokeToken(new ReqParams_AuthModulesRevokeToken { UserId = admin.Id }));
+            Assert.NotEmpty(Services().GetRequiredService<IUnitOfWork>().UserTokenDao.runQuery_doGetUserTokensOfApp(AppId).Where(token => token.USER_ID == admin.Id));
 
             Assert.IsType<NoContentResult>(await Controller<AuthController>().RevokeToken(new ReqParams_AuthModulesRevokeToken { UserId = admin.Id }));
 
@@ -186,6 +206,7 @@ namespace cadmin.Tests
             Assert.True(saved.ID > 0);
             Assert.Equal(AppId, saved.APP_ID);
             Assert.Equal(STATUS_PLANIFICATION.EN_ATTENTE, saved.LAST_STATUS_PLANIFICATION_JOB);
+            await Assert.ThrowsAsync<CustomApiException>(() => Controller<PlanificationController>().doSavePlanificationJobAction_Planification(new Model_Planification { NOM_PLANIFICATION = "J53 cron", PERIODICITE_PLANIFICATION = PERIODICITE_PLANIFICATION.PERIODIQUE, CRON_EXPRESSION = "every minute" }));
         }
 
         [Fact]
@@ -216,6 +237,8 @@ namespace cadmin.Tests
             List<Model_Alias> aliases = coreLib.doGetNorsatecModuleAliases(AppId);
             Assert.Contains(aliases, alias => alias.NOM_BASE == "J55");
             Assert.All(aliases, alias => Assert.Equal(AppId, alias.APP_ID));
+            await GrantAdminAsync("editrace-55");
+            Assert.Contains("editrace-55", coreLib.doGetUserByUsername("norsatecAdmin").CODES_PERMISSIONS);
         }
 
         [Fact]
@@ -317,20 +340,29 @@ namespace cadmin.Tests
             return services.GetRequiredService<IUserTokenService>().GenerateUserToken(await services.GetRequiredService<UserManager<Model_User>>().FindByNameAsync("norsatecAdmin"), AppId);
         }
 
+        /// The permission codes of norsatecAdmin, stored as the program stores them.
+        private async Task GrantAdminAsync(params string[] _codes)
+        {
+            UserManager<Model_User> userManager = Services().GetRequiredService<UserManager<Model_User>>();
+            Model_User admin = await userManager.FindByNameAsync("norsatecAdmin");
+            admin.CODES_PERMISSIONS = _codes.ToList();
+            await userManager.UpdateAsync(admin);
+        }
+
         private async Task<Model_Planification> SavePlanificationAsync(string _name)
         {
             await InstallAsync();
             return await Controller<PlanificationController>().doSavePlanificationJobAction_Planification(new Model_Planification { NOM_PLANIFICATION = _name, PERIODICITE_PLANIFICATION = PERIODICITE_PLANIFICATION.UNIQUE, DATE_EXECUTION = DateTime.Now.AddDays(1) });
         }
 
-        /// A controller as gate T leaves it: the app id in HttpContext.Items and norsatecAdmin signed in.
-        private T Controller<T>(NORSATEC_APPLICATION_ID _appId = AppId) where T : ControllerBase
+        /// A controller as gate T leaves it: the app id in HttpContext.Items and a user (norsatecAdmin) signed in.
+        private T Controller<T>(NORSATEC_APPLICATION_ID _appId = AppId, string _userName = "norsatecAdmin") where T : ControllerBase
         {
             IServiceProvider services = Services();
             T controller = ActivatorUtilities.CreateInstance<T>(services);
             controller.ControllerContext = new ControllerContext
             {
-                HttpContext = new DefaultHttpContext { RequestServices = services, User = new ClaimsPrincipal(new ClaimsIdentity(new[] { new Claim(ClaimTypes.Name, "norsatecAdmin") }, "Bearer")) }
+                HttpContext = new DefaultHttpContext { RequestServices = services, User = new ClaimsPrincipal(new ClaimsIdentity(new[] { new Claim(ClaimTypes.Name, _userName) }, "Bearer")) }
             };
             controller.HttpContext.Items["NORSATEC_APP_ID"] = (int)_appId;
             return controller;
@@ -341,9 +373,7 @@ namespace cadmin.Tests
         /// directory (the API process's, not this one's), so the same string is set on it here.
         private IServiceProvider Services()
         {
-            string src = AppContext.BaseDirectory;
-            while (!File.Exists(Path.Combine(src, "cadmin.sln"))) src = Path.GetDirectoryName(src.TrimEnd(Path.DirectorySeparatorChar));
-            src = Path.Combine(src, "001_cadminapi", "src");
+            string src = ApiFixture.SourceDir();
             IConfiguration configuration = new ConfigurationBuilder().AddJsonFile(Path.Combine(src, "appsettings.json")).Build();
             ServiceCollection services = new ServiceCollection();
             services.AddLogging();

@@ -2,6 +2,7 @@ using System.Data.SqlClient;
 using System.Net;
 using System.Net.Http.Headers;
 using System.Text;
+using cadmin_api.Data.UnitOfWork;
 using cadmin_api.StartupInfos;
 using melvatra.Common.Models;
 using melvatra.Common.Utils.string_cipher;
@@ -46,6 +47,20 @@ namespace cadmin.Tests
 
             // An installed app whose licence cannot be read refuses the whole answer.
             Assert.False((await SendAsync(HttpMethod.Get, Params + "doGetStartupInfosAction_Params", null)).IsSuccessStatusCode);
+
+            // Before the settings row exists, the page answers without settings; the row is then
+            // created again by the install's own DAO call, which returns the stored ID.
+            await ExecuteAsync("DELETE FROM [ABS_PARAMS]");
+            Model_Params created = null;
+            try
+            {
+                Assert.Null((await GetParamsAsync()).mParams);
+            }
+            finally
+            {
+                created = UnitOfWork().ParamsDao.runQuery_doCreateParams(new Model_Params { NOM_SOCIETE = "Société Test", INSTALLATION_DIR = mFixture.InstallationDir, LOGO = "default_logo.png", CONSOLE_VERSION = "2.6.4" });
+            }
+            Assert.Equal(await ScalarAsync<string>("SELECT [ID] FROM [ABS_PARAMS]"), created.ID);
         }
 
         [Fact]
@@ -211,6 +226,10 @@ namespace cadmin.Tests
                 Assert.Contains("Clé de licence refusée", await refused.Content.ReadAsStringAsync());
                 Assert.Equal(HttpStatusCode.BadRequest, (await UploadAsync(Licence + "doInstallLicenceAction_Licence", Encoding.UTF8.GetBytes("NOT-A-KEY"), "licence.txt")).StatusCode);
                 Assert.Equal(0, await ScalarAsync<int>("SELECT COUNT(*) FROM [ABS_APPS]"));
+
+                // Behind the key, the install stores the app row and keeps its ID on the model.
+                Model_App created = UnitOfWork().AppDao.runQuery_doCreateAppAction(new Model_App { APP_ID = NORSATEC_APPLICATION_ID.EDITRACE, APP_NAME = "EdiTrace", APP_LICENCE_KEY = "NOT-A-KEY", DATE_INSTALLATION = DateTime.Now });
+                Assert.Equal(await ScalarAsync<string>("SELECT [ID] FROM [ABS_APPS]"), created.ID);
             });
         }
 
@@ -286,6 +305,12 @@ namespace cadmin.Tests
                 await ExecuteAsync("DELETE FROM [ABS_APPS]");
                 await mFixture.AddAppRowAsync();
             }
+        }
+
+        /// The program's data access on this fixture's core database.
+        private IUnitOfWork UnitOfWork()
+        {
+            return ApiFixture.WithConnectionFile(mFixture.CoreConnectionString, () => new UnitOfWork());
         }
 
         private async Task ExecuteAsync(string _sql, string _key = null)

@@ -37,6 +37,13 @@ namespace cadmin.Tests
             Assert.Contains(copies, p => p.CODE_PERMISSION == "edireport-gcom-5");
             Assert.DoesNotContain(copies, p => p.CODE_PERMISSION == "edireport");
             Assert.Equal(flat.Count, copies.Count);
+
+            // A permission that still holds its children: each copy keeps its parent's copy as parent.
+            var gcom = mUtils.BuildTreePermissionsListFromFlat(mUtils.doGetCoreAppPermissions(NORSATEC_APPLICATION_ID.EDIREPORT), "edireport")[0]
+                .CHILDS_PERMISSIONS.Single(p => p.CODE_PERMISSION == "edireport-gcom");
+            var subtree = mUtils.CreatePermissionsFromAlias(alias, gcom, gcom.PARENT_CODE_PERMISSION);
+            Assert.Equal("edireport-5", subtree[0].PARENT_CODE_PERMISSION);
+            Assert.Contains(subtree, p => p.CODE_PERMISSION == "edireport-gcom-structures-5" && p.PARENT_CODE_PERMISSION == "edireport-gcom-5");
         }
 
         [Fact]

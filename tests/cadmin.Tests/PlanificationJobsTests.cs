@@ -35,6 +35,10 @@ namespace cadmin.Tests
             Assert.NotEqual(0, listed.LAST_PLANIFICATION_JOB_ID);
             Assert.Equal(STATUS_PLANIFICATION.EN_ERREUR, listed.LAST_STATUS_PLANIFICATION_JOB);
             Assert.Contains("Aucun job n'est associé à la planification", listed.LAST_RESULT_PLANIFICATION_JOB);
+
+            // Pending only: a periodic planification whose period is still to come is listed.
+            Model_Planification periodic = await SaveAsync(new Model_Planification { NOM_PLANIFICATION = "J31 periodic", PERIODICITE_PLANIFICATION = PERIODICITE_PLANIFICATION.PERIODIQUE, CRON_EXPRESSION = "0 0 * * * ?", DATE_DEBUT = DateTime.Now.AddDays(1), DATE_FIN = DateTime.Now.AddDays(8) });
+            Assert.Contains(await GetPlanificationsAsync(new { ONLY_PENDING_PLANIFICATIONS = true }), planification => planification.ID == periodic.ID);
         }
 
         [Fact]
@@ -42,9 +46,10 @@ namespace cadmin.Tests
         {
             Model_Planification saved = await SaveAsync(new Model_Planification { NOM_PLANIFICATION = "J32", PERIODICITE_PLANIFICATION = PERIODICITE_PLANIFICATION.PERIODIQUE, CRON_EXPRESSION = "0 0 * * * ?" });
 
-            JArray jobs = JArray.Parse(await mFixture.Client.GetStringAsync(Route + "doGetScheduledJobs_Planification"));
+            JArray jobs = JArray.Parse(await GetScheduledJobsAsync());
 
             Assert.Contains(jobs, job => (string)job["key"]["name"] == $"PLANIFICATION_{saved.ID}" && (string)job["key"]["group"] == "CADMIN" && (string)job["description"] == "J32");
+            Assert.Equal(HttpStatusCode.Unauthorized, (await mFixture.Client.GetAsync(Route + "doGetScheduledJobs_Planification")).StatusCode);
         }
 
         [Fact]
@@ -79,7 +84,7 @@ namespace cadmin.Tests
             Assert.Equal(STATUS_PLANIFICATION.ANNULE, listed.LAST_STATUS_PLANIFICATION_JOB);
             Assert.Equal("Planification Annulée", listed.LAST_RESULT_PLANIFICATION_JOB);
             Assert.Equal(0, listed.LAST_PLANIFICATION_JOB_ID);
-            Assert.DoesNotContain($"PLANIFICATION_{saved.ID}\"", await mFixture.Client.GetStringAsync(Route + "doGetScheduledJobs_Planification"));
+            Assert.DoesNotContain($"PLANIFICATION_{saved.ID}\"", await GetScheduledJobsAsync());
         }
 
         [Fact]
@@ -112,9 +117,9 @@ namespace cadmin.Tests
             return JsonConvert.DeserializeObject<Model_Planification>(body);
         }
 
-        private async Task<List<Model_Planification>> GetPlanificationsAsync()
+        private async Task<List<Model_Planification>> GetPlanificationsAsync(object _query = null)
         {
-            HttpResponseMessage response = await PostAsync("doGetPlanificationsAction_Planification", new { });
+            HttpResponseMessage response = await PostAsync("doGetPlanificationsAction_Planification", _query);
             Assert.Equal(HttpStatusCode.OK, response.StatusCode);
             return JsonConvert.DeserializeObject<List<Model_Planification>>(await response.Content.ReadAsStringAsync());
         }
@@ -132,15 +137,27 @@ namespace cadmin.Tests
             throw new TimeoutException($"Planification {_ID} did not run");
         }
 
-        private async Task<HttpResponseMessage> PostAsync(string _action, object _body)
+        private async Task<string> GetScheduledJobsAsync()
         {
-            await mFixture.AddAppRowAsync();
-            HttpRequestMessage request = new HttpRequestMessage(HttpMethod.Post, Route + _action)
+            HttpResponseMessage response = await SendAsync(new HttpRequestMessage(HttpMethod.Get, Route + "doGetScheduledJobs_Planification"));
+            Assert.Equal(HttpStatusCode.OK, response.StatusCode);
+            return await response.Content.ReadAsStringAsync();
+        }
+
+        private Task<HttpResponseMessage> PostAsync(string _action, object _body)
+        {
+            return SendAsync(new HttpRequestMessage(HttpMethod.Post, Route + _action)
             {
                 Content = new StringContent(JsonConvert.SerializeObject(_body ?? new { }), Encoding.UTF8, "application/json")
-            };
-            request.Headers.Authorization = new AuthenticationHeaderValue("Bearer", await mFixture.LoginAsync());
-            return await mFixture.Client.SendAsync(request);
+            });
+        }
+
+        /// Signed in as the administrator, with an app row (gate G2).
+        private async Task<HttpResponseMessage> SendAsync(HttpRequestMessage _request)
+        {
+            await mFixture.AddAppRowAsync();
+            _request.Headers.Authorization = new AuthenticationHeaderValue("Bearer", await mFixture.LoginAsync());
+            return await mFixture.Client.SendAsync(_request);
         }
     }
 }

@@ -1,4 +1,5 @@
 using System.Data.SqlClient;
+using System.Globalization;
 using melvatra.Common.Libs.NorsatecCoreLib;
 using melvatra.Common.Models;
 using Xunit;
@@ -27,6 +28,24 @@ namespace cadmin.Tests
 
             ApiFixture.WithConnectionFile(core, () => new ZaldaVik()).doInstallApplication();
             Assert.Equal(new[] { "H_ARCHIVE", "H_JOURNAL" }, CoreTables(core));
+
+            // A journal entry written where dates read day first (fr-FR) keeps the date it was written.
+            CultureInfo culture = CultureInfo.CurrentCulture;
+            CultureInfo.CurrentCulture = new CultureInfo("fr-FR");
+            try
+            {
+                ZaldaVik_ExecuteQuery.runQuery_CreateJournal(core, "J58", 58, 1);
+            }
+            finally
+            {
+                CultureInfo.CurrentCulture = culture;
+            }
+            using (SqlConnection connection = new SqlConnection(core))
+            {
+                connection.Open();
+                DateTime written = (DateTime)new SqlCommand("SELECT [JOURNAL_DATE] FROM [H_JOURNAL] WHERE [BASE_ID] = 58", connection).ExecuteScalar();
+                Assert.True(Math.Abs((written - DateTime.Now).TotalMinutes) < 5, written.ToString("o"));
+            }
 
             ApiFixture.WithConnectionFile(core, () => new ZaldaVik()).doUninstallApplication();
             Assert.Empty(CoreTables(core));

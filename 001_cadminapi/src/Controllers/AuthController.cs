@@ -188,12 +188,11 @@ namespace cadmin_api.Controllers
 
                 Model_User user = _mapper.Map<Model_User>(appUser);
 
-                // The access token sent back is the one the client sent in; only the refresh token
-                // is replaced.
+                // A new access token is sent back with the new refresh token.
                 return Ok(new Model_AuthenticatedAccess()
                 {
                     User = user, 
-                    AccessToken = accessToken, 
+                    AccessToken = _userTokenService.GenerateUserToken(appUser, NORSATEC_APPLICATION_ID.NORSATEC_BACK_ID), 
                     RefreshToken = newRefreshToken
                 });
             }

@@ -78,11 +78,11 @@ namespace cadmin_api.Controllers
                 if (!System.IO.File.Exists(logoFilePath))
                     return null;
 
-                // Path.GetExtension returns an empty string, not null, for a file without an
-                // extension; null comes back only for a null path.
+                // Path.GetExtension returns an empty string for a file without an extension, which
+                // yields null like a missing file.
                 string logoExtension = Path.GetExtension(logoFilePath);
 
-                if (logoExtension == null)
+                if (string.IsNullOrEmpty(logoExtension))
                     return null;
 
                 // The leading dot is removed to form the MIME subtype; "logo.png" gives

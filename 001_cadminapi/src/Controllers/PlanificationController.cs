@@ -52,6 +52,7 @@ namespace cadmin_api.Controllers
             }
         }
 
+        [CAdminAuthorize("Admin")]
         [HttpGet("doGetScheduledJobs_Planification")]
         public async Task<List<IJobDetail>> doGetScheduledJobs_Planification()
         {
@@ -71,13 +72,13 @@ namespace cadmin_api.Controllers
 
         [CAdminAuthorize("Admin")]
         [HttpPost("doSavePlanificationJobAction_Planification")]
-        public Task<Model_Planification> doSavePlanificationJobAction_Planification([FromBody] Model_Planification _planification)
+        public async Task<Model_Planification> doSavePlanificationJobAction_Planification([FromBody] Model_Planification _planification)
         {
             try
             {
                 _planification.APP_ID = NORSATEC_APPLICATION_ID.CADMIN;
 
-                return mPlanificationService.doSavePlanificationAction_Planification(_planification);
+                return await mPlanificationService.doSavePlanificationAction_Planification(_planification);
             }
             catch (CustomInternalException Exception)
             {

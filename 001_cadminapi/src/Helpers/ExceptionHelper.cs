@@ -41,7 +41,7 @@ namespace cadmin_api.Helpers
                     if (_httpContext.Request.HasFormContentType)
                     {
                         IFormCollection form = await _httpContext.Request.ReadFormAsync();
-                        httpParams = form.Cast<string>().ToDictionary(key => key, key => form[key].ToString());
+                        httpParams = form.Keys.ToDictionary(key => key, key => form[key].ToString());
                     }
                     //APPLICATION/JSON
                     else
@@ -61,7 +61,7 @@ namespace cadmin_api.Helpers
                 else if (_httpContext.Request.Method == "GET")
                 {
                     IQueryCollection form = _httpContext.Request.Query;
-                    httpParams = form.Cast<string>().ToDictionary(key => key, key => form[key].ToString());
+                    httpParams = form.Keys.ToDictionary(key => key, key => form[key].ToString());
                 }
             }
             catch

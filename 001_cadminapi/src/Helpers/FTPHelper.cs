@@ -36,12 +36,11 @@ namespace cadmin_api.Helpers
             try
             {
                 // Read the File Data.
-                FtpWebResponse response = (FtpWebResponse)request.GetResponse();
-                Stream responseStream = response.GetResponseStream();
-                StreamReader sr = new StreamReader(responseStream);
+                using FtpWebResponse response = (FtpWebResponse)request.GetResponse();
+                using Stream responseStream = response.GetResponseStream();
+                using StreamReader sr = new StreamReader(responseStream);
                 // Reads the whole file into one string, decoded as UTF-8.
                 lsFileContent = sr.ReadToEnd();
-                responseStream.Close();
             }
             catch (Exception ex)
             {
@@ -76,11 +75,10 @@ namespace cadmin_api.Helpers
             byte[] fileBinary = File.ReadAllBytes(fileName); // Read to bytes
             request.ContentLength = fileBinary.Length; // Must set this. ContentLength = bytes.Length;
 
-            Stream requestStream = request.GetRequestStream();
-            requestStream.Write(fileBinary, 0, fileBinary.Length);
-            requestStream.Close();
+            using (Stream requestStream = request.GetRequestStream())
+                requestStream.Write(fileBinary, 0, fileBinary.Length);
 
-            FtpWebResponse response = (FtpWebResponse)request.GetResponse();
+            using FtpWebResponse response = (FtpWebResponse)request.GetResponse();
 
             result = response.StatusDescription;
             return result;
@@ -115,12 +113,12 @@ namespace cadmin_api.Helpers
 
             try
             {
-                FtpWebResponse response = (FtpWebResponse)request.GetResponse();
-                Stream responseStream = response.GetResponseStream();
+                using FtpWebResponse response = (FtpWebResponse)request.GetResponse();
+                using Stream responseStream = response.GetResponseStream();
 
                 byte[] buffer = new Byte[2048];
 
-                FileStream fs = new FileStream(tempPath, FileMode.Create);
+                using FileStream fs = new FileStream(tempPath, FileMode.Create);
 
                 // Copies in 2048-byte chunks until Read returns 0, which marks the end of the
                 // remote stream.
@@ -132,8 +130,6 @@ namespace cadmin_api.Helpers
                 }
 
                 result = response.StatusDescription;
-                fs.Close();
-                responseStream.Close();
             }
             catch (Exception ex)
             {

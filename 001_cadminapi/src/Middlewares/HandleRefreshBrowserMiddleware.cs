@@ -1,8 +1,8 @@
 /*
  * Runs the rest of the pipeline first and looks only at responses that end with 404. A 404 at the
- * site root redirects to the relative path CAdminWeb/ui/index.html. Any other 404 runs the
- * pipeline again, with paths under /ui rewritten to /ui/index.html so a refreshed deep link gets
- * the index page.
+ * site root redirects to the relative path CAdminWeb/ui/index.html. A 404 under /ui runs the
+ * pipeline again, rewritten to /ui/index.html, so a refreshed deep link gets the index page; any
+ * other 404 is answered as it is.
  */
 using Microsoft.AspNetCore.Http;
 using System.Threading.Tasks;
@@ -35,10 +35,10 @@ namespace cadmin_api.Middlewares
                     if (httpContext.Request.Path.Value.ToLower().StartsWith("/ui/") || httpContext.Request.Path.Value.ToLower().Equals("/ui"))
                     {
                         // Example: a 404 on /ui/users/12 is re-run as /ui/index.html. A 404 on
-                        // /api/x is re-run with the path unchanged.
+                        // /api/x is not re-run.
                         httpContext.Request.Path = "/ui/index.html";
+                        await _next(httpContext);
                     }
-                    await _next(httpContext);
                 }
             }
 

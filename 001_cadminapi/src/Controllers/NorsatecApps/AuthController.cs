@@ -1,5 +1,6 @@
 using System;
 using System.Diagnostics;
+using System.IdentityModel.Tokens.Jwt;
 using System.Linq;
 using System.Net;
 using System.Security.Claims;
@@ -7,6 +8,7 @@ using System.Threading.Tasks;
 using AutoMapper;
 using cadmin_api.Controllers.ReqParams;
 using cadmin_api.Exceptions;
+using cadmin_api.Filters;
 using cadmin_api.Middlewares;
 using cadmin_api.Services.LicenceService;
 using cadmin_api.Services.PermissionService;
@@ -119,7 +121,7 @@ namespace cadmin_api.Controllers.NorsatecApps
                 string username = principal.Identity.Name;
                 Model_User appUser = await _userManager.FindByNameAsync(username);
 
-                if (appUser == null)
+                if (appUser == null || new JwtSecurityToken(accessToken).ValidTo <= DateTime.UtcNow)
                     throw new CustomInternalException(-1, "Invalid client request", null);
 
                 return appUser;
@@ -155,11 +157,12 @@ namespace cadmin_api.Controllers.NorsatecApps
                 appUser.RefreshToken = newRefreshToken;
                 await _userServices.doUpdateRefreshTokenUserAction(appUser);
 
+                NORSATEC_APPLICATION_ID appId = (NORSATEC_APPLICATION_ID)int.Parse(HttpContext.Items["NORSATEC_APP_ID"].ToString());
                 Model_User user = _mapper.Map<Model_User>(appUser);
                 return Ok(new Model_AuthenticatedAccess
                 {
                     User = user,
-                    AccessToken = accessToken,
+                    AccessToken = _userTokenService.GenerateUserToken(appUser, appId),
                     RefreshToken = newRefreshToken
                 });
             }
@@ -175,6 +178,7 @@ namespace cadmin_api.Controllers.NorsatecApps
 
         [HttpPost("RevokeUserToken")]
         [TypeFilter(typeof(NorsatecAppTokenFilter))]
+        [TypeFilter(typeof(NorsatecAppsAuthorizeAttribute))]
         public async Task<IActionResult> RevokeToken([FromBody] ReqParams_AuthModulesRevokeToken _reqParams)
         {
             try
@@ -184,6 +188,11 @@ namespace cadmin_api.Controllers.NorsatecApps
                 Model_User user = await _userManager.FindByIdAsync(_reqParams.UserId);
                 if (user == null)
                     return NoContent();
+
+                // Only the user itself or an administrator may end the user's sessions.
+                Model_User caller = await _userManager.FindByNameAsync(User.Identity.Name);
+                if (caller.Id != user.Id && caller.Role != Enum_UserRole.ADMIN)
+                    throw new CustomInternalException(401, "Token invalide.", null);
 
                 user.RefreshToken = null;
                 await _userManager.UpdateAsync(user);

@@ -50,14 +50,14 @@ namespace cadmin_api.Controllers.NorsatecApps
 
         [HttpPost("doSavePlanificationJobAction_Planification")]
         [TypeFilter(typeof(NorsatecAppTokenFilter))]
-        public Task<Model_Planification> doSavePlanificationJobAction_Planification([FromBody] Model_Planification _planification)
+        public async Task<Model_Planification> doSavePlanificationJobAction_Planification([FromBody] Model_Planification _planification)
         {
             try
             {
                 NORSATEC_APPLICATION_ID appId = (NORSATEC_APPLICATION_ID)int.Parse(HttpContext.Items["NORSATEC_APP_ID"].ToString());
                 _planification.APP_ID = appId;
 
-                return mPlanificationService.doSavePlanificationAction_Planification(_planification);
+                return await mPlanificationService.doSavePlanificationAction_Planification(_planification);
             }
             catch (CustomInternalException e)
             {

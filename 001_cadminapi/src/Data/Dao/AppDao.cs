@@ -111,8 +111,8 @@ namespace cadmin_api.Data.Dao {
             using(SqlConnection mCurrentConnection = new SqlConnection(mConnectionString)) {
                 mCurrentConnection.Open();
 
-                // The row ID comes from LOWER(NEWID()), so SCOPE_IDENTITY() does not return that
-                // value; the ID assigned back to the model comes from the trailing SELECT.
+                // The row ID comes from LOWER(NEWID()), not an identity column, so it is read back
+                // through OUTPUT INSERTED.
                 _app.ID = mCurrentConnection.QuerySingleOrDefault<String>(@"
                     INSERT INTO [ABS_APPS] (
                         [ID], 
@@ -123,6 +123,7 @@ namespace cadmin_api.Data.Dao {
                         [DATE_MAJ], 
                         [APP_VERSION]
                     )
+                    OUTPUT INSERTED.[ID]
                     VALUES (
                         LOWER(NEWID()), 
                         @APP_ID, 
@@ -131,8 +132,7 @@ namespace cadmin_api.Data.Dao {
                         @DATE_INSTALLATION, 
                         @DATE_MAJ, 
                         @APP_VERSION
-                    );
-                    SELECT CAST(SCOPE_IDENTITY() as VARCHAR(36))", new {
+                    )", new {
                     APP_ID = _app.APP_ID,
                     APP_NAME = _app.APP_NAME,
                     APP_LICENCE_KEY = mStringCipherUtils.Encrypt(_app.APP_LICENCE_KEY),

@@ -171,6 +171,7 @@ namespace cadmin_api.Data.Dao
                       ,[CONSOLE_VERSION]
                       ,[FREQUENCE_VERIFICATION_TRIGGERS]
                     )
+                    OUTPUT INSERTED.[ID]
                     VALUES (
                         LOWER(NEWID()),
                         @NOM_SOCIETE, 
@@ -179,8 +180,7 @@ namespace cadmin_api.Data.Dao
                         @LOGO,
                         @CONSOLE_VERSION,
                         0
-                    );
-                    SELECT CAST(SCOPE_IDENTITY() as VARCHAR(36))", new
+                    )", new
                 {
                     _params.NOM_SOCIETE,
                     _params.INSTALLATION_DIR,

@@ -78,7 +78,7 @@ namespace cadmin_api.Data.Dao
                     // filter.
                     if (_queryParams.ONLY_PENDING_PLANIFICATIONS)
                     {
-                        query += @" AND (([PERIODICITE_PLANIFICATION] = 1 AND [DATE_EXECUTION] >= @DATE_NOW) OR ([PERIODICITE_PLANIFICATION] = 2 AND [DATE_DEBUT] >= @DATE_NOW AND [DATE_FIN] <= @DATE_NOW))";
+                        query += @" AND (([PERIODICITE_PLANIFICATION] = 1 AND [DATE_EXECUTION] >= @DATE_NOW) OR ([PERIODICITE_PLANIFICATION] = 2 AND [DATE_DEBUT] >= @DATE_NOW AND [DATE_FIN] >= @DATE_NOW))";
                         queryParams.Add("DATE_NOW", DateTime.Now);
                     }
                 }
@@ -137,9 +137,7 @@ namespace cadmin_api.Data.Dao
                 connection.Open();
                 _planification.DATE_CREATION = DateTime.Now;
                 // PLANIFICATION_DATAS is cast to Dictionary<string, object>, so any other runtime
-                // type throws InvalidCastException before the insert runs. The stored
-                // DATE_CREATION comes from a second DateTime.Now call, so it can differ slightly
-                // from the model's value.
+                // type throws InvalidCastException before the insert runs.
                 _planification.ID = connection.QuerySingle<int>(@"
                     INSERT INTO [ABS_PLANIFICATION] (
                          [NOM_PLANIFICATION]
@@ -186,7 +184,7 @@ namespace cadmin_api.Data.Dao
                     _planification.PERIODICITE_PLANIFICATION,
                     _planification.EXEC_NOW,
                     _planification.IS_SINGLE_INSTANCE,
-                    DATE_CREATION = DateTime.Now,
+                    _planification.DATE_CREATION,
                     _planification.DATE_EXECUTION,
                     _planification.DATE_DEBUT,
                     _planification.DATE_FIN,
@@ -251,8 +249,8 @@ namespace cadmin_api.Data.Dao
         }
 
         /// <summary>
-        /// Deletes each job in list order. The first exception stops the loop, rolls back the
-        /// transaction and is rethrown as a CustomInternalException carrying the SQL execution
+        /// Deletes each job in list order in one transaction, committed at the end. The first
+        /// exception stops the loop, rolls back the transaction and is rethrown as a CustomInternalException carrying the SQL execution
         /// error code and the original message and stack trace.
         /// </summary>
         public void runQuery_doDeletePlanifications(List<Model_Planification> _planifications)
@@ -269,6 +267,7 @@ namespace cadmin_api.Data.Dao
                 {
 
                     _planifications.ForEach(planification => runQuery_doDeletePlanification(planification, command));
+                    transactionCommit.Commit();
                 }
                 catch (Exception e)
                 {
@@ -278,10 +277,16 @@ namespace cadmin_api.Data.Dao
             }
         }
         /// <summary>
-        /// Deletes the row with the job's ID. No matching row is not an error.
+        /// Deletes the row with the job's ID, within the command's transaction when one is given.
+        /// No matching row is not an error.
         /// </summary>
         public void runQuery_doDeletePlanification(Model_Planification _planification, SqlCommand command = null)
         {
+            if (command != null)
+            {
+                command.Connection.Execute(@"DELETE FROM [ABS_PLANIFICATION] WHERE [ID] = @ID", new { _planification.ID }, command.Transaction);
+                return;
+            }
             using (SqlConnection connection = new SqlConnection(mConnectionString))
             {
                 connection.Open();

@@ -41,19 +41,19 @@ namespace cadmin_api.Data.Dao
 
                 using (SqlCommand command = connection.CreateCommand())
                 {
-                    // Rows are numbered per user and application, and only the row whose number
-                    // equals the partition's LAST_VALUE is kept, giving one token row per user and
-                    // application; rows with APP_ID 0 are excluded. Users without any token are
+                    // Rows are numbered per user and application by creation date, and only the row
+                    // whose number is the partition's highest is kept, giving the latest token row
+                    // per user and application; rows with APP_ID 0 are excluded. Users without any token are
                     // dropped by the inner join.
                     command.CommandText =
                         @"SELECT [Id],[FirstName],[LastName],[UserName],[APP_ID],[DATE_CREATION],[DATE_EXPIRATION] FROM (
 	                                            SELECT 
 		                                            A.*, 
-		                                            LAST_VALUE(A.Row) OVER(PARTITION BY A.[Id],A.[FirstName],A.[LastName],A.[UserName],A.[APP_ID] ORDER BY A.[FirstName],A.[LastName] ASC) AS LastRow
+		                                            MAX(A.Row) OVER(PARTITION BY A.[Id],A.[FirstName],A.[LastName],A.[UserName],A.[APP_ID]) AS LastRow
 	                                            FROM (
 		                                            SELECT U.[Id],U.[FirstName],U.[LastName],U.[UserName],
 		                                            T.[APP_ID], T.[DATE_CREATION], T.[DATE_EXPIRATION],
-		                                            ROW_NUMBER() OVER(PARTITION BY U.[Id],U.[FirstName],U.[LastName],T.[APP_ID] ORDER BY U.[FirstName],U.[LastName] ASC) AS Row  
+		                                            ROW_NUMBER() OVER(PARTITION BY U.[Id],U.[FirstName],U.[LastName],T.[APP_ID] ORDER BY T.[DATE_CREATION] ASC) AS Row  
 		                                            FROM [ABS_USERS] U
 		                                            INNER JOIN [ABS_USERS_TOKEN] T ON T.[USER_ID] = U.[Id]
 		                                            --WHERE CONVERT(DATETIME, T.[DATE_EXPIRATION]) > CONVERT(datetime, GETDATE())

@@ -131,6 +131,10 @@ public class AliasService : IAliasService
 	public List<Model_Alias> doGetAliasesOfUserAction(NORSATEC_APPLICATION_ID _appId, string _userId)
 	{
 		List<Model_Alias> t_Aliases = mUnitOfWork.AliasDao.runQuery_doGetAliasesOfApplication(_appId);
+		// An alias is the user's when the user holds one of its permissions.
+		Model_User t_User = mUnitOfWork.UserDao.FindByIdAsync(_userId, CancellationToken.None).GetAwaiter().GetResult();
+		List<Permission> t_AppPermissions = mNorsatecPermissionsUtils.doGetCoreAppPermissions(_appId);
+		t_Aliases = t_Aliases.Where(a => mNorsatecPermissionsUtils.GetAliasPermission(a, t_AppPermissions).Any(p => t_User.CODES_PERMISSIONS.Contains(p.CODE_PERMISSION))).ToList();
 
 		return t_Aliases;
 	}
@@ -162,11 +166,8 @@ public class AliasService : IAliasService
 	public async Task<Model_Alias> doConnectAliasAction(ReqParams_AliasConfiguration _reqParams)
 	{
 		SqlConnectionStringBuilder csBuilderToMasterDB = AliasServiceUtils.TestSqlConfigurationAction(_reqParams, "master");
-		// csBuilderToAliasDB is the same builder object as csBuilderToMasterDB, not a copy, so
-		// setting InitialCatalog below also points the "master" builder at the chosen database.
-		// Every later use of csBuilderToMasterDB, including the database listing in
-		// _doVerifyAliasConfiguration, runs against that database and not master.
-		SqlConnectionStringBuilder csBuilderToAliasDB = csBuilderToMasterDB;
+		// csBuilderToAliasDB is a copy, so the "master" builder keeps listing the server's databases.
+		SqlConnectionStringBuilder csBuilderToAliasDB = new SqlConnectionStringBuilder(csBuilderToMasterDB.ConnectionString);
 
 		csBuilderToAliasDB.InitialCatalog = _reqParams.SQL_Database;
 
@@ -202,6 +203,9 @@ public class AliasService : IAliasService
 		// The application library is configured before the save, so a failure there leaves the
 		// stored alias unchanged.
 		_doConfigureNorsatecApplicationAction(currentAlias);
+
+		//Second, grant alias permissions to users
+		await _doInstallAliasPermissionsAction(currentAlias);
 
 		// save changes to DB
 		currentAlias = _doSaveAliasAction(currentAlias);
@@ -524,31 +528,28 @@ public class AliasService : IAliasService
 	{
 		List<string> codesPermission = permissions.Select(p => p.CODE_PERMISSION).ToList();
 		List<Model_User> users = await mUnitOfWork.UserDao.GetAllUsers();
-		// List.ForEach with an async lambda does not await each update. The method can return
-		// while UpdateAsync calls are still running, and an exception thrown inside them does not
-		// reach the caller.
-		users.ForEach(async user =>
+		// Each update is awaited in turn, so an exception reaches the caller.
+		foreach (Model_User user in users)
 		{
 			// Concat keeps duplicates, so granting the same permissions twice stores the codes
 			// twice on the user.
 			user.CODES_PERMISSIONS = user.CODES_PERMISSIONS.Concat(codesPermission).ToList();
 			await mUnitOfWork.UserDao.UpdateAsync(user, CancellationToken.None);
-		});
+		}
 	}
 
 	private async Task _doRevokeAliasPermissionsToUsersAction(List<AliasPermission> aliasPermissions)
 	{
 		List<string> codesPermission = aliasPermissions.Select(x => x.CODE_PERMISSION).ToList();
 		List<Model_User> users = await mUnitOfWork.UserDao.GetAllUsers();
-		// This has the same fire-and-forget shape as the grant: revocation updates are not awaited
-		// by the caller.
-		users.ForEach(async user =>
+		// As for the grant, each update is awaited in turn.
+		foreach (Model_User user in users)
 		{
 			// Every occurrence of each code is removed, including duplicates left by repeated
 			// grants.
 			user.CODES_PERMISSIONS = user.CODES_PERMISSIONS.Where(x => !codesPermission.Contains(x)).ToList();
 			await mUnitOfWork.UserDao.UpdateAsync(user, CancellationToken.None);
-		});
+		}
 	}
 }
 }

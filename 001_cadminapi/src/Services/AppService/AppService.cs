@@ -371,10 +371,10 @@ namespace cadmin_api.Services.AppService
             }
 
             //on enregistre le fichier
-            var installationFilename = ContentDispositionHeaderValue
+            var installationFilename = Path.GetFileName(ContentDispositionHeaderValue
                 .Parse(_installationFile.ContentDisposition)
                 .FileName
-                .Trim('"');
+                .Trim('"'));
             string fileDest = Path.Combine(installationMediaDir, installationFilename);
             if (File.Exists(fileDest))
             {

@@ -177,6 +177,9 @@ namespace cadmin_api.Services.ParamsService
         {
             // This clears INSTALLATION_DIR, SMTP_PASSWORD and LOGO on the same object it returns.
             // Callers must therefore save before formatting, or the blanks would be written back.
+            // No settings row yet (a fresh install) gives null.
+            if (_appParams == null)
+                return null;
             _appParams.INSTALLATION_DIR = null;
             _appParams.SMTP_PASSWORD = null;
             _appParams.LOGO = null;
@@ -302,6 +305,8 @@ namespace cadmin_api.Services.ParamsService
                 throw new CustomInternalException(-1, "L'adresse email n'est pas valide.", null);
 
             Model_User user = await mUnitOfWork.UserDao.FindByEmailAsync(_email, CancellationToken.None);
+            if (user != null && user.UserName != "norsatecAdmin")
+                throw new CustomInternalException(-1, "L'adresse email est déjà utilisée.", null);
         }
 
         private bool _doCheckIsValidEmail(string _email)

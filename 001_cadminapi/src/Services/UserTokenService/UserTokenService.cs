@@ -25,8 +25,7 @@ namespace cadmin_api.Services.UserTokenService
         }
 
         /// <summary>
-        /// The token lasts seven days, as the refresh token given at login: the refresh calls send
-        /// the same access token back, so the session cannot outlive it.
+        /// The token lasts seven days, as the refresh token given at login.
         /// </summary>
         public string GenerateUserToken(Model_User _user, NORSATEC_APPLICATION_ID _appId)
         {

@@ -138,10 +138,10 @@ namespace melvatra.Common.Libs.NorsatecCoreLib
                 /* Filtrage des permissions pour cette alias */
                 foreach (var permission in appPermissions)
                 {
-                    // Matches user codes shaped as the permission code, a dash and digits at the
-                    // end; for a permission code P, "P-12" matches. The code is not escaped, so
-                    // regex characters in it change the pattern.
-                    String pattern = String.Format("({0})-([\\d]+)$", permission.CODE_PERMISSION);
+                    // Matches user codes that are the permission code, a dash and digits; for a
+                    // permission code P, "P-12" matches and "X-P-12" does not. The code is not
+                    // escaped, so regex characters in it change the pattern.
+                    String pattern = String.Format("^({0})-([\\d]+)$", permission.CODE_PERMISSION);
                     Regex rgx = new Regex(pattern);
                     foreach (var userPermCode in userAliasCodePermissions)
                     {

@@ -766,10 +766,9 @@ namespace melvatra.Common.Utils.PermissionsUtils {
             newPermissions.Add(newPermission);
             if (permission.CHILDS_PERMISSIONS != null) {
                 permission.CHILDS_PERMISSIONS.ForEach(aChildPermission => {
-                    // Child copies are given the parent's new code, which already ends in "-5", as
-                    // their parent. Passing the original code would make the recursive call append
-                    // the alias ID a second time.
-                    newPermissions = newPermissions.Concat( ((IcclNorsatecPermissionsUtils)this).CreatePermissionsFromAlias(alias, aChildPermission, newPermission.CODE_PERMISSION) ).ToList();
+                    // Child copies are given the parent's original code, to which the recursive call
+                    // appends the alias ID, so their parent is the parent's copy ("...-5").
+                    newPermissions = newPermissions.Concat( ((IcclNorsatecPermissionsUtils)this).CreatePermissionsFromAlias(alias, aChildPermission, permission.CODE_PERMISSION) ).ToList();
                 });
             }
             return newPermissions;
