@@ -58,7 +58,8 @@ namespace cadmin_api.Middleware
                     _ClearCache(_memoryCache);
                     throw new CustomInternalException(Exceptions.CommonErrorCodes.ERR_DB_CONNECTION_STRING_NOT_SET, "La chaine de connexion à la base de données est introuvable. ", new StackTrace().ToString());
                 }
-                if (!dbconfig_url_allowed.Contains(currentUrl))
+                // A route allowed without the connection file skips the live test while there is none.
+                if (!dbconfig_url_allowed.Contains(currentUrl) && File.Exists(conStringPath))
                 {
                     string conString = File.ReadAllText(conStringPath);
                     SqlConnectionStringBuilder csBuilder = new SqlConnectionStringBuilder(conString);
