@@ -250,8 +250,9 @@ namespace cadmin_api.Data.Dao
 
         /// <summary>
         /// Deletes each job in list order in one transaction, committed at the end. The first
-        /// exception stops the loop, rolls back the transaction and is rethrown as a CustomInternalException carrying the SQL execution
-        /// error code and the original message and stack trace.
+        /// exception stops the loop, rolls back the transaction and is rethrown as a
+        /// CustomInternalException carrying the SQL execution error code and the original message
+        /// and stack trace.
         /// </summary>
         public void runQuery_doDeletePlanifications(List<Model_Planification> _planifications)
         {

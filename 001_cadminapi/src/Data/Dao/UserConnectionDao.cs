@@ -43,8 +43,8 @@ namespace cadmin_api.Data.Dao
                 {
                     // Rows are numbered per user and application by creation date, and only the row
                     // whose number is the partition's highest is kept, giving the latest token row
-                    // per user and application; rows with APP_ID 0 are excluded. Users without any token are
-                    // dropped by the inner join.
+                    // per user and application; rows with APP_ID 0 are excluded. Users without any
+                    // token are dropped by the inner join.
                     command.CommandText =
                         @"SELECT [Id],[FirstName],[LastName],[UserName],[APP_ID],[DATE_CREATION],[DATE_EXPIRATION] FROM (
 	                                            SELECT 
