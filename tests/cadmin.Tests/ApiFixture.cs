@@ -8,6 +8,7 @@ using System.Security.Claims;
 using System.Security.Cryptography;
 using System.Text;
 using cadmin_api.Controllers.ReqParams;
+using cadmin_api.Data.UnitOfWork;
 using cadmin_api.Services.TokenServices;
 using melvatra.Common.Models;
 using Microsoft.Extensions.Configuration;
@@ -151,6 +152,12 @@ namespace cadmin.Tests
         {
             mApi.Dispose();
             mSql.Dispose();
+        }
+
+        /// The program's data access on this fixture's core database.
+        public IUnitOfWork UnitOfWork()
+        {
+            return WithConnectionFile(CoreConnectionString, () => new cadmin_api.Data.UnitOfWork.UnitOfWork());
         }
 
         private static readonly object ConnectionFileLock = new object();

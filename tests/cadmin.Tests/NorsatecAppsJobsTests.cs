@@ -380,7 +380,7 @@ namespace cadmin.Tests
             services.AddMemoryCache();
             services.AddSingleton(configuration);
             services.AddAutoMapper(cfg => cfg.CreateMap<Model_User, Model_User>());
-            services.AddScoped<IUnitOfWork>(_ => ApiFixture.WithConnectionFile(mFixture.CoreConnectionString, () => new UnitOfWork()));
+            services.AddScoped<IUnitOfWork>(_ => mFixture.UnitOfWork());
             services.AddSingleton<IcclRSAHelper>(new cclRSAHelper(File.ReadAllText(Path.Combine(src, configuration["Rsa:PrivateKeyFile"]))));
             services.AddScoped<INorsatecApplicationLibResolver, NorsatecApplicationLibResolver>();
             services.AddScoped<IAliasService, AliasService>();

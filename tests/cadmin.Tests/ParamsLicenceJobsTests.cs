@@ -2,7 +2,6 @@ using System.Data.SqlClient;
 using System.Net;
 using System.Net.Http.Headers;
 using System.Text;
-using cadmin_api.Data.UnitOfWork;
 using cadmin_api.StartupInfos;
 using melvatra.Common.Models;
 using melvatra.Common.Utils.string_cipher;
@@ -58,7 +57,7 @@ namespace cadmin.Tests
             }
             finally
             {
-                created = UnitOfWork().ParamsDao.runQuery_doCreateParams(new Model_Params { NOM_SOCIETE = "Société Test", INSTALLATION_DIR = mFixture.InstallationDir, LOGO = "default_logo.png", CONSOLE_VERSION = "2.6.4" });
+                created = mFixture.UnitOfWork().ParamsDao.runQuery_doCreateParams(new Model_Params { NOM_SOCIETE = "Société Test", INSTALLATION_DIR = mFixture.InstallationDir, LOGO = "default_logo.png", CONSOLE_VERSION = "2.6.4" });
             }
             Assert.Equal(await ScalarAsync<string>("SELECT [ID] FROM [ABS_PARAMS]"), created.ID);
         }
@@ -228,7 +227,7 @@ namespace cadmin.Tests
                 Assert.Equal(0, await ScalarAsync<int>("SELECT COUNT(*) FROM [ABS_APPS]"));
 
                 // Behind the key, the install stores the app row and keeps its ID on the model.
-                Model_App created = UnitOfWork().AppDao.runQuery_doCreateAppAction(new Model_App { APP_ID = NORSATEC_APPLICATION_ID.EDITRACE, APP_NAME = "EdiTrace", APP_LICENCE_KEY = "NOT-A-KEY", DATE_INSTALLATION = DateTime.Now });
+                Model_App created = mFixture.UnitOfWork().AppDao.runQuery_doCreateAppAction(new Model_App { APP_ID = NORSATEC_APPLICATION_ID.EDITRACE, APP_NAME = "EdiTrace", APP_LICENCE_KEY = "NOT-A-KEY", DATE_INSTALLATION = DateTime.Now });
                 Assert.Equal(await ScalarAsync<string>("SELECT [ID] FROM [ABS_APPS]"), created.ID);
             });
         }
@@ -305,12 +304,6 @@ namespace cadmin.Tests
                 await ExecuteAsync("DELETE FROM [ABS_APPS]");
                 await mFixture.AddAppRowAsync();
             }
-        }
-
-        /// The program's data access on this fixture's core database.
-        private IUnitOfWork UnitOfWork()
-        {
-            return ApiFixture.WithConnectionFile(mFixture.CoreConnectionString, () => new UnitOfWork());
         }
 
         private async Task ExecuteAsync(string _sql, string _key = null)
