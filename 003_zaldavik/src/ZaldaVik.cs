@@ -29,13 +29,13 @@ namespace zaldavik
         ////////////////////////////////////////////////////////////////////////////////////////////////
         private void _doCheckOldTriggerExists(IDbConnection mConnection)
         {
-            List<string> lstTriggerName = new List<string>() { "N'ABS_Eventhist'", "N'ABS_Infoshist'", "N'ABS_Elog'" };
+            List<string> lstOldTableName = new List<string>() { "N'ABS_Eventhist'", "N'ABS_Infoshist'", "N'ABS_Elog'" };
             // An alias that still has any of these legacy tables is rejected before anything is
             // created or changed. Configure and trigger handling both depend on this check running
             // first.
-            if (ZaldaVik_ExecuteQuery.doesTableExist(mConnection, lstTriggerName) == true)
+            if (ZaldaVik_ExecuteQuery.doesTableExist(mConnection, lstOldTableName) == true)
             {
-                throw new CustomInternalException(10021, "Une ancienne version d'Editrace a été détectée sur cette base de données. Veuillez contacter votre partenaire pour faire migrer vos données.");
+                throw new CustomInternalException(10021, EditraceEnvDaoErrorMessages.ERR_10021);
             }
         }
 
@@ -193,7 +193,7 @@ namespace zaldavik
                                 ZaldaVik_ExecuteQuery.installTriggers_ERP(cnnNew);
                                 //
                                 ZaldaVik_ExecuteQuery.runQuery_DropTriggers_CPTA(cnnNew);
-                                ZaldaVik_ExecuteQuery.installTriggers_CTPA(cnnNew);
+                                ZaldaVik_ExecuteQuery.installTriggers_CPTA(cnnNew);
                                 if (_enabled)
                                 {
                                     ZaldaVik_ExecuteQuery.runQuery_EnableTriggers_CPTA(cnnNew);
@@ -573,15 +573,15 @@ namespace zaldavik
             // The first check that matches wins, so an empty dictionary (0 == 0) reports ENABLED.
             // A mix such as three ENABLED and one DISABLED trigger matches none of the three
             // checks and falls through to INDETERMINE.
-            if (statusTriggers.Where(s => s.Value == Enum_TriggerStatus.ENABLED).ToList().Count() == statusTriggers.Count)
+            if (statusTriggers.Count(s => s.Value == Enum_TriggerStatus.ENABLED) == statusTriggers.Count)
             {
                 return Enum_ConnecteurStatus.ENABLED;
             }
-            else if (statusTriggers.Where(s => s.Value == Enum_TriggerStatus.DISABLED).ToList().Count() == statusTriggers.Count)
+            else if (statusTriggers.Count(s => s.Value == Enum_TriggerStatus.DISABLED) == statusTriggers.Count)
             {
                 return Enum_ConnecteurStatus.DISABLED;
             }
-            else if (statusTriggers.Where(s => s.Value == Enum_TriggerStatus.ABSENT).ToList().Count() == statusTriggers.Count)
+            else if (statusTriggers.Count(s => s.Value == Enum_TriggerStatus.ABSENT) == statusTriggers.Count)
             {
                 return Enum_ConnecteurStatus.NOT_INSTALLED;
             }

@@ -49,7 +49,7 @@ namespace zaldavik
         }
 
         /// <summary>
-        /// C_delete our tracking tables
+        /// Deletes our tracking tables
         /// </summary>
         /// <param name="aliasConnection"></param>
         public static void runQuery_DropHistoTables(IDbConnection aliasConnection)
@@ -204,7 +204,7 @@ namespace zaldavik
             {
                 // The error code and message identify the missing option for the caller. The other
                 // modules use the codes that follow in sequence.
-                throw new CustomInternalException(10010, "Votre environnement SAGE ne semble pas disposer de l'option GCOM");
+                throw new CustomInternalException(10010, EditraceEnvDaoErrorMessages.ERR_10010);
             }
 
             // The fixed trigger scripts run first. The variants that depend on the database layout
@@ -298,11 +298,11 @@ namespace zaldavik
         /// Installs the CPTA tracking triggers. It stops with code 10011 before creating anything
         /// when F_ECRITUREC is missing.
         /// </summary>
-        public static void installTriggers_CTPA(IDbConnection aliasConnection)
+        public static void installTriggers_CPTA(IDbConnection aliasConnection)
         {
             if (doesTableExist(aliasConnection, "F_ECRITUREC") == false)
             {
-                throw new CustomInternalException(10011, "Votre environnement SAGE ne semble pas disposer de l'option CPTA");
+                throw new CustomInternalException(10011, EditraceEnvDaoErrorMessages.ERR_10011);
             }
 
             runQuery(aliasConnection, "Triggers.Comptabilite.Generale.EditraceTriggers_TRIGGER_COMPTEG_1234.sql");
@@ -387,7 +387,7 @@ namespace zaldavik
         {
             if (doesTableExist(aliasConnection, "F_IMMOBILISATION") == false)
             {
-                throw new CustomInternalException(10012, "Votre environnement SAGE ne semble pas disposer de l'option IMMO");
+                throw new CustomInternalException(10012, EditraceEnvDaoErrorMessages.ERR_10012);
             }
 
 
@@ -458,7 +458,7 @@ namespace zaldavik
         {
             if (doesTableExist(aliasConnection, "F_ECHEANCES") == false)
             {
-                throw new CustomInternalException(10013, "Votre environnement SAGE ne semble pas disposer de l'option MDP");
+                throw new CustomInternalException(10013, EditraceEnvDaoErrorMessages.ERR_10013);
             }
 
             runQuery(aliasConnection, "Triggers.MoyenDePaiement.Mdp.EditraceTriggers_TRIGGER_ECHEANCES_4.sql");
@@ -1051,7 +1051,7 @@ namespace zaldavik
         }
 
 
-        /**** JOUNRAL ****/
+        /**** JOURNAL ****/
 
     
         public static void runQuery_CreateJournal(string _aliasConnection, string userId, Int64 baseId, int enabled)
@@ -1066,7 +1066,7 @@ namespace zaldavik
                                 VALUES(@UserId, {0}, @JournalDate, '{1}', {2})", baseId, message, enabled);
             // A null user id is stored as an empty string, so USER_ID never receives NULL from
             // this method. The date goes as a parameter, whatever the culture formats it as.
-            doExecuteNonQueryScriptsAction(sqlQuery, _aliasConnection, new SqlParameter("@UserId", (object)userId ?? string.Empty), new SqlParameter("@JournalDate", DateTime.Now));
+            doExecuteNonQueryScriptsAction(sqlQuery, _aliasConnection, new SqlParameter("@UserId", userId ?? string.Empty), new SqlParameter("@JournalDate", DateTime.Now));
         }
 
         public static void runQuery_DeleteJournal(string _aliasConnection, Int64 _baseId)
@@ -1264,13 +1264,6 @@ namespace zaldavik
             {
                 using (SqlConnection aliasClientSqlConnection = new SqlConnection(_connectionString))
                 {
-                    if (aliasClientSqlConnection == null)
-                        return;
-
-                    // The connection string is assigned again after construction, with the same
-                    // value passed to the constructor.
-                    aliasClientSqlConnection.ConnectionString = _connectionString;
-
                     // The connection is opened here and closed when the using block ends, even
                     // when the command throws.
                     aliasClientSqlConnection.Open();

@@ -1,5 +1,5 @@
 /*
- * The second part of ZaldaVik: the global state of an alias, its error log (read and mailed) and
+ * ZaldaVik, continued: the global state of an alias, its error log (read and mailed) and
  * the archives of its history tables.
  */
 using System;
@@ -94,7 +94,7 @@ namespace zaldavik
             }
             catch (Exception e)
             {
-                throw new CustomInternalException(10022, EditraceEnvDaoERROR_MESSAGEs.ERR_10022 + "- " + e.Message);
+                throw new CustomInternalException(10022, EditraceEnvDaoErrorMessages.ERR_10022 + "- " + e.Message);
             }
         }
 
@@ -133,7 +133,7 @@ namespace zaldavik
             }
             catch (Exception e)
             {
-                throw new CustomInternalException(10023, EditraceEnvDaoERROR_MESSAGEs.ERR_10023 + "- " + e.Message);
+                throw new CustomInternalException(10023, EditraceEnvDaoErrorMessages.ERR_10023 + "- " + e.Message);
             }
         }
 
@@ -183,7 +183,7 @@ namespace zaldavik
             }
             catch (Exception e)
             {
-                throw new CustomInternalException(10024, EditraceEnvDaoERROR_MESSAGEs.ERR_10024 + "- " + e.Message);
+                throw new CustomInternalException(10024, EditraceEnvDaoErrorMessages.ERR_10024 + "- " + e.Message);
             }
         }
 
@@ -225,7 +225,7 @@ namespace zaldavik
             }
             catch (Exception e)
             {
-                throw new CustomInternalException(10025, EditraceEnvDaoERROR_MESSAGEs.ERR_10025 + "- " + e.Message);
+                throw new CustomInternalException(10025, EditraceEnvDaoErrorMessages.ERR_10025 + "- " + e.Message);
             }
         }
 

@@ -5,7 +5,7 @@ namespace zaldavik
     /// are not in numeric order, and some messages are in French because they are shown to end
     /// users.
     /// </summary>
-    public class EditraceEnvDaoERROR_MESSAGEs
+    public class EditraceEnvDaoErrorMessages
     {
 
         //From 10000 to 10999 : DAO / Service
@@ -23,14 +23,14 @@ namespace zaldavik
         public const string ERR_10009 = "Error while exectuting installation ";
         public const string ERR_10015 = "Error while exectuting uninstallation ";
         public const string ERR_10016 = "Error while exectuting activation / deactivaton ";
-        /// <summary>
-        /// Shown when an older Editrace install is found on the database; the user is asked to
-        /// contact their partner for migration.
-        /// </summary>
         public const string ERR_10017 = "Error while exectuting status ";
         public const string ERR_10018 = "Error while exectuting disconnection alias ";
         public const string ERR_10019 = "Error while exectuting disconnection historisation";
         public const string ERR_10020 = "Error while exectuting journal";
+        /// <summary>
+        /// Shown when an older Editrace install is found on the database; the user is asked to
+        /// contact their partner for migration.
+        /// </summary>
         public const string ERR_10021 = "Une ancienne version d'Editrace a été détectée sur cette base de données. Veuillez contacter votre partenaire pour faire migrer vos données.";
         public const string ERR_10022 = "Error while executing error logs ";
         public const string ERR_10023 = "Error while sending error logs ";
