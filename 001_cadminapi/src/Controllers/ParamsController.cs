@@ -88,15 +88,15 @@ namespace cadmin_api.Controllers
                 // The leading dot is removed to form the MIME subtype; "logo.png" gives
                 // "data:image/png;base64,".
                 logoExtension = logoExtension.Substring(1);
-                string base64Str = $"data:image/{logoExtension};base64,";
+                string dataUriPrefix = $"data:image/{logoExtension};base64,";
 
                 // The whole file is loaded into memory; the upload limit on
                 // doSaveLogoSocieteAction_Params bounds how large it normally gets.
-                byte[] array = System.IO.File.ReadAllBytes(logoFilePath);
+                byte[] logoBytes = System.IO.File.ReadAllBytes(logoFilePath);
 
                 // The result is the data-URI prefix followed by the Base64 of the bytes; 3 bytes
                 // give 4 Base64 characters.
-                return string.Format("{0}{1}", base64Str, System.Convert.ToBase64String(array));
+                return string.Format("{0}{1}", dataUriPrefix, System.Convert.ToBase64String(logoBytes));
             }
             catch (CustomInternalException _exception)
             {

@@ -46,12 +46,12 @@ namespace cadmin_api.Helpers
                     //APPLICATION/JSON
                     else
                     {
-                        StreamReader sr = new StreamReader(_httpContext.Request.Body);
-                        string form = await sr.ReadToEndAsync();
+                        StreamReader reader = new StreamReader(_httpContext.Request.Body);
+                        string body = await reader.ReadToEndAsync();
                         // Only flat JSON objects fit this type; nested objects or arrays make
                         // deserialization throw and leave the dictionary empty, and a JSON null
                         // body yields null.
-                        httpParams = JsonConvert.DeserializeObject<Dictionary<string, string>>(form);
+                        httpParams = JsonConvert.DeserializeObject<Dictionary<string, string>>(body);
                     }
 
                     // Rewinds again so later readers of the body start at the beginning.
@@ -60,8 +60,8 @@ namespace cadmin_api.Helpers
                 // get params
                 else if (_httpContext.Request.Method == "GET")
                 {
-                    IQueryCollection form = _httpContext.Request.Query;
-                    httpParams = form.Keys.ToDictionary(key => key, key => form[key].ToString());
+                    IQueryCollection query = _httpContext.Request.Query;
+                    httpParams = query.Keys.ToDictionary(key => key, key => query[key].ToString());
                 }
             }
             catch

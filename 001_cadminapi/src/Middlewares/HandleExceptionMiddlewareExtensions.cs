@@ -31,21 +31,21 @@ namespace cadmin_api.Middlewares
                 {
                     // 500 is kept for exceptions of any other type. When no exception feature is
                     // present, the response is a 500 with an empty body.
-                    context.Response.StatusCode = 500;
+                    context.Response.StatusCode = (int)HttpStatusCode.InternalServerError;
                     context.Response.ContentType = "application/json";
 
                     var contextFeature = context.Features.Get<IExceptionHandlerFeature>();
                     bool showErrorDetails = _env.IsDevelopment();
                     if (contextFeature != null)
                     {
-                        Exception customException = contextFeature.Error;
-                        Type exceptionType = customException.GetType();
+                        Exception exception = contextFeature.Error;
+                        Type exceptionType = exception.GetType();
                         // Subclasses of CustomApiException do not match this exact-type test and
                         // are handled by the generic branch.
                         if (exceptionType == typeof(CustomApiException))
                         {
-                            CustomApiException webapiException = customException as CustomApiException;
-                            string errMessage = ((CustomApiException)customException).ErrorDescription;
+                            CustomApiException webapiException = exception as CustomApiException;
+                            string errMessage = webapiException.ErrorDescription;
 
                             // The error code becomes the HTTP status only when it is not -1 and is
                             // a defined HttpStatusCode value. Otherwise the status is 400: 404
@@ -68,20 +68,20 @@ namespace cadmin_api.Middlewares
                         }
                         else if (exceptionType == typeof(CustomInternalException))
                         {
-                            CustomInternalException webapiException = customException as CustomInternalException;
-                            string errMessage = ((CustomInternalException)customException).ErrorDescription;
+                            CustomInternalException internalException = exception as CustomInternalException;
+                            string errMessage = internalException.ErrorDescription;
 
                             // The HTTP status here is always 400, while the body's StatusCode
                             // carries the exception's own ErrorCode, so the two values can differ.
                             context.Response.StatusCode = (int)HttpStatusCode.BadRequest;
-                            CatchErrorToSentry(errMessage, webapiException);
+                            CatchErrorToSentry(errMessage, internalException);
                             await GenerateXsrfToken(_antiforgery, context);
                             await context.Response.WriteAsync(
                                 new cclErrorDetails()
                                 {
-                                    StatusCode = webapiException.ErrorCode,
+                                    StatusCode = internalException.ErrorCode,
                                     Message = errMessage,
-                                    StackTrace = showErrorDetails ? webapiException.ErrorStackTrace : null
+                                    StackTrace = showErrorDetails ? internalException.ErrorStackTrace : null
                                 }.ToString()
                             );
                         }
@@ -89,7 +89,7 @@ namespace cadmin_api.Middlewares
                         {
                             // Outside Development, the client gets only a fixed French message,
                             // while Sentry still receives the real message and exception.
-                            CatchErrorToSentry(contextFeature.Error.Message, customException);
+                            CatchErrorToSentry(contextFeature.Error.Message, exception);
                             await GenerateXsrfToken(_antiforgery, context);
                             await context.Response.WriteAsync(
                                 new cclErrorDetails()

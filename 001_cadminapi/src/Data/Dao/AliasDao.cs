@@ -468,14 +468,14 @@ namespace cadmin_api.Data.Dao {
 				// column name, so the reader can look each result up by name; two checks on the
 				// same column name would produce duplicate aliases and the name lookup would
 				// return only one of them.
-				List<string> columnsToVoid = columnChecks.Select((columnCheck, index) => {
+				List<string> selectColumns = columnChecks.Select((columnCheck, index) => {
 					// The table name is qualified with the bracketed catalog from the builder, so
 					// COL_LENGTH looks in that database, for example "[My-Db].dbo.F_DOCENTETE".
 					queryParams.Add($"TABLE_{index}", $"[{_csBuilderToAliasDB.InitialCatalog.Replace("]", "]]")}].dbo.{columnCheck["TABLE_NAME"]}");
 					queryParams.Add($"COLUMN_{index}", columnCheck["COLUMN_NAME"]);
 					return $"CASE WHEN COL_LENGTH(@TABLE_{index}, @COLUMN_{index}) IS NOT NULL THEN 1 ELSE 0 END AS {columnCheck["COLUMN_NAME"]}";
 				}).ToList();
-				string cmdText = $"SELECT {string.Join(", ", columnsToVoid)}";
+				string cmdText = $"SELECT {string.Join(", ", selectColumns)}";
 				conn.Open();
 				using(IDataReader reader = conn.ExecuteReader(cmdText, queryParams)) {
 					if(reader.Read()) {
@@ -507,12 +507,12 @@ namespace cadmin_api.Data.Dao {
 					}
 				};
 				Dictionary<string, dynamic> queryParams = new Dictionary<string, dynamic>();
-				List<string> columnsToVoid = columnChecks.Select((columnCheck, index) => {
+				List<string> selectColumns = columnChecks.Select((columnCheck, index) => {
 					queryParams.Add($"TABLE_{index}", $"[{_csBuilderToAliasDB.InitialCatalog.Replace("]", "]]")}].dbo.{columnCheck["TABLE_NAME"]}");
 					queryParams.Add($"COLUMN_{index}", columnCheck["COLUMN_NAME"]);
 					return $"CASE WHEN COL_LENGTH(@TABLE_{index}, @COLUMN_{index}) IS NOT NULL THEN 1 ELSE 0 END AS {columnCheck["COLUMN_NAME"]}";
 				}).ToList();
-				string cmdText = $"SELECT {string.Join(", ", columnsToVoid)}";
+				string cmdText = $"SELECT {string.Join(", ", selectColumns)}";
 				conn.Open();
 				using(IDataReader reader = conn.ExecuteReader(cmdText, queryParams)) {
 					if(reader.Read()) {

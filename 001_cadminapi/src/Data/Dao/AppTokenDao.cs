@@ -26,7 +26,7 @@ namespace cadmin_api.Data.Dao {
         /// <param name="_appTokenId"></param>
         /// <returns>A Model_AppToken if exists&nbsp;<c>null</c> otherwise.</returns>
         public Model_AppToken runQuery_doGetAppToken(String _appTokenId) {
-            Model_AppToken resultApp = null;
+            Model_AppToken appToken = null;
 
             using(SqlConnection mCurrentConnection = new SqlConnection(mConnectionString)) {
                 mCurrentConnection.Open();
@@ -48,32 +48,32 @@ namespace cadmin_api.Data.Dao {
                     // When nothing matches, null is returned.
                     if (reader.Read())
                     {
-                        resultApp = new Model_AppToken();
+                        appToken = new Model_AppToken();
                         // ID, APP_TOKEN, both dates and both application ids are read without null
                         // checks, so a NULL in any of them throws.
-                        resultApp.ID = reader.GetString(reader.GetOrdinal("ID"));
-                        resultApp.APP_TOKEN = reader.GetString(reader.GetOrdinal("APP_TOKEN"));
-                        resultApp.DATE_CREATION = reader.GetDateTime(reader.GetOrdinal("DATE_CREATION"));
-                        resultApp.DATE_EXPIRATION = reader.GetDateTime(reader.GetOrdinal("DATE_EXPIRATION"));
+                        appToken.ID = reader.GetString(reader.GetOrdinal("ID"));
+                        appToken.APP_TOKEN = reader.GetString(reader.GetOrdinal("APP_TOKEN"));
+                        appToken.DATE_CREATION = reader.GetDateTime(reader.GetOrdinal("DATE_CREATION"));
+                        appToken.DATE_EXPIRATION = reader.GetDateTime(reader.GetOrdinal("DATE_EXPIRATION"));
                         // APP_ID and TARGET_APP_ID are stored as ints and cast directly to the
                         // enum, with no check that the value is defined.
-                        resultApp.APP_ID = (NORSATEC_APPLICATION_ID)reader.GetInt32(reader.GetOrdinal("APP_ID"));
-                        resultApp.TARGET_APP_ID = (NORSATEC_APPLICATION_ID)reader.GetInt32(reader.GetOrdinal("TARGET_APP_ID"));
+                        appToken.APP_ID = (NORSATEC_APPLICATION_ID)reader.GetInt32(reader.GetOrdinal("APP_ID"));
+                        appToken.TARGET_APP_ID = (NORSATEC_APPLICATION_ID)reader.GetInt32(reader.GetOrdinal("TARGET_APP_ID"));
 
                         if (!reader.IsDBNull(reader.GetOrdinal("TENANT_ID")))
-                            resultApp.TENANT_ID = reader.GetString(reader.GetOrdinal("TENANT_ID"));
+                            appToken.TENANT_ID = reader.GetString(reader.GetOrdinal("TENANT_ID"));
 
                         // The stored parameters are decrypted first, then deserialized from JSON;
                         // this is the reverse of the order used when creating a token.
                         if (!reader.IsDBNull(reader.GetOrdinal("APP_TOKEN_PARAMS"))) {
                             string appTokenParams = reader.GetString(reader.GetOrdinal("APP_TOKEN_PARAMS"));
-                            resultApp.APP_TOKEN_PARAMS = JsonConvert.DeserializeObject<Model_AppTokenParams>(mStringCipherUtils.Decrypt(appTokenParams));
+                            appToken.APP_TOKEN_PARAMS = JsonConvert.DeserializeObject<Model_AppTokenParams>(mStringCipherUtils.Decrypt(appTokenParams));
                         }
                     }
                 }
             }
 
-            return resultApp;
+            return appToken;
         }
 
         /// <summary>
@@ -81,7 +81,7 @@ namespace cadmin_api.Data.Dao {
         /// used, and the query sets no order.
         /// </summary>
         public Model_AppToken runQuery_doGetAppTokenOfApp(NORSATEC_APPLICATION_ID _appId) {
-            Model_AppToken resultApp = null;
+            Model_AppToken appToken = null;
 
             using (SqlConnection mCurrentConnection = new SqlConnection(mConnectionString)) {
                 mCurrentConnection.Open();
@@ -102,26 +102,26 @@ namespace cadmin_api.Data.Dao {
                 {
                     if (reader.Read())
                     {
-                        resultApp = new Model_AppToken();
-                        resultApp.ID = reader.GetString(reader.GetOrdinal("ID"));
-                        resultApp.APP_TOKEN = reader.GetString(reader.GetOrdinal("APP_TOKEN"));
-                        resultApp.DATE_CREATION = reader.GetDateTime(reader.GetOrdinal("DATE_CREATION"));
-                        resultApp.DATE_EXPIRATION = reader.GetDateTime(reader.GetOrdinal("DATE_EXPIRATION"));
-                        resultApp.APP_ID = (NORSATEC_APPLICATION_ID)reader.GetInt32(reader.GetOrdinal("APP_ID"));
-                        resultApp.TARGET_APP_ID = (NORSATEC_APPLICATION_ID)reader.GetInt32(reader.GetOrdinal("TARGET_APP_ID"));
+                        appToken = new Model_AppToken();
+                        appToken.ID = reader.GetString(reader.GetOrdinal("ID"));
+                        appToken.APP_TOKEN = reader.GetString(reader.GetOrdinal("APP_TOKEN"));
+                        appToken.DATE_CREATION = reader.GetDateTime(reader.GetOrdinal("DATE_CREATION"));
+                        appToken.DATE_EXPIRATION = reader.GetDateTime(reader.GetOrdinal("DATE_EXPIRATION"));
+                        appToken.APP_ID = (NORSATEC_APPLICATION_ID)reader.GetInt32(reader.GetOrdinal("APP_ID"));
+                        appToken.TARGET_APP_ID = (NORSATEC_APPLICATION_ID)reader.GetInt32(reader.GetOrdinal("TARGET_APP_ID"));
 
                         if (!reader.IsDBNull(reader.GetOrdinal("TENANT_ID")))
-                            resultApp.TENANT_ID = reader.GetString(reader.GetOrdinal("TENANT_ID"));
+                            appToken.TENANT_ID = reader.GetString(reader.GetOrdinal("TENANT_ID"));
 
                         if (!reader.IsDBNull(reader.GetOrdinal("APP_TOKEN_PARAMS"))) {
                             string appTokenParams = reader.GetString(reader.GetOrdinal("APP_TOKEN_PARAMS"));
-                            resultApp.APP_TOKEN_PARAMS = JsonConvert.DeserializeObject<Model_AppTokenParams>(mStringCipherUtils.Decrypt(appTokenParams));
+                            appToken.APP_TOKEN_PARAMS = JsonConvert.DeserializeObject<Model_AppTokenParams>(mStringCipherUtils.Decrypt(appTokenParams));
                         }
                     }
                 }
             }
 
-            return resultApp;
+            return appToken;
         }
 
         /// <summary>

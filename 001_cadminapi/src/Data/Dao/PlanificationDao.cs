@@ -260,19 +260,19 @@ namespace cadmin_api.Data.Dao
             {
                 connection.Open();
                 SqlCommand command = connection.CreateCommand();
-                SqlTransaction transactionCommit = connection.BeginTransaction("CadminTransaction");
+                SqlTransaction transaction = connection.BeginTransaction("CadminTransaction");
                 command.Connection = connection;
-                command.Transaction = transactionCommit;
+                command.Transaction = transaction;
 
                 try
                 {
 
                     _planifications.ForEach(planification => runQuery_doDeletePlanification(planification, command));
-                    transactionCommit.Commit();
+                    transaction.Commit();
                 }
                 catch (Exception e)
                 {
-                    transactionCommit.Rollback();
+                    transaction.Rollback();
                     throw new CustomInternalException(CommonErrorCodes.ERR_SQL_EXECUTION_EXCEPTION, e.Message, e.StackTrace);
                 }
             }

@@ -20,9 +20,9 @@ namespace cadmin_api.Data.Dao
 
 
 
-        public UserConnectionDao(string _connectionStringing)
+        public UserConnectionDao(string _connectionString)
         {
-            mConnectionString = _connectionStringing;
+            mConnectionString = _connectionString;
         }
 
 

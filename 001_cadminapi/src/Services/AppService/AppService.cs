@@ -87,7 +87,7 @@ namespace cadmin_api.Services.AppService
             _doCheckIfInstallationDirExists(_installationConfiguration);
             string uploadedFullPath = _doUploadInstallationPackage(_installationConfiguration, _installationConfiguration.INSTALLATION_FILE);
             _doExtractUploadedNorsatecPackage(_installationConfiguration, uploadedFullPath);
-            _dovalidateWebAppFolder(_installationConfiguration);
+            _doValidateWebAppFolder(_installationConfiguration);
             _doValidateUpdateCenterFolder(_installationConfiguration);
             _doImportFolder(_installationConfiguration);
             _doCreateInitialDatabase(_installationConfiguration,csBuilder);
@@ -274,7 +274,7 @@ namespace cadmin_api.Services.AppService
             return true;
         }
 
-        private bool _dovalidateWebAppFolder(ReqParams_AppInstallationConfiguration _installationConfiguration)
+        private bool _doValidateWebAppFolder(ReqParams_AppInstallationConfiguration _installationConfiguration)
         {
             string updateVersion = _installationConfiguration.INSTALLATION_FILE.FileName.Substring(0, _installationConfiguration.INSTALLATION_FILE.FileName.LastIndexOf(".zip"));
             Version version = new Version(updateVersion);
@@ -341,14 +341,14 @@ namespace cadmin_api.Services.AppService
 
         private void _doCreateAbsParams(ReqParams_AppInstallationConfiguration _installationConfiguration)
         {
-            Model_Params editraceParams = new Model_Params()
+            Model_Params absParams = new Model_Params()
             {
                 NOM_SOCIETE = _installationConfiguration.NOM_SOCIETE,
                 INSTALLATION_DIR = _installationConfiguration.INSTALLATION_DIR,
                 LOGO = "default_logo.png",
                 CONSOLE_VERSION = "2.6.4"
             };
-            mUnitOfWork.ParamsDao.runQuery_doCreateParams(editraceParams);
+            mUnitOfWork.ParamsDao.runQuery_doCreateParams(absParams);
         }
 
         private void doCopyDefaultLogo(ReqParams_AppInstallationConfiguration _installationConfiguration)

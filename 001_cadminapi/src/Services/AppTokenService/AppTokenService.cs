@@ -47,13 +47,13 @@ namespace cadmin_api.Services.AppTokenService
             if (appToken.DATE_EXPIRATION < DateTime.Now) throw new CustomInternalException(CommonErrorCodes.ERR_APP_TOKEN_INVALID, AppTokenServiceErrorMessages.APP_TOKEN_0002, new StackTrace().ToString());
 
             // validation du token
-            ClaimsPrincipal validApiToken = mTokenServices.GetPrincipalFromExpiredToken(appToken.APP_TOKEN);
+            ClaimsPrincipal principal = mTokenServices.GetPrincipalFromExpiredToken(appToken.APP_TOKEN);
 
-            Claim appIdClaim = validApiToken.Claims.Where(x => x.Type == "APP_ID").FirstOrDefault();
+            Claim appIdClaim = principal.Claims.Where(x => x.Type == "APP_ID").FirstOrDefault();
 
             if (appIdClaim == null) throw new CustomInternalException(CommonErrorCodes.ERR_APP_TOKEN_INVALID, AppTokenServiceErrorMessages.APP_TOKEN_0003, new StackTrace().ToString());
 
-            return validApiToken;
+            return principal;
         }
 
         private Model_AppToken _createNewAppToken(NORSATEC_APPLICATION_ID _appId)

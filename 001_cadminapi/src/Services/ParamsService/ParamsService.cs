@@ -47,9 +47,9 @@ namespace cadmin_api.Services.ParamsService
             // Settings go through the formatter, so the directory, SMTP password and logo name are
             // never sent in startup data.
             startupInfos.mParams = _FormatParamsForApi(_doGetParamsAction_Params());
-            Model_User adminUsers = await _RetrieveAdminUser();
-            startupInfos.mAdminUsername = adminUsers.UserName;
-            startupInfos.mAdminEmail = adminUsers.Email;
+            Model_User adminUser = await _RetrieveAdminUser();
+            startupInfos.mAdminUsername = adminUser.UserName;
+            startupInfos.mAdminEmail = adminUser.Email;
             // This is true when at least one app is returned as installed. The same test guards
             // the company name change.
             startupInfos.mAtLeastOneLicenceInstalled = mUnitOfWork.AppDao.runQuery_doGetAppsAction(new QueryParams_App() {APPS_INSTALLED=true}).Count() > 0;

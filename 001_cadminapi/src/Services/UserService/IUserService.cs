@@ -13,11 +13,11 @@ namespace cadmin_api.Services.UserService
         Task<List<Model_User>> doGetUsersAction();
         Task<Model_User> doGetUserAction(string ID);
         Task<Model_User> doGetUserByUsernameAction(string _userName);
-        Task<Model_User> doSaveUserAction(ReqParams_AuthRegister _dbm);
+        Task<Model_User> doSaveUserAction(ReqParams_AuthRegister _registration);
 
-        Task doUpdateRefreshTokenUserAction(Model_User _dbm);
-        Task doChangePasswordUserAction(Model_User _dbm, string _oldPassword, string _newPassword, string _confirmPassword);
-        Task doUpdatePasswordExpirationAction(Model_User _dbm, bool _isPasswordExpired);
+        Task doUpdateRefreshTokenUserAction(Model_User _user);
+        Task doChangePasswordUserAction(Model_User _user, string _oldPassword, string _newPassword, string _confirmPassword);
+        Task doUpdatePasswordExpirationAction(Model_User _user, bool _isPasswordExpired);
         Task doDeleteUserAction(string ID);
         Task doRegenerateUserPasswordAction(string ID);
     }

@@ -59,28 +59,28 @@ namespace cadmin_api.Services.UserService
         /// An empty Id creates the user (a password is then required), any other Id updates that
         /// user; an empty password on update keeps the current one.
         /// </summary>
-        public async Task<Model_User> doSaveUserAction(ReqParams_AuthRegister _dbm)
+        public async Task<Model_User> doSaveUserAction(ReqParams_AuthRegister _registration)
         {
             Model_User user;
             IdentityResult result;
 
-            if (string.IsNullOrEmpty(_dbm.Id))
+            if (string.IsNullOrEmpty(_registration.Id))
             {
                 user = new Model_User() { DATE_CREATION = DateTime.Now };
-                _FillUser(user, _dbm);
-                result = await mUserManager.CreateAsync(user, _dbm.Password ?? "");
+                _FillUser(user, _registration);
+                result = await mUserManager.CreateAsync(user, _registration.Password ?? "");
             }
             else
             {
-                user = await mUserManager.FindByIdAsync(_dbm.Id);
+                user = await mUserManager.FindByIdAsync(_registration.Id);
                 if (user == null)
                     throw new CustomInternalException(-1, "L'utilisateur est introuvable.", new StackTrace().ToString());
 
-                _FillUser(user, _dbm);
-                if (!string.IsNullOrEmpty(_dbm.Password))
+                _FillUser(user, _registration);
+                if (!string.IsNullOrEmpty(_registration.Password))
                 {
-                    await _ValidatePasswordUser(user, _dbm.Password);
-                    user.PasswordHash = mUserManager.PasswordHasher.HashPassword(user, _dbm.Password);
+                    await _ValidatePasswordUser(user, _registration.Password);
+                    user.PasswordHash = mUserManager.PasswordHasher.HashPassword(user, _registration.Password);
                 }
                 result = await mUserManager.UpdateAsync(user);
             }
@@ -89,33 +89,33 @@ namespace cadmin_api.Services.UserService
             return user;
         }
 
-        public async Task doUpdateRefreshTokenUserAction(Model_User _dbm)
+        public async Task doUpdateRefreshTokenUserAction(Model_User _user)
         {
-            await mUnitOfWork.UserDao.UpdateAsync(_dbm, CancellationToken.None);
+            await mUnitOfWork.UserDao.UpdateAsync(_user, CancellationToken.None);
         }
 
         /// <summary>
         /// Same order of checks as the admin's password change in ParamsService: confirmation,
-        /// current password, then Identity's validators. The new hash is set on _dbm too.
+        /// current password, then Identity's validators. The new hash is set on _user too.
         /// </summary>
-        public async Task doChangePasswordUserAction(Model_User _dbm, string _oldPassword, string _newPassword, string _confirmPassword)
+        public async Task doChangePasswordUserAction(Model_User _user, string _oldPassword, string _newPassword, string _confirmPassword)
         {
             if (_newPassword != _confirmPassword)
                 throw new CustomInternalException(-1, "Les mots de passe ne correspondent pas.", new StackTrace().ToString());
 
-            if (!await mUserManager.CheckPasswordAsync(_dbm, _oldPassword))
+            if (!await mUserManager.CheckPasswordAsync(_user, _oldPassword))
                 throw new CustomInternalException(-1, "L'ancien mot de passe saisie ne correspond pas.", new StackTrace().ToString());
 
-            await _ValidatePasswordUser(_dbm, _newPassword);
+            await _ValidatePasswordUser(_user, _newPassword);
 
-            _dbm.PasswordHash = mUserManager.PasswordHasher.HashPassword(_dbm, _newPassword);
-            await mUnitOfWork.UserDao.UpdatePasswordAsync(_dbm, CancellationToken.None);
+            _user.PasswordHash = mUserManager.PasswordHasher.HashPassword(_user, _newPassword);
+            await mUnitOfWork.UserDao.UpdatePasswordAsync(_user, CancellationToken.None);
         }
 
-        public async Task doUpdatePasswordExpirationAction(Model_User _dbm, bool _isPasswordExpired)
+        public async Task doUpdatePasswordExpirationAction(Model_User _user, bool _isPasswordExpired)
         {
-            _dbm.IsPasswordExpired = _isPasswordExpired ? 1 : 0;
-            await mUnitOfWork.UserDao.UpdateAsync(_dbm, CancellationToken.None);
+            _user.IsPasswordExpired = _isPasswordExpired ? 1 : 0;
+            await mUnitOfWork.UserDao.UpdateAsync(_user, CancellationToken.None);
         }
 
         public async Task doDeleteUserAction(string ID)
@@ -156,15 +156,15 @@ namespace cadmin_api.Services.UserService
                 new Dictionary<string, object>() { { "USERNAME", user.UserName }, { "PASSWORD", password } });
         }
 
-        private void _FillUser(Model_User _user, ReqParams_AuthRegister _dbm)
+        private void _FillUser(Model_User _user, ReqParams_AuthRegister _registration)
         {
-            _user.FirstName = _dbm.FirstName;
-            _user.LastName = _dbm.LastName;
-            _user.UserName = _dbm.UserName;
-            _user.Email = _dbm.Email;
-            _user.PhoneNumber = _dbm.PhoneNumber;
-            _user.CODES_PERMISSIONS = _dbm.CODES_PERMISSIONS ?? new List<string>();
-            _user.AccountEnabled = _dbm.AccountEnabled;
+            _user.FirstName = _registration.FirstName;
+            _user.LastName = _registration.LastName;
+            _user.UserName = _registration.UserName;
+            _user.Email = _registration.Email;
+            _user.PhoneNumber = _registration.PhoneNumber;
+            _user.CODES_PERMISSIONS = _registration.CODES_PERMISSIONS ?? new List<string>();
+            _user.AccountEnabled = _registration.AccountEnabled;
         }
 
         private async Task _ValidatePasswordUser(Model_User _user, string _password)
