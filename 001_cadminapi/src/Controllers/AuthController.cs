@@ -88,10 +88,9 @@ namespace cadmin_api.Controllers
         {
             try
             {
-                var currentUser = User;
                 // Throws if the token has no NameIdentifier claim; the general catch below then
                 // turns that into a NotImplemented response.
-                var currentUserName = currentUser.FindFirst(ClaimTypes.NameIdentifier).Value;
+                var currentUserName = User.FindFirst(ClaimTypes.NameIdentifier).Value;
                 return await _userManager.FindByNameAsync(currentUserName);
             }
             catch (CustomInternalException Exception)

@@ -34,7 +34,7 @@ namespace cadmin_api.Filters
 
             // A request with no authenticated identity has a null Name, which is answered with 401
             // before any lookup.
-            string? username = context.HttpContext.User.Identity.Name;
+            string username = context.HttpContext.User.Identity.Name;
 
             if (username == null)
             {
@@ -73,7 +73,7 @@ namespace cadmin_api.Filters
 
         public async Task OnAuthorizationAsync(AuthorizationFilterContext context)
         {
-            string? username = context.HttpContext.User.Identity.Name;
+            string username = context.HttpContext.User.Identity.Name;
 
             if (username == null)
             {

@@ -51,7 +51,6 @@ namespace cadmin_api.Helpers
 
         public static string UploadFile(string FtpUrl, string fileName, string userName, string password, string UploadDirectory = "")
         {
-            string result = "";
             // Get the object used to communicate with the server.
             // Get the name of the file to upload.
             string lsFileName = new FileInfo(fileName).Name;
@@ -71,7 +70,6 @@ namespace cadmin_api.Helpers
             request.UsePassive = true;
 
             // Copy the contents of the file to the request stream.
-            // Copy the contents of the file to the request stream.
             byte[] fileBinary = File.ReadAllBytes(fileName); // Read to bytes
             request.ContentLength = fileBinary.Length; // Must set this. ContentLength = bytes.Length;
 
@@ -80,8 +78,7 @@ namespace cadmin_api.Helpers
 
             using FtpWebResponse response = (FtpWebResponse)request.GetResponse();
 
-            result = response.StatusDescription;
-            return result;
+            return response.StatusDescription;
         }
 
 

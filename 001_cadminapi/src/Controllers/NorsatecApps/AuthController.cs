@@ -157,7 +157,7 @@ namespace cadmin_api.Controllers.NorsatecApps
                 appUser.RefreshToken = newRefreshToken;
                 await _userServices.doUpdateRefreshTokenUserAction(appUser);
 
-                NORSATEC_APPLICATION_ID appId = (NORSATEC_APPLICATION_ID)int.Parse(HttpContext.Items["NORSATEC_APP_ID"].ToString());
+                NORSATEC_APPLICATION_ID appId = (NORSATEC_APPLICATION_ID)HttpContext.Items["NORSATEC_APP_ID"];
                 Model_User user = _mapper.Map<Model_User>(appUser);
                 return Ok(new Model_AuthenticatedAccess
                 {
@@ -183,7 +183,7 @@ namespace cadmin_api.Controllers.NorsatecApps
         {
             try
             {
-                NORSATEC_APPLICATION_ID appId = (NORSATEC_APPLICATION_ID)int.Parse(HttpContext.Items["NORSATEC_APP_ID"].ToString());
+                NORSATEC_APPLICATION_ID appId = (NORSATEC_APPLICATION_ID)HttpContext.Items["NORSATEC_APP_ID"];
 
                 Model_User user = await _userManager.FindByIdAsync(_reqParams.UserId);
                 if (user == null)

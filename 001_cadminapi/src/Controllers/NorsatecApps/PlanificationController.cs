@@ -33,7 +33,7 @@ namespace cadmin_api.Controllers.NorsatecApps
         {
             try
             {
-                NORSATEC_APPLICATION_ID appId = (NORSATEC_APPLICATION_ID)int.Parse(HttpContext.Items["NORSATEC_APP_ID"].ToString());
+                NORSATEC_APPLICATION_ID appId = (NORSATEC_APPLICATION_ID)HttpContext.Items["NORSATEC_APP_ID"];
                 _queryParams.APP_ID = appId;
 
                 return mPlanificationService.doGetPlanificationsAction_Planification(_queryParams);
@@ -54,7 +54,7 @@ namespace cadmin_api.Controllers.NorsatecApps
         {
             try
             {
-                NORSATEC_APPLICATION_ID appId = (NORSATEC_APPLICATION_ID)int.Parse(HttpContext.Items["NORSATEC_APP_ID"].ToString());
+                NORSATEC_APPLICATION_ID appId = (NORSATEC_APPLICATION_ID)HttpContext.Items["NORSATEC_APP_ID"];
                 _planification.APP_ID = appId;
 
                 return await mPlanificationService.doSavePlanificationAction_Planification(_planification);
@@ -75,7 +75,7 @@ namespace cadmin_api.Controllers.NorsatecApps
         {
             try
             {
-                NORSATEC_APPLICATION_ID appId = (NORSATEC_APPLICATION_ID)int.Parse(HttpContext.Items["NORSATEC_APP_ID"].ToString());
+                NORSATEC_APPLICATION_ID appId = (NORSATEC_APPLICATION_ID)HttpContext.Items["NORSATEC_APP_ID"];
 
                 Model_Planification  planification = mPlanificationService.doGetPlanificationAction_Planification(appId, ID);
                 mPlanificationService.doCancelPlanificationAction_Planification(planification, "Planification Annulée");

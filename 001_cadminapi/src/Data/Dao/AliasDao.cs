@@ -47,29 +47,29 @@ namespace cadmin_api.Data.Dao {
 			if (!_reader.IsDBNull(_reader.GetOrdinal("SOMMEIL"))) {
 				// Flag columns are read as bytes and only the value 1 counts as true; a null
 				// leaves the model's default.
-				alias.SOMMEIL = int.Parse(_reader.GetByte(_reader.GetOrdinal("SOMMEIL")).ToString()) == 1 ? true : false;
+				alias.SOMMEIL = _reader.GetByte(_reader.GetOrdinal("SOMMEIL")) == 1;
 			}
 			if (!_reader.IsDBNull(_reader.GetOrdinal("DERNIERE_MAJ"))) {
 				alias.DERNIERE_MAJ = _reader.GetDateTime(_reader.GetOrdinal("DERNIERE_MAJ"));
 			}
 			// APP_ID and IS_CONNECTED are read without a null check, so a null in either column
 			// throws.
-			alias.APP_ID = (NORSATEC_APPLICATION_ID) int.Parse(_reader.GetByte(_reader.GetOrdinal("APP_ID")).ToString());
-            alias.IS_CONNECTED = int.Parse(_reader.GetByte(_reader.GetOrdinal("IS_CONNECTED")).ToString()) == 1 ? true : false;
+			alias.APP_ID = (NORSATEC_APPLICATION_ID)_reader.GetByte(_reader.GetOrdinal("APP_ID"));
+            alias.IS_CONNECTED = _reader.GetByte(_reader.GetOrdinal("IS_CONNECTED")) == 1;
 			if (!_reader.IsDBNull(_reader.GetOrdinal("GESCOM"))) {
-				alias.GESCOM = int.Parse(_reader.GetByte(_reader.GetOrdinal("GESCOM")).ToString()) == 1 ? true : false;
+				alias.GESCOM = _reader.GetByte(_reader.GetOrdinal("GESCOM")) == 1;
             }
 			if (!_reader.IsDBNull(_reader.GetOrdinal("CPTA"))) {
-				alias.CPTA = int.Parse(_reader.GetByte(_reader.GetOrdinal("CPTA")).ToString()) == 1 ? true : false;
+				alias.CPTA = _reader.GetByte(_reader.GetOrdinal("CPTA")) == 1;
 			}
 			if (!_reader.IsDBNull(_reader.GetOrdinal("PAIE"))) {
-				alias.PAIE = int.Parse(_reader.GetByte(_reader.GetOrdinal("PAIE")).ToString()) == 1 ? true : false;
+				alias.PAIE = _reader.GetByte(_reader.GetOrdinal("PAIE")) == 1;
 			}
 			if (!_reader.IsDBNull(_reader.GetOrdinal("IMMO"))) {
-				alias.IMMO = int.Parse(_reader.GetByte(_reader.GetOrdinal("IMMO")).ToString()) == 1 ? true : false;
+				alias.IMMO = _reader.GetByte(_reader.GetOrdinal("IMMO")) == 1;
 			}
 			if (!_reader.IsDBNull(_reader.GetOrdinal("MDP"))) {
-				alias.MDP = int.Parse(_reader.GetByte(_reader.GetOrdinal("MDP")).ToString()) == 1 ? true : false;
+				alias.MDP = _reader.GetByte(_reader.GetOrdinal("MDP")) == 1;
 			}
             return alias;
         }
@@ -486,7 +486,7 @@ namespace cadmin_api.Data.Dao {
 							// Starts true and is ANDed with each check, so one missing column
 							// gives false; if the SELECT returns no row the loop never runs and
 							// the result stays true.
-							aliasIsMinimumV5 &= aliasIsMinimumV5 & existColumn;
+							aliasIsMinimumV5 &= existColumn;
                         });
                     }
                 }
@@ -518,7 +518,7 @@ namespace cadmin_api.Data.Dao {
 					if(reader.Read()) {
 						columnChecks.ForEach(column => {
 							bool existColumn = reader.GetInt32(reader.GetOrdinal(column["COLUMN_NAME"])) == 1;
-							aliasIsMinimumV5 &= aliasIsMinimumV5 & existColumn;
+							aliasIsMinimumV5 &= existColumn;
                         });
                     }
                 }

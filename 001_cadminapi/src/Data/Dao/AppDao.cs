@@ -273,9 +273,9 @@ namespace cadmin_api.Data.Dao {
         /// </summary>
         /// <returns></returns>
         private String _GetCreateDatabaseSql(Version _consoleVersion) {
-            // The create-database script lives under Data\SqlScripts, unlike the other two
-            // scripts, which live under SqlScripts.
-            var fileName = Path.Combine($@"Data\SqlScripts\{_consoleVersion.ToString()}", "MIGRATION_CREATE_DATABASE_SCRIPT.sql");
+            // All three scripts are embedded from Data/SqlScripts and found by the end of their
+            // resource name; only this path keeps the Data\ prefix.
+            var fileName = Path.Combine($@"Data\SqlScripts\{_consoleVersion}", "MIGRATION_CREATE_DATABASE_SCRIPT.sql");
             // This turns a path into a manifest resource name: each run of digits gets a leading
             // underscore and separators become dots, so "Data\SqlScripts\2.4.0\X.sql" becomes
             // "Data.SqlScripts._2._4._0.X.sql".
@@ -288,7 +288,7 @@ namespace cadmin_api.Data.Dao {
         /// </summary>
         /// <returns></returns>
         private String _GetCreateTablesSql(Version _consoleVersion) {
-            var fileName = Path.Combine($@"SqlScripts\{_consoleVersion.ToString()}", "MIGRATION_CREATE_TABLES_SCRIPT.sql");
+            var fileName = Path.Combine($@"SqlScripts\{_consoleVersion}", "MIGRATION_CREATE_TABLES_SCRIPT.sql");
             fileName = Regex.Replace(fileName, @"([\d]+)", @"_$0").Replace("\\", ".").Replace("/", ".");
             return EmbeddedResourceUtils.GetString(this.GetType().Assembly, fileName);
         }
@@ -298,7 +298,7 @@ namespace cadmin_api.Data.Dao {
         /// </summary>
         /// <returns></returns>
         private String _GetInsertDatasSql(Version _consoleVersion) {
-            var fileName = Path.Combine($@"SqlScripts\{_consoleVersion.ToString()}", "MIGRATION_INSERT_DATAS_SCRIPT.sql");
+            var fileName = Path.Combine($@"SqlScripts\{_consoleVersion}", "MIGRATION_INSERT_DATAS_SCRIPT.sql");
             fileName = Regex.Replace(fileName, @"([\d]+)", @"_$0").Replace("\\", ".").Replace("/", ".");
             return EmbeddedResourceUtils.GetString(this.GetType().Assembly, fileName);
         }
@@ -309,9 +309,7 @@ namespace cadmin_api.Data.Dao {
         /// </summary>
         private Version _GetMinorVersion(String _appVersion) {
             var splittedAppVersion = _appVersion.Split('.');
-            var minorVersion = new Version(Int32.Parse(splittedAppVersion[0]), Int32.Parse(splittedAppVersion[1]), 0); // Module minor version
-
-            return minorVersion;
+            return new Version(Int32.Parse(splittedAppVersion[0]), Int32.Parse(splittedAppVersion[1]), 0); // Module minor version
         }
     }
 }

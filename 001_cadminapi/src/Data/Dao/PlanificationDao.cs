@@ -136,8 +136,6 @@ namespace cadmin_api.Data.Dao
             {
                 connection.Open();
                 _planification.DATE_CREATION = DateTime.Now;
-                // PLANIFICATION_DATAS is cast to Dictionary<string, object>, so any other runtime
-                // type throws InvalidCastException before the insert runs.
                 _planification.ID = connection.QuerySingle<int>(@"
                     INSERT INTO [ABS_PLANIFICATION] (
                          [NOM_PLANIFICATION]
@@ -194,7 +192,7 @@ namespace cadmin_api.Data.Dao
                     _planification.LAST_STATUS_PLANIFICATION_JOB,
                     _planification.LAST_RESULT_PLANIFICATION_JOB,
                     _planification.DATE_NEXT_EXECUTION,
-                    PLANIFICATION_DATAS = (Dictionary<string, object>)_planification.PLANIFICATION_DATAS,
+                    PLANIFICATION_DATAS = _planification.PLANIFICATION_DATAS,
                     _planification.APP_ID,
                     _planification.TYPE_JOB_ID,
                     _planification.LAST_PLANIFICATION_JOB_ID

@@ -134,7 +134,7 @@ namespace cadmin_api.Data.Dao
             using (SqlConnection db = new SqlConnection(mConnectionString))
             {
                 db.Open();
-                var planificationJob = db.QuerySingle<Model_PlanificationJob>(
+                return db.QuerySingle<Model_PlanificationJob>(
                     @"
                     SELECT [ID]
                           ,[NOM_JOB]
@@ -154,8 +154,6 @@ namespace cadmin_api.Data.Dao
                     WHERE [APP_ID] = @APP_ID AND [ID] = @ID"
                     , new { APP_ID = _appId, ID = _ID }
                 );
-
-                return planificationJob;
             }
         }
 
@@ -221,7 +219,7 @@ namespace cadmin_api.Data.Dao
                         _planificationJob.DATE_CREATION,
                         _planificationJob.STATUS_JOB,
                         _planificationJob.RESULT_JOB,
-                        JOB_PARAMS_DATAS = (Dictionary<string, object>)_planificationJob.JOB_PARAMS_DATAS,
+                        JOB_PARAMS_DATAS = _planificationJob.JOB_PARAMS_DATAS,
                         _planificationJob.PLANIFICATION_ID,
                         _planificationJob.APP_ID,
                         _planificationJob.TYPE_JOB_ID
@@ -279,7 +277,7 @@ namespace cadmin_api.Data.Dao
                         _planificationJob.DATE_TRIGGER,
                         _planificationJob.STATUS_JOB,
                         _planificationJob.RESULT_JOB,
-                        JOB_PARAMS_DATAS = (Dictionary<string, object>)_planificationJob.JOB_PARAMS_DATAS
+                        JOB_PARAMS_DATAS = _planificationJob.JOB_PARAMS_DATAS
                     });
             }
             // No check is made that a row matched the id; an unknown id updates nothing and still

@@ -232,7 +232,7 @@ public class AliasService : IAliasService
 		//Check if alias is first configured alias
 		if (t_CurrentAlias.ID == t_Aliases[0].ID && t_Aliases.Where(a => a.IS_CONNECTED).Count() > 1)
 		{
-			throw new CustomInternalException(CommonErrorCodes.ERR_CONFIGURATION_ALIAS, "Action non autorisée: la déconnexion de l'alias 1 non permise.", new StackTrace().ToString());
+			throw new CustomInternalException(CommonErrorCodes.ERR_CONFIGURATION_ALIAS, AliasServiceErrorMessages.ERR_ALIAS_0006, new StackTrace().ToString());
 		}
 
 		// A connection string that cannot be parsed or reached is cleared so the unconfigure step
@@ -246,7 +246,7 @@ public class AliasService : IAliasService
 		catch (Exception)
 		{
 			//parsing error or timeout will not allow database connection
-			t_CurrentAlias.CONNECTION_STRING = null!;
+			t_CurrentAlias.CONNECTION_STRING = null;
 		}
 
 		//First, run unconfigure process
@@ -259,7 +259,7 @@ public class AliasService : IAliasService
 		// becomes "Base 1" and index 2 becomes "Base 3". FindIndex returns -1 when the alias is
 		// missing, which gives "Base 0".
 		t_CurrentAlias.NOM_BASE = $"Base {(t_AliasIndex + 1).ToString()}";
-		t_CurrentAlias.CONNECTION_STRING = null!;
+		t_CurrentAlias.CONNECTION_STRING = null;
 		t_CurrentAlias.DATE_MODIFICATION = DateTime.Now;
 		t_CurrentAlias.IS_CONNECTED = false;
 		t_CurrentAlias = _doSaveAliasAction(t_CurrentAlias);

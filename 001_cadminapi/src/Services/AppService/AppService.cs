@@ -152,7 +152,7 @@ namespace cadmin_api.Services.AppService
             }
 
             //Create Database
-            mUnitOfWork.AppDao.runQuery_doInstallAppDatabase(_installationConfiguration, _connectionStringBuilder, "2.6.4");
+            mUnitOfWork.AppDao.runQuery_doInstallAppDatabase(_installationConfiguration, _connectionStringBuilder, AppParams.APP_VERSION);
             _setDefaultConnectionString(_connectionStringBuilder.ConnectionString);
         }
         private void _doImportFolder(ReqParams_AppInstallationConfiguration _installationConfiguration)
@@ -170,23 +170,22 @@ namespace cadmin_api.Services.AppService
             }
             string localRepositoryData = File.ReadAllText(localRepositoryFilePath);
             Dictionary<int, List<melvatra.Common.Models.UpdateVersion>> localRepositoryModules = JsonConvert.DeserializeObject<Dictionary<int, List<melvatra.Common.Models.UpdateVersion>>>(localRepositoryData);
-            var  newAppsVersions = localRepositoryModules;
             foreach (KeyValuePair<int, List<melvatra.Common.Models.UpdateVersion>> appWithNewVersion in appsVersions)
             {
                 if (localRepositoryModules.ContainsKey(appWithNewVersion.Key))
                 {
-                    newAppsVersions[appWithNewVersion.Key] = appWithNewVersion.Value;
+                    localRepositoryModules[appWithNewVersion.Key] = appWithNewVersion.Value;
                 }
                 else
                 {
-                    newAppsVersions.Add(appWithNewVersion.Key, appWithNewVersion.Value);
+                    localRepositoryModules.Add(appWithNewVersion.Key, appWithNewVersion.Value);
                 }
             }
             string dataDestFolder = Path.Combine(_installationConfiguration.INSTALLATION_DIR, "NorsatecDownload");
             if (!Directory.Exists(dataDestFolder))
                 Directory.CreateDirectory(dataDestFolder);
             _copyFolder(updateFilePath, dataDestFolder);
-            File.WriteAllText(localRepositoryFilePath, JsonConvert.SerializeObject(newAppsVersions));
+            File.WriteAllText(localRepositoryFilePath, JsonConvert.SerializeObject(localRepositoryModules));
         }
         private bool _copyFolder(string srcFolder, string destFolder)
         {
@@ -329,7 +328,7 @@ namespace cadmin_api.Services.AppService
         {
             string updateVersion = _installationConfiguration.INSTALLATION_FILE.FileName.Substring(0, _installationConfiguration.INSTALLATION_FILE.FileName.LastIndexOf(".zip"));
             Version versionSend = new Version(updateVersion);
-            Version currentVersion = new Version("2.6.4");
+            Version currentVersion = new Version(AppParams.APP_VERSION);
             if (currentVersion.Major != versionSend.Major || versionSend.Minor< currentVersion.Minor)
             {
                 throw new CustomInternalException(CommonErrorCodes.ERR_INSTALLATION_CADMIN,
@@ -346,7 +345,7 @@ namespace cadmin_api.Services.AppService
                 NOM_SOCIETE = _installationConfiguration.NOM_SOCIETE,
                 INSTALLATION_DIR = _installationConfiguration.INSTALLATION_DIR,
                 LOGO = "default_logo.png",
-                CONSOLE_VERSION = "2.6.4"
+                CONSOLE_VERSION = AppParams.APP_VERSION
             };
             mUnitOfWork.ParamsDao.runQuery_doCreateParams(absParams);
         }

@@ -91,9 +91,7 @@ namespace cadmin_api.Services.EditraceService
             if (!iAlias.IS_CONNECTED || String.IsNullOrEmpty(iAlias.CONNECTION_STRING))
                 throw new melvatra.Common.Exceptions.CustomInternalException(-1, "L'alias sélectionné n'est pas configuré", new StackTrace().ToString());
 
-            List<Enum_GlobalState> iGlobalStatus = mZaldaVik.doGetGlobalStates(iAlias.CONNECTION_STRING, iAlias.ID);
-
-            return iGlobalStatus;
+            return mZaldaVik.doGetGlobalStates(iAlias.CONNECTION_STRING, iAlias.ID);
         }
 
         /// <summary>

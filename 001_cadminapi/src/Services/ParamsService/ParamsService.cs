@@ -79,8 +79,7 @@ namespace cadmin_api.Services.ParamsService
 
             // Logos live in "Uploads" under INSTALLATION_DIR. The upload code writes to the same
             // folder.
-            string filePath = Path.Combine(appParams.INSTALLATION_DIR, "Uploads", appParams.LOGO);
-            return filePath;
+            return Path.Combine(appParams.INSTALLATION_DIR, "Uploads", appParams.LOGO);
 
         }
 
@@ -130,7 +129,7 @@ namespace cadmin_api.Services.ParamsService
             Model_Params appParams = _doGetParamsAction_Params();
             if (appParams == null)
                 throw new CustomInternalException(CommonErrorCodes.ERR_PARAMS_UPDATE_ACTION_NOT_PERMITTED,
-                    "La mise à jour des paramètres société n'est pas autorisée. Veuillez configurer l'application.", new StackTrace().ToString());
+                    ParamsServiceErrorMessages.ERR_PARAMS_UPDATE_ACTION_NOT_PERMITTED_CODE, new StackTrace().ToString());
 
             // Monitoring frequency, recipients and auto-reactivation are copied as given, and the
             // modification date is stamped.
@@ -168,9 +167,7 @@ namespace cadmin_api.Services.ParamsService
             //Saving file on FS
             norsatec_upload_lib.UploadConfiguration uploadConfig = new norsatec_upload_lib.UploadConfiguration();
             uploadConfig.destinationFile = destinationFile;
-            string UploadedFile = norsatec_upload_lib.NorsatecUpload.Service.doProcess(_logoFile, uploadConfig);
-
-            return UploadedFile;
+            return norsatec_upload_lib.NorsatecUpload.Service.doProcess(_logoFile, uploadConfig);
         }
 
         private Model_Params _FormatParamsForApi(Model_Params _appParams)
