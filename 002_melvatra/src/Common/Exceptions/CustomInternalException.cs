@@ -86,27 +86,27 @@ namespace melvatra.Common.Exceptions
         {
             // Reads the first key that exists among StatusMessage, ReasonPhrase, Message and
             // message, in that order. Throws when the text is not a JSON object.
-            Dictionary<String, Object> errorMessage = JsonConvert.DeserializeObject<Dictionary<String, Object>>(_rawExceptionString);
-            if (errorMessage.ContainsKey("StatusCode"))
+            Dictionary<String, Object> errorFields = JsonConvert.DeserializeObject<Dictionary<String, Object>>(_rawExceptionString);
+            if (errorFields.ContainsKey("StatusCode"))
             {
                 // Throws when StatusCode is present but not an integer.
-                this.StatusCode = Int32.Parse(errorMessage["StatusCode"].ToString());
+                this.StatusCode = Int32.Parse(errorFields["StatusCode"].ToString());
             }
-            if (errorMessage.ContainsKey("StatusMessage"))
+            if (errorFields.ContainsKey("StatusMessage"))
             {
-                this.Message = errorMessage["StatusMessage"].ToString();
+                this.Message = errorFields["StatusMessage"].ToString();
             }
-            else if (errorMessage.ContainsKey("ReasonPhrase"))
+            else if (errorFields.ContainsKey("ReasonPhrase"))
             {
-                this.Message = errorMessage["ReasonPhrase"].ToString();
+                this.Message = errorFields["ReasonPhrase"].ToString();
             }
-            else if (errorMessage.ContainsKey("Message"))
+            else if (errorFields.ContainsKey("Message"))
             {
-                this.Message = errorMessage["Message"].ToString();
+                this.Message = errorFields["Message"].ToString();
             }
-            else if (errorMessage.ContainsKey("message"))
+            else if (errorFields.ContainsKey("message"))
             {
-                this.Message = errorMessage["message"].ToString();
+                this.Message = errorFields["message"].ToString();
             }
         }
     }

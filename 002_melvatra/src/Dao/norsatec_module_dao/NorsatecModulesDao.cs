@@ -91,15 +91,15 @@ namespace melvatra.Dao.norsatec_module_dao
                             // The column holds a JSON array of addresses. Null, empty or malformed
                             // text leaves an empty list, never null, because a parse failure is
                             // swallowed.
-                            String _notifSplit = DaoUtils.getSafeString(reader, "NOTIFICATION_EMAILS");
+                            String notificationEmailsJson = DaoUtils.getSafeString(reader, "NOTIFICATION_EMAILS");
                             _app_params.NOTIFICATION_EMAILS = new List<string>();
-                            if (!String.IsNullOrEmpty(_notifSplit))
+                            if (!String.IsNullOrEmpty(notificationEmailsJson))
                             {
                                 try
                                 {
                                     // A stored JSON literal null deserialises to null and would
                                     // replace the empty list set just above.
-                                    _app_params.NOTIFICATION_EMAILS = JsonConvert.DeserializeObject<List<String>>(_notifSplit);
+                                    _app_params.NOTIFICATION_EMAILS = JsonConvert.DeserializeObject<List<String>>(notificationEmailsJson);
                                 }
                                 catch (Exception)
                                 {

@@ -34,13 +34,13 @@ namespace melvatra.Common.Api.PlanificationApiUtils
             requestHeader.Add("NORSATEC-TOKEN", _appToken);
 
             // Posts an empty body; the token alone selects the planifications returned.
-            String accessRawDatas = await mHttpUtils.PostRequest(
+            String responseJson = await mHttpUtils.PostRequest(
                 "/api/NorsatecApps/Planification/doGetPlanificationsAction_Planification",
                 new Dictionary<String, Object>(),
                 requestHeader
                 );
 
-            return JsonConvert.DeserializeObject<List<Model_Planification>>(accessRawDatas);
+            return JsonConvert.DeserializeObject<List<Model_Planification>>(responseJson);
         }
 
 
@@ -49,13 +49,13 @@ namespace melvatra.Common.Api.PlanificationApiUtils
             Dictionary<String, String> requestHeader = new Dictionary<String, String>();
             requestHeader.Add("NORSATEC-TOKEN", _appToken);
 
-            String accessRawDatas = await mHttpUtils.PostRequest(
+            String responseJson = await mHttpUtils.PostRequest(
                 "/api/NorsatecApps/Planification/doSavePlanificationJobAction_Planification",
                 new StringContent(JsonConvert.SerializeObject(_planification), Encoding.UTF8, "application/json"),
                 requestHeader
                 );
 
-            return JsonConvert.DeserializeObject<Model_Planification>(accessRawDatas);
+            return JsonConvert.DeserializeObject<Model_Planification>(responseJson);
         }
 
 

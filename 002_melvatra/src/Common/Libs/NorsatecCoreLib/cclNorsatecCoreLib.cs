@@ -49,7 +49,7 @@ namespace melvatra.Common.Libs.NorsatecCoreLib
         /// </summary>
         List<Model_Alias> IcclNorsatecCoreLib.doGetNorsatecModuleAliases(
             NORSATEC_APPLICATION_ID appId,
-            Boolean excludeConnectionString = false
+            Boolean excludeConnectionString
         )
         {
             return mUnitOfWork.AliasDao.runQuery_doGetNorsatecModuleAliases(appId, excludeConnectionString);

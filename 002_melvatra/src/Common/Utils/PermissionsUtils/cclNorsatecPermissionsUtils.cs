@@ -605,9 +605,7 @@ namespace melvatra.Common.Utils.PermissionsUtils {
 
             // Filtering happens after the whole catalogue is built, so entries for every
             // application are created even though only one application's entries are returned.
-            coreAppPermissionsList = coreAppPermissionsList.Where( p => p.APP_ID == _appId).ToList();
-
-            return coreAppPermissionsList;
+            return coreAppPermissionsList.Where( p => p.APP_ID == _appId).ToList();
         }
 
         /// <summary>
@@ -617,8 +615,7 @@ namespace melvatra.Common.Utils.PermissionsUtils {
         /// so the copies only hang under this node when the slug returns that text unchanged.
         /// </summary>
         string IcclNorsatecPermissionsUtils.GetAliasCodePermission(Model_Alias alias, string appCodePermission) {
-            IStringHelper stringHelper = new StringHelper.StringHelper();
-            return stringHelper.GenerateSlug( $"{appCodePermission}-{alias.ID}" );
+            return mStringHelper.GenerateSlug( $"{appCodePermission}-{alias.ID}" );
         }
 
         /// <summary>
@@ -652,14 +649,14 @@ namespace melvatra.Common.Utils.PermissionsUtils {
             permissions.ForEach(x=> {
                 // The children must be saved before they are cleared, or the recursion below would
                 // see the new empty list and stop at the first level.
-                var cachedChildPermission = x.CHILDS_PERMISSIONS;
+                var childPermissions = x.CHILDS_PERMISSIONS;
                 x.CHILDS_PERMISSIONS = new List<Model_Permission>();
                 flatPermissionsList.Add(x);
                 // A null child list is treated the same as an empty one. The node is still
                 // emitted, just with no descendants.
-                if (cachedChildPermission != null) {
+                if (childPermissions != null) {
                     flatPermissionsList = flatPermissionsList.Concat(
-                        ((IcclNorsatecPermissionsUtils)this).GetFlatPermissionsListFromTree(cachedChildPermission)).ToList();
+                        ((IcclNorsatecPermissionsUtils)this).GetFlatPermissionsListFromTree(childPermissions)).ToList();
                 }
             });
             return flatPermissionsList;
@@ -678,7 +675,7 @@ namespace melvatra.Common.Utils.PermissionsUtils {
             // discarded.
             parentPermissionsList.ForEach(parentPermission=> {
                 parentPermission.CHILDS_PERMISSIONS = _BuildTreeChildPermissionsListFromFlat(permissions, 
-                                                            parentPermission.CODE_PERMISSION).ToList();
+                                                            parentPermission.CODE_PERMISSION);
             });
             return parentPermissionsList;
         }
@@ -690,12 +687,12 @@ namespace melvatra.Common.Utils.PermissionsUtils {
         /// empty list, never null.
         /// </summary>
         private List<Model_Permission> _BuildTreeChildPermissionsListFromFlat(List<Model_Permission> permissions, string parentCodePermission) {
-            var cPermissionsList = permissions.Where(p => p.PARENT_CODE_PERMISSION == parentCodePermission).ToList();
-            cPermissionsList.ForEach(cPermission => {
-                cPermission.CHILDS_PERMISSIONS = _BuildTreeChildPermissionsListFromFlat(permissions,
-                                                            cPermission.CODE_PERMISSION);
+            var childPermissions = permissions.Where(p => p.PARENT_CODE_PERMISSION == parentCodePermission).ToList();
+            childPermissions.ForEach(childPermission => {
+                childPermission.CHILDS_PERMISSIONS = _BuildTreeChildPermissionsListFromFlat(permissions,
+                                                            childPermission.CODE_PERMISSION);
             });
-            return cPermissionsList;
+            return childPermissions;
         }
 
         /// <summary>

@@ -26,7 +26,7 @@ namespace melvatra.Internal.Dao.ParamsDao
         /// </summary>
         public cclEmailConfig runQuery_doGetEmailConfigAction()
         {
-            cclEmailConfig retVal = null;
+            cclEmailConfig emailConfig = null;
 
             using (SqlConnection conn = new SqlConnection(this.mConnectionString))
             {
@@ -39,24 +39,24 @@ namespace melvatra.Internal.Dao.ParamsDao
                     {
                         while (rd.Read())
                         {
-                            retVal = new cclEmailConfig();
-                            retVal.SMTP_HOST = DaoUtils.getSafeString(rd, "SMTP_HOST");
-                            retVal.SMTP_PORT = DaoUtils.getSafeInt(rd, "SMTP_PORT");
-                            retVal.SMTP_USERNAME = DaoUtils.getSafeString(rd, "SMTP_USERNAME");
-                            retVal.SMTP_PASSWORD = DaoUtils.getSafeString(rd, "SMTP_PASSWORD");
+                            emailConfig = new cclEmailConfig();
+                            emailConfig.SMTP_HOST = DaoUtils.getSafeString(rd, "SMTP_HOST");
+                            emailConfig.SMTP_PORT = DaoUtils.getSafeInt(rd, "SMTP_PORT");
+                            emailConfig.SMTP_USERNAME = DaoUtils.getSafeString(rd, "SMTP_USERNAME");
+                            emailConfig.SMTP_PASSWORD = DaoUtils.getSafeString(rd, "SMTP_PASSWORD");
 
                             // The password is stored encrypted; an empty or missing one is left
                             // as-is and never sent to the decryptor.
-                            if (retVal != null && !String.IsNullOrEmpty(retVal.SMTP_PASSWORD))
-                                retVal.SMTP_PASSWORD = this.mStringCipher.Decrypt(retVal.SMTP_PASSWORD);
+                            if (!String.IsNullOrEmpty(emailConfig.SMTP_PASSWORD))
+                                emailConfig.SMTP_PASSWORD = this.mStringCipher.Decrypt(emailConfig.SMTP_PASSWORD);
 
-                            retVal.EMAIL_NOTIFICATION = DaoUtils.getSafeString(rd, "EMAIL_NOTIFICATION");
+                            emailConfig.EMAIL_NOTIFICATION = DaoUtils.getSafeString(rd, "EMAIL_NOTIFICATION");
                         }
                     }
                 }
             }
 
-            return retVal;
+            return emailConfig;
         }
     }
 }
